@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using System.Windows;
 using AIDesktopTools.Utils;
-using Nodify;
 using Windows.System;
 using WindowsRuntimeHelpers;
 

@@ -1,4 +1,3 @@
-using AIDesktopTools.Controls;
 using AIDesktopTools.DataItems;
 
 namespace AIDesktopTools.Interfaces

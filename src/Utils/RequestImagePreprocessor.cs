@@ -76,8 +76,8 @@ namespace AIDesktopTools.Utils
             // gives 0.512 and 2048x1536.
             int sourceLongSide = Math.Max(source.PixelWidth, source.PixelHeight);
             double scale = (double)policy.LongSide / sourceLongSide;
-            // DownscaleOnly caps the scale at 1 so small images are never enlarged.
-            if (policy.ScaleMode == ImageUploadScaleMode.DownscaleOnly)
+            // MaximumLongSide caps the scale at 1 so small images are never enlarged.
+            if (policy.ScaleMode == ImageUploadScaleMode.MaximumLongSide)
             {
                 scale = Math.Min(1d, scale);
             }

@@ -19,6 +19,27 @@ namespace AIDesktopTools.Utils
 
         public delegate int SQLiteCallback(IntPtr data, int columnCount, IntPtr values, IntPtr columnNames);
 
+        /// <summary>
+        /// Where no sqlite3.dll ships beside the program, the system's own SQLite is used:
+        /// winsqlite3.dll on Windows, libsqlite3 elsewhere.
+        /// </summary>
+        static SQLiteHelper()
+        {
+            NativeLibrary.SetDllImportResolver(typeof(SQLiteHelper).Assembly, (name, assembly, path) =>
+            {
+                if (name != "sqlite3.dll")
+                {
+                    return IntPtr.Zero;
+                }
+                if (NativeLibrary.TryLoad(name, assembly, path, out IntPtr handle))
+                {
+                    return handle;
+                }
+                string system = OperatingSystem.IsWindows() ? "winsqlite3.dll" : "libsqlite3.so.0";
+                return NativeLibrary.TryLoad(system, out handle) ? handle : IntPtr.Zero;
+            });
+        }
+
         [DllImport("sqlite3.dll", CallingConvention = CallingConvention.Cdecl)]
         public static extern int sqlite3_open_v2(string filename, out IntPtr db, int flags, IntPtr zVfs);
 
