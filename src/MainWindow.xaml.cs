@@ -19,6 +19,7 @@ using System.Diagnostics.Eventing.Reader;
 using AIDesktopTools.Extends;
 using Window = System.Windows.Window;
 using System.IO;
+using AIAssist = AIDesktopTools.Modules.AIAgentAssist;
 namespace AIDesktopTools
 {
     public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyChanged

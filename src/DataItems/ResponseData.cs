@@ -115,6 +115,11 @@ namespace AIDesktopTools.DataItems
             return cur;
         }
 
+        public bool IsPathExists(string path)
+        {
+            return GetToken(path) != null;
+        }
+
         public string GetString(string path)
         {
             JToken token = GetToken(path);

@@ -335,8 +335,8 @@ namespace AIDesktopTools.Modules
       var filter = key == "video"
         ? SI_HistorySidebar.HistoryFilter.Video
         : key == "other"
-          ? SI_HistorySidebar.HistoryFilter.Other
-          : SI_HistorySidebar.HistoryFilter.Image;
+          ? SI_HistorySidebar.HistoryFilter.ImageToPrompt
+          : SI_HistorySidebar.HistoryFilter.Images;
       historySidebar.SetFilter(filter);
       historyLeftHost.Content = historySidebar;
     }

@@ -720,7 +720,7 @@ namespace AIDesktopTools.Modules
                 HttpStreamData streamData = (HttpStreamData)(e.Data.ObjectData);
                 if (streamData != null)
                 {
-                    if (streamData.Status == HttpStreamResp.Event)
+                    if (streamData.Status == HttpStreamStatus.Success)
                     {
                         if (streamData.Tag.Name.Equals("ReplicateLlava13BAPI"))
                         {
@@ -741,12 +741,12 @@ namespace AIDesktopTools.Modules
                             HandleQwenVLStream(streamData.StringData);
                         }
                     }
-                    else if (streamData.Status == HttpStreamResp.Error)
+                    else if (streamData.Status == HttpStreamStatus.Error)
                     {
                         MessageBoxUtils.Error(streamData.StringData);
                         stopGening();
                     }
-                    else if (streamData.Status == HttpStreamResp.Completed)
+                    else if (streamData.Status == HttpStreamStatus.Finished)
                     {
                         // Completion always resets the UI first. If a Qwen stream ends with no
                         // text, a non-streaming request is made as a fallback. Otherwise the

@@ -32,7 +32,7 @@ namespace AIDesktopTools.Utils
         public string SaveImgPath { get; set; } = Path.Combine(SysUtils.GetAppRootPath(), "SaveImages");
         public string RenderImgPath { get; set; } = Path.Combine(SysUtils.GetAppRootPath(), "cache", "render");
         public string CropTmpImgFilePath { get; set; } = Path.Combine(SysUtils.GetAppRootPath(), "cache", "crop_tmp.png");
-        public string CustomConfigPath { get; set; } = "";
+        public string CustomConfigPath { get; set; } = SysUtils.GetAppRootPath();
         public string SDWebUICustomConfigPath { get; set; } = "";
         public string AppUpdateInfo { get; set; } = "";
         public string SkipUpdateVersion { get; set; } = "";

@@ -1143,7 +1143,7 @@ namespace AIDesktopTools.Modules.Components
             bool legacyBridgeDetected = legacySelected && RhinoMcpBackends.IsLegacyBridgeListening();
             Btn_StartRhinoMcp.Visibility = Visibility.Visible;
             Btn_StartRhinoMcp.IsEnabled = true;
-            bool rhinoRunning = RhinoCodeCli.IsRhinoRunning();
+            bool rhinoRunning = RhinoMcpInstaller.IsRhinoRunning();
 
             if (CB_RhinoEnabled.IsChecked != true)
             {
@@ -1238,7 +1238,7 @@ namespace AIDesktopTools.Modules.Components
             if (_rhinoBackendInstalled != true) return;
             if (_rhinoBackendCurrent != true) return;
             if (CB_RhinoEnabled.IsChecked != true) return;
-            if (!RhinoCodeCli.IsRhinoRunning()) return;
+            if (!RhinoMcpInstaller.IsRhinoRunning()) return;
             if (!RhinoMcpBackends.IsLegacyBridgeListening()) return;
 
             var now = DateTime.UtcNow;
@@ -1524,7 +1524,7 @@ namespace AIDesktopTools.Modules.Components
                 var rhinoTag = (CB_RhinoVersion.SelectedItem as ComboBoxItem)?.Tag as string;
                 if (string.Equals(rhinoTag, "7", StringComparison.OrdinalIgnoreCase))
                 {
-                    if (RhinoCodeCli.IsRhinoRunning() && RhinoMcpBackends.IsLegacyBridgeListening())
+                    if (RhinoMcpInstaller.IsRhinoRunning() && RhinoMcpBackends.IsLegacyBridgeListening())
                     {
                         _rhinoManualConnectInFlight = true;
                         UpdateRhinoMcpStatusRow();
@@ -1543,7 +1543,7 @@ namespace AIDesktopTools.Modules.Components
                     return;
                 }
 
-                if (!RhinoCodeCli.IsRhinoRunning())
+                if (!RhinoMcpInstaller.IsRhinoRunning())
                 {
                     MessageBoxUtils.HCInfo(
                         GetText("AgentSidebar_RhinoNotOpenBody", "请先打开 Rhino 8,再点「连接」。"),
