@@ -1,6 +1,5 @@
 using AIDesktopTools.Utils;
 using HandyControl.Controls;
-using HandyControl.Themes;
 using System;
 using System.Windows;
 using System.Windows.Controls;
