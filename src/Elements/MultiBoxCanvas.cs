@@ -98,7 +98,7 @@ namespace AIDesktopTools.Elements
         private static readonly Pen BoxPen = new Pen(Brushes.DeepSkyBlue, 2);
         private static readonly Pen SelectedPen = new Pen(Brushes.OrangeRed, 2);
 
-        private readonly BoxList boxList = new BoxList();
+        protected readonly BoxList boxList = new BoxList();
         private Rect imageRect = Rect.Empty;
         private bool isDrawingMode;
         private Point? dragStart;
@@ -174,7 +174,7 @@ namespace AIDesktopTools.Elements
             return new Point((p.X - imageRect.Left) / imageRect.Width, (p.Y - imageRect.Top) / imageRect.Height);
         }
 
-        private Rect ToView(BoundingBoxData b)
+        protected Rect ToView(BoundingBoxData b)
         {
             return new Rect(new Point(imageRect.Left + b.X1 * imageRect.Width, imageRect.Top + b.Y1 * imageRect.Height),
                 new Point(imageRect.Left + b.X2 * imageRect.Width, imageRect.Top + b.Y2 * imageRect.Height));

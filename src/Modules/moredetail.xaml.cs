@@ -919,6 +919,13 @@ namespace AIDesktopTools.Modules
             item.topComponent = typeof(MD_Top_LayoutRender).Name;
             item.midRightComponentName = typeof(MD_MidRight_LayoutRender).Name;
             MoreDetailItems.Add(item);
+
+            item = new MoreDetailServerData();
+            item.title = string.Format(AIDesktopTools.Utils.LanguageManager.GetString("Edit_Text2Image"), DataItems.APICost.NanoBananaText2ImageAPI);
+            item.api_name = "NanoBananaText2ImageAPI";
+            item.topComponent = typeof(MD_Top_Text2Image).Name;
+            item.midRightComponentName = typeof(MD_MidRight_Text2Image).Name;
+            MoreDetailItems.Add(item);
         }
 
         public void Update_Btn_Run_Status(bool isRunning)
@@ -2288,6 +2295,14 @@ namespace AIDesktopTools.Modules
                 C_MD_MidRight_LayoutRender = c;
                 MidRightComponent = c;
             }
+            else if (componentName.Equals(typeof(MD_MidRight_Text2Image).Name))
+            {
+                MD_MidRight_Text2Image c = new MD_MidRight_Text2Image();
+                componentsMidRight[componentName] = c;
+
+                C_MD_MidRight_Text2Image = c;
+                MidRightComponent = c;
+            }
 
             // On the Loaded path, doInit runs again for the panel now in the slot. This also
             // happens when no new panel was created for an unknown name.
@@ -2501,6 +2516,14 @@ namespace AIDesktopTools.Modules
                 componentsTop[componentName] = c;
 
                 C_MD_Top_LayoutRender = c;
+                CurrentComponentTop = c;
+            }
+            else if (componentName.Equals(typeof(MD_Top_Text2Image).Name))
+            {
+                MD_Top_Text2Image c = new MD_Top_Text2Image();
+                componentsTop[componentName] = c;
+
+                C_MD_Top_Text2Image = c;
                 CurrentComponentTop = c;
             }
             else if (componentName.Equals(typeof(MD_Top_AIMultiAngle).Name))

@@ -1,7 +1,6 @@
 using AIDesktopTools.DataItems;
 using AIDesktopTools.Extends;
 using AIDesktopTools.Server;
-using AIDesktopTools.UI.Components;
 using AIDesktopTools.Utils;
 using Newtonsoft.Json.Linq;
 using System;

@@ -1,5 +1,4 @@
 using AIDesktopTools.Utils;
-using CefSharp.DevTools.Overlay;
 using System;
 using System.Text;
 using System.ComponentModel;
@@ -9,19 +8,9 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using AIDesktopTools.DataItems;
 using static AIDesktopTools.Utils.FileUtils;
-using AIDesktopTools.Utils.CanvasUtil;
-using AIDesktopTools.Properties;
 using System.Windows.Threading;
-using OpenCvSharp.Internal.Vectors;
 using System.Windows.Media.Media3D;
-using SharpGL;
-using SharpGL.SceneGraph;
-using AIDesktopTools.Modules.Shared;
-using AIDesktopTools.Modules.Local;
-using netDXF.Entities;
 using HandyControl.Controls;
-using static AIDesktopTools.Modules.Local.MD_LeftList_General;
-using netDXF.Tables;
 
 namespace AIDesktopTools.Modules.Components
 {

@@ -3,7 +3,6 @@ using AIDesktopTools.Extends;
 using AIDesktopTools.Modules.Components;
 using AIDesktopTools.Server;
 using AIDesktopTools.Utils;
-using HandyControl.Data;
 using HandyControl.Controls;
 using System;
 using System.Collections.Generic;

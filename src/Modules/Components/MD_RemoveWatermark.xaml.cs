@@ -4,8 +4,7 @@ namespace AIDesktopTools.Modules.Components
     using AIDesktopTools.DataItems;
     using AIDesktopTools.Server;
     using AIDesktopTools.Utils;
-    using AIDesktopTools.Utils.HttpUtils;
-    using Ookii.Dialogs.Wpf;
+    using static AIDesktopTools.Utils.HttpUtils;
     using System.Collections.Generic;
     using System.ComponentModel;
     using System.Diagnostics;

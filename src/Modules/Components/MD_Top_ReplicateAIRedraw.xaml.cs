@@ -1,5 +1,4 @@
 using AIDesktopTools.DataItems;
-using AIDesktopTools.Modules.MoreDetails;
 using AIDesktopTools.Server;
 using AIDesktopTools.Utils;
 using HandyControl.Controls;

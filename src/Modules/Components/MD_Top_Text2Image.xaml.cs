@@ -8,8 +8,6 @@ using System.Windows.Controls;
 using System.Windows.Media.Imaging;
 using AIDesktopTools.DataItems;
 using AIDesktopTools.Extends;
-using AIDesktopTools.ModuleEditor;
-using AIDesktopTools.Modules.Layers;
 using AIDesktopTools.Server;
 using AIDesktopTools.Utils;
 using Newtonsoft.Json;
