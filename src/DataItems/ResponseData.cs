@@ -115,6 +115,15 @@ namespace AIDesktopTools.DataItems
             return cur;
         }
 
+        /// <summary>
+        /// True when the dotted path leads to a value other than null.
+        /// </summary>
+        public bool IsPathExists(string path)
+        {
+            JToken token = GetToken(path);
+            return token != null && token.Type != JTokenType.Null;
+        }
+
         public string GetString(string path)
         {
             JToken token = GetToken(path);

@@ -24,6 +24,7 @@ namespace AIDesktopTools.Extends
     {
         public MsgBroadcastAction Action { get; set; }
         public object ObjectData { get; set; }
+        public string StringData { get; set; }
     }
 
     /// <summary>

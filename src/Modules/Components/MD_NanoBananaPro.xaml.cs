@@ -594,7 +594,7 @@ namespace AIDesktopTools.Modules.Components
             {
                 try
                 {
-                    var prepared = await ImageUploadPreprocessor.PrepareAsync(imagesSnapshot, maxLongSide: MAX_LONG_SIDE, cachePrefix: "temp_nano_banana_img");
+                    var prepared = await ImageUploadPreprocessor.PrepareAsync(imagesSnapshot, maxLongSide: MAX_LONG_SIDE, cacheFilePrefix: "temp_nano_banana_img");
                     // Preprocessing is awaited, so the user may have started another run or
                     // cancelled meanwhile; this check stops a stale run from going on to submit a
                     // job.

@@ -183,7 +183,7 @@ namespace AIDesktopTools.Modules.Components
                 // The host is then told its input images changed.
                 this.selected_upfile = "";
                 MoreDetail.from_selected_upfile = "";
-                moreDetail?.NotifyHostedInputImagesChanged();
+                moreDetail?.NotifyHostedInputImagesChanged(new string[0]);
 
                 return;
             }

@@ -47,9 +47,9 @@ namespace AIDesktopTools.Modules.Components
             resetCompareImage();
             // An image handed over through the shared static field is restored whenever the panel
             // is reopened. In skill hosting with no image, the empty-state buttons stay hidden.
-            if (global::AIDesktopTools.Modules.Components.MoreDetail.from_selected_upfile.Length > 0)
+            if (global::AIDesktopTools.Modules.MoreDetail.from_selected_upfile.Length > 0)
             {
-                selected_upfile = global::AIDesktopTools.Modules.Components.MoreDetail.from_selected_upfile;
+                selected_upfile = global::AIDesktopTools.Modules.MoreDetail.from_selected_upfile;
                 showUploadPreview(true);
             }
             else if (moreDetail.IsHostedInSkills)
@@ -90,7 +90,7 @@ namespace AIDesktopTools.Modules.Components
             }
 
             selected_upfile = imagePath;
-            global::AIDesktopTools.Modules.Components.MoreDetail.from_selected_upfile = imagePath;
+            global::AIDesktopTools.Modules.MoreDetail.from_selected_upfile = imagePath;
             showUploadPreview(true);
         }
 
@@ -617,7 +617,7 @@ namespace AIDesktopTools.Modules.Components
                 // the old image or view.
                 CameraControl.Reset();
                 selected_upfile = "";
-                global::AIDesktopTools.Modules.Components.MoreDetail.from_selected_upfile = "";
+                global::AIDesktopTools.Modules.MoreDetail.from_selected_upfile = "";
                 resetCompareImage();
                 return;
             }
@@ -655,7 +655,7 @@ namespace AIDesktopTools.Modules.Components
             }
 
             selected_upfile = imagePath;
-            global::AIDesktopTools.Modules.Components.MoreDetail.from_selected_upfile = selected_upfile;
+            global::AIDesktopTools.Modules.MoreDetail.from_selected_upfile = selected_upfile;
             showUploadPreview(true);
             NotifyInputImageChanged();
         }
