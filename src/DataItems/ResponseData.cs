@@ -15,6 +15,10 @@ namespace AIDesktopTools.DataItems
         public bool isError { get; set; }
         public string ErrorInfo { get; set; }
         public int StatusCode { get; set; }
+        /// <summary>
+        /// An object handed on beside the text, such as a result's remote URL.
+        /// </summary>
+        public object RawDataObj { get; set; }
         public JToken JSON { get; private set; }
 
         public ResponseData()

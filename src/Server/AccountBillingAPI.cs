@@ -15,14 +15,14 @@ namespace AIDesktopTools.Server
 
         public void GetSubscriptionStatus(HttpUtils.ResponseEvent responseEvent)
         {
-            httpUtils.Get("/sketchupaccount/subscription_status", responseEvent);
+            httpUtils.Get("/sketchupaccount/subscription_status", null, responseEvent, ServerAPI.TokenHeaders());
         }
 
         public void GetInvoices(int page, HttpUtils.ResponseEvent responseEvent)
         {
             // The page number is sent as a query-string value.
             var query = new Dictionary<string, string> { { "page", page.ToString() } };
-            httpUtils.Get("/sketchupaccount/list_invoices", query, responseEvent);
+            httpUtils.Get("/sketchupaccount/list_invoices", query, responseEvent, ServerAPI.TokenHeaders());
         }
 
         public void CancelSubscription(HttpUtils.ResponseEvent responseEvent)
@@ -49,14 +49,14 @@ namespace AIDesktopTools.Server
         }
 
         /// <summary>
-        /// Every state-changing billing call adds this header; the read-only GET calls do not.
+        /// Every state-changing billing call adds this header; the read-only GET calls do not. The
+        /// user's token goes with every call.
         /// </summary>
         private static Dictionary<string, string> CreateMutationHeaders()
         {
-            return new Dictionary<string, string>
-            {
-                { "X-Requested-With", "XMLHttpRequest" }
-            };
+            var headers = ServerAPI.TokenHeaders();
+            headers["X-Requested-With"] = "XMLHttpRequest";
+            return headers;
         }
     }
 }

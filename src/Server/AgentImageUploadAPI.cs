@@ -119,7 +119,7 @@ namespace AIDesktopTools.Server
         {
             using (var content = new FormUrlEncodedContent(form))
             {
-                var req = new HttpRequestMessage(HttpMethod.Post, BASE + path) { Content = content };
+                var req = new HttpRequestMessage(HttpMethod.Post, HttpUtils.ApplyHostOverride(BASE + path)) { Content = content };
                 // The token goes in a custom AppToken header, added without header-format
                 // validation.
                 req.Headers.TryAddWithoutValidation("AppToken", authToken);

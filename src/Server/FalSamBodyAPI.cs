@@ -48,8 +48,7 @@ namespace AIDesktopTools.Server
                 {
                     System.Diagnostics.Trace.WriteLine("FalSamBody run 响应: " + responseData.RawData);
                     // IsError is given a rule where any "code" other than 1 counts as an error.
-                    // Despite the name isOk, the true branch is the error case.
-                    bool isOk = responseData.IsError(resp =>
+                    bool isOk = !responseData.IsError(resp =>
                     {
                         return resp.GetInt("code") != 1;
                     });
@@ -95,13 +94,12 @@ namespace AIDesktopTools.Server
 
             httpUtils.Post("/sam3_body_query", multi_part_data, responseData =>
             {
-                bool isOk = responseData.IsError(resp =>
+                bool isOk = !responseData.IsError(resp =>
                 {
                     return resp.GetInt("code") != 1;
                 });
 
-                // Despite the name isOk, the true branch is the error case; both branches unwrap
-                // the message data.
+                // Both branches unwrap the message data.
                 if (isOk)
                 {
                     responseEvent?.Invoke(GetMsgData(responseData));

@@ -3,8 +3,6 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using AIDesktopTools.DataItems;
-using AIDesktopTools.Modules.ThreeDWorkspace;
-using AIDesktopTools.Modules.VideoRouting;
 using AIDesktopTools.Utils;
 
 namespace AIDesktopTools.Server;

@@ -9,11 +9,8 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using Nodify;
-using AIDesktopTools.Controller;
 using AIDesktopTools.DataItems;
 using AIDesktopTools.Extends;
-using AIDesktopTools.Extends.Nodes;
 using AIDesktopTools.Utils;
 
 namespace AIDesktopTools.Server

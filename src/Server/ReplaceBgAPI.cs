@@ -2,11 +2,8 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using Nodify;
-using AIDesktopTools.Controller;
 using AIDesktopTools.DataItems;
 using AIDesktopTools.Extends;
-using AIDesktopTools.Extends.Nodes;
 using AIDesktopTools.Utils;
 
 namespace AIDesktopTools.Server

@@ -1,8 +1,6 @@
-using Ookii.Dialogs.Wpf;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using OpenCvSharp;
 using System.Net.Http.Headers;
 using Newtonsoft.Json.Linq;
 using AIDesktopTools.DataItems;

@@ -1,4 +1,8 @@
+using System;
+using System.Collections.Generic;
+using AIDesktopTools.DataItems;
 using AIDesktopTools.Utils;
+using static AIDesktopTools.Utils.HttpUtils;
 
 namespace AIDesktopTools.Server
 {
@@ -12,6 +16,116 @@ namespace AIDesktopTools.Server
         public static string getServerBaseUrl()
         {
             return HttpUtils.ApplyHostOverride(SERVER_BASE);
+        }
+
+        private readonly HttpUtils httpUtils = new HttpUtils(SERVER_BASE);
+
+        /// <summary>
+        /// The signed-in user's token, for calls whose form carries no token field.
+        /// </summary>
+        internal static Dictionary<string, string> TokenHeaders()
+        {
+            return new Dictionary<string, string> { { "token", Config.get().UserBaseInfo?.Token ?? "" } };
+        }
+
+        /// <summary>
+        /// The form with the signed-in user's token added (or the given one).
+        /// </summary>
+        private static Dictionary<string, string> WithToken(Dictionary<string, string> form = null, string token = null)
+        {
+            var data = form == null ? new Dictionary<string, string>() : new Dictionary<string, string>(form);
+            data["token"] = token ?? Config.get().UserBaseInfo?.Token ?? "";
+            return data;
+        }
+
+        /// <summary>
+        /// 账号密码登录，成功时 msg.token 为之后调用携带的 token。
+        /// </summary>
+        public void login(string account, string password, ResponseEvent responseEvent)
+        {
+            var form = new Dictionary<string, string>
+            {
+                { "account", account },
+                { "password", password },
+                { "login_type", LoginType.Account }
+            };
+            httpUtils.Post("/login", form, responseEvent);
+        }
+
+        /// <summary>
+        /// 充值选项、模型列表、更新信息、联系邮箱和接口价格；请求失败时只调用 errorAction（有的话）。
+        /// </summary>
+        public void get_base_info(ResponseEvent responseEvent, Action errorAction = null)
+        {
+            httpUtils.Get("/get_base_info", resp =>
+            {
+                if (resp.isError && errorAction != null)
+                {
+                    errorAction();
+                    return;
+                }
+                responseEvent?.Invoke(resp);
+            });
+        }
+
+        public void get_uinfo(string token, ResponseEvent responseEvent)
+        {
+            httpUtils.Post("/get_uinfo", WithToken(null, token), responseEvent);
+        }
+
+        public void get_score(ResponseEvent responseEvent)
+        {
+            httpUtils.Post("/get_score", WithToken(), responseEvent);
+        }
+
+        /// <summary>
+        /// 每日签到，msg.score 为签到后的积分，msg.msg 为提示文字。
+        /// </summary>
+        public void sign_score(ResponseEvent responseEvent)
+        {
+            httpUtils.Post("/sign_score", WithToken(), responseEvent);
+        }
+
+        public void exe_navs(ResponseEvent responseEvent)
+        {
+            var query = new Dictionary<string, string> { { "lang", LanguageManager.CurrentLanguage == "en-US" ? "en" : "zh-cn" } };
+            httpUtils.Get("/exe_navs", query, responseEvent);
+        }
+
+        /// <summary>
+        /// 保存一条云端生成记录（img_url、task_id、gen_type、prompt）。
+        /// </summary>
+        public void save_webai(Dictionary<string, string> args, ResponseEvent responseEvent = null)
+        {
+            httpUtils.Post("/save_webai", WithToken(args), responseEvent);
+        }
+
+        public void get_sync_logs(int page, ResponseEvent responseEvent)
+        {
+            httpUtils.Post("/get_sync_logs", WithToken(new Dictionary<string, string> { { "page", page.ToString() } }), responseEvent);
+        }
+
+        public void get_video_logs(int page, ResponseEvent responseEvent)
+        {
+            httpUtils.Post("/get_video_logs", WithToken(new Dictionary<string, string> { { "page", page.ToString() } }), responseEvent);
+        }
+
+        public void get_model_logs(int page, ResponseEvent responseEvent)
+        {
+            httpUtils.Post("/get_model_logs", WithToken(new Dictionary<string, string> { { "page", page.ToString() } }), responseEvent);
+        }
+
+        /// <summary>
+        /// msg.result_url 为该条 3D 记录的模型地址。
+        /// </summary>
+        public void get_model_url(long id, ResponseEvent responseEvent)
+        {
+            httpUtils.Post("/get_model_url", WithToken(new Dictionary<string, string> { { "id", id.ToString() } }), responseEvent);
+        }
+
+        public void download(string url, string savePath, ResponseEvent responseEvent)
+        {
+            httpUtils.DownloadFile(url, savePath, responseEvent);
         }
     }
 }

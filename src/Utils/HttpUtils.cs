@@ -6,6 +6,7 @@ using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using AIDesktopTools.DataItems;
+using AIDesktopTools.Extends;
 using Newtonsoft.Json.Linq;
 
 namespace AIDesktopTools.Utils
@@ -217,9 +218,9 @@ namespace AIDesktopTools.Utils
             content.Add(fileContent, field, Path.GetFileName(filePath));
         }
 
-        public void UploadFile(string path, string fieldName, string filePath, ResponseEvent responseEvent, string token = null)
+        public void UploadFile(string path, string fieldName, string filePath, ResponseEvent responseEvent, string token = null, ImageUploadPolicy policy = null)
         {
-            UploadFiles(path, fieldName, new List<string> { filePath }, null, responseEvent, token);
+            UploadFiles(path, fieldName, new List<string> { filePath }, policy, responseEvent, token);
         }
 
         public void UploadFile(string path, string fieldName, string filePath, ImageUploadPolicy policy, ResponseEvent responseEvent, string token = null)
@@ -271,6 +272,69 @@ namespace AIDesktopTools.Utils
         {
             string fullUrl = BuildUrl(url);
             Send(() => new HttpRequestMessage(HttpMethod.Get, fullUrl), responseEvent, null, null, savePath);
+        }
+
+        /// <summary>
+        /// Posts a JSON body and broadcasts each line of the streamed answer as an HttpStreamEvent;
+        /// cancelCheck is asked before each line and ends the stream when it answers true.
+        /// </summary>
+        public void PostJSONChatStream(string path, string body, Server.AIAssitAPI.ChatCancelEventHandler cancelCheck, HttpStreamTagData tag)
+        {
+            string url = BuildUrl(path);
+            Stream(() => new HttpRequestMessage(HttpMethod.Post, url) { Content = new StringContent(body, System.Text.Encoding.UTF8, "application/json") }, tag, cancelCheck);
+        }
+
+        /// <summary>
+        /// Reads a streamed answer line by line; the tag's EndFlag line ends it.
+        /// </summary>
+        public void GetStream(string url, HttpStreamTagData tag, Server.AIAssitAPI.ChatCancelEventHandler cancelCheck)
+        {
+            string fullUrl = BuildUrl(url);
+            Stream(() => new HttpRequestMessage(HttpMethod.Get, fullUrl), tag, cancelCheck);
+        }
+
+        private void Stream(Func<HttpRequestMessage> makeRequest, HttpStreamTagData tag, Server.AIAssitAPI.ChatCancelEventHandler cancelCheck)
+        {
+            tag = tag ?? new HttpStreamTagData();
+            CancellationToken token = cancelSource.Token;
+            Task.Run(async () =>
+            {
+                try
+                {
+                    using (HttpRequestMessage request = makeRequest())
+                    using (CancellationTokenSource cts = CancellationTokenSource.CreateLinkedTokenSource(token))
+                    {
+                        cts.CancelAfter(timeout);
+                        using (HttpResponseMessage response = await sharedClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cts.Token))
+                        using (StreamReader reader = new StreamReader(await response.Content.ReadAsStreamAsync(cts.Token)))
+                        {
+                            response.EnsureSuccessStatusCode();
+                            string line;
+                            while ((line = await reader.ReadLineAsync(cts.Token)) != null && !(tag.EndFlag.Length > 0 && line == tag.EndFlag) && !(cancelCheck?.Invoke(this) ?? false))
+                            {
+                                if (line.Length > 0)
+                                {
+                                    BroadcastStream(HttpStreamStatus.Success, line, tag);
+                                }
+                            }
+                        }
+                    }
+                    BroadcastStream(HttpStreamStatus.Finished, "", tag);
+                }
+                catch (Exception ex)
+                {
+                    BroadcastStream(HttpStreamStatus.Error, ex is OperationCanceledException ? "请求超时或已取消" : ex.Message, tag);
+                }
+            });
+        }
+
+        private static void BroadcastStream(int status, string text, HttpStreamTagData tag)
+        {
+            MsgBroadcaster.Broadcast(new MsgBroadcastData
+            {
+                Action = MsgBroadcastAction.HttpStreamEvent,
+                ObjectData = new HttpStreamData { Status = status, StringData = text, Tag = tag }
+            });
         }
     }
 }

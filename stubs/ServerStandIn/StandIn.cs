@@ -1,0 +1,316 @@
+// Stand-in for the program's back end and cloud AI services (sign-in, account, billing, AI jobs), written from the calls in src/Server.
+using System.Collections.Concurrent;
+using System.Text;
+using System.Text.Json.Nodes;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+
+namespace ServerStandIn;
+
+/// <summary>
+/// Serves every path the client calls on 127.0.0.1. Users are those given to Start or by
+/// --user/--password; billing answers unpaid unless SetCredits is called; each AI job is accepted
+/// with an id, answers "processing" on its first poll and "succeeded" after, and its result is
+/// computed from its input.
+/// </summary>
+public static class StandIn
+{
+    public const int JobCost = 2;
+
+    private sealed class User
+    {
+        public string Account, Password, Token = "";
+        public int Credits;
+        public bool SignedToday;
+        public readonly List<JsonObject> Consumed = new(), Saved = new();
+    }
+
+    private sealed class Job
+    {
+        public string Id, Path, Prompt, Error;
+        public byte[] Input;
+        public int Polls;
+        public bool Canceled;
+    }
+
+    private static readonly ConcurrentDictionary<string, User> users = new();
+    private static readonly ConcurrentDictionary<string, Job> jobs = new();
+    private static readonly ConcurrentDictionary<string, byte[]> files = new();
+
+    public static async Task Main(string[] args)
+    {
+        var app = Build(args);
+        await app.RunAsync();
+    }
+
+    /// <summary>
+    /// Starts on 127.0.0.1 at the given port (0: a free one) with one user; returns the base URL.
+    /// </summary>
+    public static string Start(string account, string password, int port = 0)
+    {
+        var app = Build(new[] { "--urls", "http://127.0.0.1:" + port, "--user", account, "--password", password });
+        app.StartAsync().GetAwaiter().GetResult();
+        return app.Urls.First();
+    }
+
+    /// <summary>Test-only: gives the user credits.</summary>
+    public static void SetCredits(string account, int credits) => users[account].Credits = credits;
+
+    /// <summary>Test-only: this many next job polls answer 503.</summary>
+    public static int QueryOutages;
+
+    private static WebApplication Build(string[] args)
+    {
+        var builder = WebApplication.CreateBuilder(args);
+        builder.Logging.ClearProviders();
+        var app = builder.Build();
+        string account = app.Configuration["user"];
+        if (!string.IsNullOrEmpty(account))
+        {
+            users[account] = new User { Account = account, Password = app.Configuration["password"] ?? "" };
+        }
+        app.Map("/{**path}", (Func<HttpContext, Task<IResult>>)Handle);
+        return app;
+    }
+
+    private static async Task<IResult> Handle(HttpContext ctx)
+    {
+        var req = ctx.Request;
+        string path = req.Path.Value.ToLowerInvariant();
+        string baseUrl = req.Scheme + "://" + req.Host;
+        var form = new Dictionary<string, string>();
+        foreach (var q in req.Query) form[q.Key] = q.Value;
+        byte[] upload = null;
+        if (req.HasFormContentType)
+        {
+            var f = await req.ReadFormAsync();
+            foreach (var kv in f) form[kv.Key] = kv.Value;
+            if (f.Files.Count > 0)
+            {
+                using var ms = new MemoryStream();
+                await f.Files[0].CopyToAsync(ms);
+                upload = ms.ToArray();
+            }
+        }
+        string token = req.Headers["token"].FirstOrDefault() ?? req.Headers["AppToken"].FirstOrDefault() ?? form.GetValueOrDefault("token");
+        User user = users.Values.FirstOrDefault(u => u.Token.Length > 0 && u.Token == token);
+        string F(string key) => form.GetValueOrDefault(key) ?? "";
+
+        if (path.StartsWith("/standin/files/"))
+        {
+            return files.TryGetValue(path.Substring(15), out var bytes) ? Results.Bytes(bytes, "application/octet-stream") : Results.NotFound();
+        }
+        if (path.StartsWith("/standin/put/") && req.Method == "PUT")
+        {
+            using var ms = new MemoryStream();
+            await req.Body.CopyToAsync(ms);
+            files[path.Substring(13)] = ms.ToArray();
+            return Results.Ok();
+        }
+        if (path.StartsWith("/standin/stream/") && jobs.TryGetValue(path.Substring(16), out var streamed))
+        {
+            return Results.Text("event: output\ndata: " + Describe(streamed) + "\n\nevent: done\ndata: {}\n", "text/event-stream");
+        }
+        if (path == "/api/chat")
+        {
+            var body = JsonNode.Parse(await new StreamReader(req.Body).ReadToEndAsync());
+            string said = body?["messages"]?.AsArray().LastOrDefault()?["content"]?.ToString() ?? "";
+            var lines = ("收到：" + said).Split(' ').Select(w => new JsonObject { ["message"] = new JsonObject { ["role"] = "assistant", ["content"] = w + " " }, ["done"] = false }.ToJsonString());
+            return Results.Text(string.Join("\n", lines) + "\n{\"done\":true}\n", "application/x-ndjson");
+        }
+        if (path is "/api/ps" or "/api/tags") return Json(new JsonObject { ["models"] = new JsonArray() });
+        if (path == "/v1/engines/list") return Json(new JsonArray());
+        if (path.EndsWith("/login"))
+        {
+            if (!users.TryGetValue(F("account"), out var u) || u.Password != F("password")) return Fail("账号或密码错误");
+            u.Token = Guid.NewGuid().ToString("N");
+            return Ok(new JsonObject { ["token"] = u.Token, ["account"] = u.Account, ["nickname"] = u.Account, ["avatar"] = "" });
+        }
+        if (path.EndsWith("/get_base_info"))
+        {
+            return Ok(new JsonObject { ["recharge_option"] = "[]", ["aichat_models"] = "[]", ["update_info"] = "{}", ["contact_email"] = "", ["api_cost"] = "{}" });
+        }
+        if (path.EndsWith("/exe_navs")) return Ok(new JsonArray());
+
+        if (token != null && token != "" && user == null) return Fail("INVALID_TOKEN");
+        bool isJob = !path.StartsWith("/api/apptools/") && !path.StartsWith("/api/sketchupaccount/");
+        bool isPoll = isJob && path.Contains("query");
+        if (isPoll || path.EndsWith("/cancel_task"))
+        {
+            if (!jobs.TryGetValue(F("id") != "" ? F("id") : F("task_id"), out var job)) return Fail("任务不存在");
+            if (Interlocked.Decrement(ref QueryOutages) >= 0) return Results.StatusCode(503);
+            Interlocked.Exchange(ref QueryOutages, 0);
+            job.Canceled |= !isPoll;
+            return Ok(Answer(job, baseUrl, ++job.Polls > 1));
+        }
+        if (user == null) return Fail("请先登录");
+
+        if (isJob)
+        {
+            // A field naming an earlier upload (by its id) makes that upload the input.
+            byte[] input = upload ?? form.Values.Select(v => jobs.GetValueOrDefault(v)?.Input).FirstOrDefault(b => b != null);
+            var job = new Job { Id = Guid.NewGuid().ToString("N"), Path = path, Prompt = F("prompt"), Input = input };
+            if ((input == null || input.Length == 0) && job.Prompt == "") job.Error = "未收到输入图片或提示词";
+            else if (user.Credits < JobCost) return Fail("积分不足，请先充值");
+            else
+            {
+                user.Credits -= JobCost;
+                user.Consumed.Insert(0, new JsonObject { ["reason"] = path, ["score"] = JobCost, ["add_time"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds() });
+            }
+            jobs[job.Id] = job;
+            // The image-to-prompt call answers at once: a prompt in msg.output, or with
+            // img2prompt=0 a description as msg itself.
+            if (path.EndsWith("/qwenvl_predictions") && job.Error == null)
+            {
+                return F("img2prompt") == "0" ? Ok(Describe(job)) : Ok(new JsonObject { ["output"] = Describe(job) });
+            }
+            return Ok(Answer(job, baseUrl, false));
+        }
+        if (path.EndsWith("/get_uinfo") || path.EndsWith("/get_score") || path.EndsWith("/sign_score"))
+        {
+            user.SignedToday |= path.EndsWith("/sign_score");
+            var signs = new JsonObject();
+            int today = ((int)DateTime.Now.DayOfWeek + 6) % 7 + 1;
+            for (int d = 1; d <= 7; d++) signs[d.ToString()] = new JsonObject { ["is_signed"] = d == today && user.SignedToday ? 1 : 0, ["score"] = 0 };
+            return Ok(new JsonObject
+            {
+                ["nickname"] = user.Account, ["avatar"] = "", ["score"] = user.Credits, ["sign_scores"] = signs.ToJsonString(),
+                ["con_sign_days"] = user.SignedToday ? 1 : 0, ["msg"] = user.SignedToday ? "签到成功" : ""
+            });
+        }
+        if (path.EndsWith("/scoredetails/get_list"))
+        {
+            int page = Math.Max(1, int.TryParse(F("page"), out var p) ? p : 1), size = Math.Max(1, int.TryParse(F("pagesize"), out var s) ? s : 10);
+            var list = new JsonArray(user.Consumed.Skip((page - 1) * size).Take(size).Select(c => (JsonNode)c.DeepClone()).ToArray());
+            return Json(new JsonObject { ["code"] = 1, ["data"] = new JsonObject { ["consume"] = new JsonObject { ["list"] = list, ["total"] = user.Consumed.Count } } });
+        }
+        if (path.EndsWith("/save_webai"))
+        {
+            var record = new JsonObject { ["id"] = user.Saved.Count + 1, ["task_id"] = F("task_id"), ["api_type"] = F("gen_type"), ["img_url"] = F("img_url"), ["result_url"] = F("img_url"), ["input_img"] = F("img_url"), ["prompt"] = F("prompt"), ["add_time"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds() };
+            user.Saved.Insert(0, record);
+            return Ok(new JsonObject { ["id"] = record["id"].GetValue<int>() });
+        }
+        if (path.EndsWith("_logs"))
+        {
+            string kind = path.Contains("video") ? "video" : path.Contains("model") ? "model" : "";
+            return Ok(new JsonArray(user.Saved.Where(r => r["api_type"].ToString().ToLowerInvariant().Contains(kind)).Select(r => (JsonNode)r.DeepClone()).ToArray()));
+        }
+        if (path.EndsWith("/get_model_url"))
+        {
+            var record = user.Saved.FirstOrDefault(r => r["id"].ToString() == F("id"));
+            return record == null ? Fail("记录不存在") : Ok(record.DeepClone());
+        }
+        if (path.EndsWith("/upload_presign"))
+        {
+            string rid = Guid.NewGuid().ToString("N");
+            return Json(new JsonObject { ["code"] = 1, ["data"] = new JsonObject { ["putUrl"] = baseUrl + "/standin/put/" + rid, ["reservationId"] = rid, ["contentType"] = F("content_type") } });
+        }
+        if (path.EndsWith("/upload_commit"))
+        {
+            return files.ContainsKey(F("reservation_id"))
+                ? Json(new JsonObject { ["code"] = 1, ["data"] = new JsonObject { ["finalUrl"] = baseUrl + "/standin/files/" + F("reservation_id") } })
+                : Fail("文件未上传");
+        }
+        if (path.EndsWith("/subscription_status"))
+        {
+            return Json(new JsonObject { ["code"] = 1, ["data"] = new JsonObject { ["has_subscription"] = false, ["status"] = "none", ["plan_score"] = 0 } });
+        }
+        if (path.EndsWith("/list_invoices"))
+        {
+            return Json(new JsonObject { ["code"] = 1, ["data"] = new JsonObject { ["list"] = new JsonArray(), ["has_more"] = false } });
+        }
+        return Fail(path.StartsWith("/api/sketchupaccount/") ? "没有订阅或账单" : "未知接口");
+    }
+
+    /// <summary>
+    /// The job's state; when done, its output is computed from its input and stored for download.
+    /// </summary>
+    private static JsonObject Answer(Job job, string baseUrl, bool done)
+    {
+        var msg = new JsonObject { ["id"] = job.Id, ["task_id"] = job.Id, ["status"] = "processing", ["urls"] = new JsonObject { ["stream"] = baseUrl + "/standin/stream/" + job.Id } };
+        if (job.Error != null || job.Canceled)
+        {
+            msg["status"] = job.Canceled ? "canceled" : "failed";
+            msg["error"] = job.Error ?? "任务已取消";
+        }
+        else if (done && job.Path.Contains("image2prompt"))
+        {
+            msg["status"] = "succeeded";
+            msg["output"] = new JsonArray(Describe(job));
+        }
+        else if (done)
+        {
+            bool model = new[] { "image2model", "mesh", "tripo3d", "/runpod/run", "multiobjects" }.Any(job.Path.Contains);
+            string name = job.Id + (model ? ".obj" : ".bmp");
+            files[name] = model ? Model(job.Input) : Image(job.Input, job.Prompt);
+            msg["status"] = "succeeded";
+            msg["output"] = new JsonArray(baseUrl + "/standin/files/" + name);
+        }
+        return msg;
+    }
+
+    private static string Describe(Job job)
+    {
+        var (w, h) = Size(job.Input ?? Array.Empty<byte>());
+        return $"A {w}x{h} picture" + (job.Prompt == "" ? "" : ": " + job.Prompt);
+    }
+
+    /// <summary>
+    /// Width and height from a BMP or PNG header, else a square holding the bytes.
+    /// </summary>
+    private static (int, int) Size(byte[] b)
+    {
+        if (b.Length > 26 && b[0] == 'B' && b[1] == 'M') return (BitConverter.ToInt32(b, 18), Math.Abs(BitConverter.ToInt32(b, 22)));
+        if (b.Length > 24 && b[1] == 'P' && b[2] == 'N' && b[3] == 'G') return (b[18] << 8 | b[19], b[22] << 8 | b[23]);
+        int side = (int)Math.Ceiling(Math.Sqrt(Math.Max(1, b.Length)));
+        return (side, side);
+    }
+
+    /// <summary>
+    /// An uncompressed 24/32-bit BMP comes back with its colours inverted; any other input
+    /// becomes a grey BMP whose pixels are its bytes (a prompt alone gives the prompt's bytes).
+    /// </summary>
+    private static byte[] Image(byte[] input, string prompt)
+    {
+        byte[] b = input ?? Encoding.UTF8.GetBytes(prompt);
+        if (b.Length > 54 && b[0] == 'B' && b[1] == 'M' && b[28] >= 24 && BitConverter.ToInt32(b, 30) == 0)
+        {
+            byte[] inverted = (byte[])b.Clone();
+            for (int i = BitConverter.ToInt32(b, 10); i < inverted.Length; i++) inverted[i] = (byte)~inverted[i];
+            return inverted;
+        }
+        int side = (int)Math.Ceiling(Math.Sqrt(b.Length)), stride = (side * 3 + 3) & ~3;
+        var bmp = new byte[54 + stride * side];
+        Encoding.ASCII.GetBytes("BM").CopyTo(bmp, 0);
+        BitConverter.GetBytes(bmp.Length).CopyTo(bmp, 2);
+        BitConverter.GetBytes(54).CopyTo(bmp, 10);
+        BitConverter.GetBytes(40).CopyTo(bmp, 14);
+        BitConverter.GetBytes(side).CopyTo(bmp, 18);
+        BitConverter.GetBytes(side).CopyTo(bmp, 22);
+        bmp[26] = 1;
+        bmp[28] = 24;
+        for (int i = 0; i < b.Length; i++)
+        {
+            int at = 54 + (i / side) * stride + (i % side) * 3;
+            bmp[at] = bmp[at + 1] = bmp[at + 2] = b[i];
+        }
+        return bmp;
+    }
+
+    /// <summary>
+    /// An OBJ box with the input image's proportions.
+    /// </summary>
+    private static byte[] Model(byte[] input)
+    {
+        var (w, h) = Size(input ?? Array.Empty<byte>());
+        double x = w / (double)Math.Max(w, h), y = h / (double)Math.Max(w, h);
+        var obj = new StringBuilder("o standin\n");
+        for (int i = 0; i < 8; i++) obj.Append(FormattableString.Invariant($"v {(i & 1) * x} {(i >> 1 & 1) * y} {(i >> 2 & 1) * 0.1}\n"));
+        obj.Append("f 1 3 4 2\nf 5 6 8 7\nf 1 2 6 5\nf 3 7 8 4\nf 1 5 7 3\nf 2 4 8 6\n");
+        return Encoding.ASCII.GetBytes(obj.ToString());
+    }
+
+    private static IResult Json(JsonNode node) => Results.Text(node.ToJsonString(), "application/json");
+    private static IResult Ok(JsonNode msg) => Json(new JsonObject { ["code"] = 1, ["status"] = 1, ["msg"] = msg });
+    private static IResult Fail(string msg) => Json(new JsonObject { ["code"] = 0, ["status"] = 0, ["msg"] = msg });
+}
