@@ -14,7 +14,7 @@ namespace AIDesktopTools.DataItems
         public string RawData { get; set; }
         public bool isError { get; set; }
         public string ErrorInfo { get; set; }
-        public int StatusCode { get; set; }
+        public int HttpStatusCode { get; set; }
         /// <summary>
         /// An object handed on beside the text, such as a result's remote URL.
         /// </summary>

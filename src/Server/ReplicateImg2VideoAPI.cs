@@ -337,7 +337,7 @@ namespace AIDesktopTools.Server
             httpUtils.PostForm("/image_to_video", request, (ResponseData responseData) =>
             {
                 Trace.WriteLine("Kling image-to-video submit completed; error=" + responseData.isError
-                    + "; status=" + responseData.StatusCode);
+                    + "; status=" + responseData.HttpStatusCode);
 
                 // Submit gets at most SubmitTransportRetryCount extra tries, 750 ms apart. Every
                 // try resends the same request, including client_request_id.
@@ -377,7 +377,7 @@ namespace AIDesktopTools.Server
                 }
 
                 Trace.WriteLine("Kling image-to-video query completed; error=" + responseData.isError
-                    + "; status=" + responseData.StatusCode);
+                    + "; status=" + responseData.HttpStatusCode);
 
                 // Transport-level failures (no status, 5xx, 408, 429) do not prove the job failed,
                 // so they are retried. After QueryTransportRetryCount failures in a row, or once
@@ -833,10 +833,10 @@ namespace AIDesktopTools.Server
                 return false;
             }
 
-            return responseData.StatusCode == 0 ||
-                   responseData.StatusCode >= 500 ||
-                   responseData.StatusCode == 408 ||
-                   responseData.StatusCode == 429;
+            return responseData.HttpStatusCode == 0 ||
+                   responseData.HttpStatusCode >= 500 ||
+                   responseData.HttpStatusCode == 408 ||
+                   responseData.HttpStatusCode == 429;
         }
     }
 }

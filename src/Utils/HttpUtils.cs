@@ -93,7 +93,7 @@ namespace AIDesktopTools.Utils
                         }
                         using (HttpResponseMessage response = await sharedClient.SendAsync(request, cts.Token))
                         {
-                            data.StatusCode = (int)response.StatusCode;
+                            data.HttpStatusCode = (int)response.StatusCode;
                             if (savePath != null && response.IsSuccessStatusCode)
                             {
                                 string dir = Path.GetDirectoryName(Path.GetFullPath(savePath));

@@ -143,7 +143,7 @@ public class ServerTests
         StandIn.QueryOutages = 8;
         var limited = await Call(cb => new ReplicateImg2VideoAPI().query(id, cb));
         Assert.True(limited.isError);
-        Assert.Equal(503, limited.StatusCode);
+        Assert.Equal(503, limited.HttpStatusCode);
         Assert.Equal(1, StandIn.QueryOutages);
         StandIn.QueryOutages = 0;
     }
