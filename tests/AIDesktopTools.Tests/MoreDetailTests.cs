@@ -1,6 +1,9 @@
 using System.Globalization;
+using AIDesktopTools.DataItems;
+using AIDesktopTools.Server;
 using AIDesktopTools.Utils;
 using OpenCvSharp;
+using ServerStandIn;
 using Xunit;
 
 namespace AIDesktopTools.Tests;
@@ -104,5 +107,88 @@ public class MoreDetailTests
         Assert.Equal("out200.png", items[0].OutputImagePath);
         Assert.Equal("p1", items[^1].Prompt);
         Assert.Equal("GptImage2API", items[0].ToolApiName);
+    }
+}
+
+// The API classes the edit tools call, each sending one job to the stand-in server.
+[Collection("Server")]
+public class MoreDetailApiTests
+{
+    private const string Account = "moredetail-tester";
+    private static readonly string Password = Guid.NewGuid().ToString("N");
+    private static readonly string BaseUrl = StandIn.Start(Account, Password);
+
+    private static Task<ResponseData> Call(Action<HttpUtils.ResponseEvent> call)
+    {
+        var done = new TaskCompletionSource<ResponseData>(TaskCreationOptions.RunContinuationsAsynchronously);
+        call(resp => done.TrySetResult(resp));
+        return done.Task.WaitAsync(TimeSpan.FromSeconds(60));
+    }
+
+    private static async Task<string> Submit(Action<Dictionary<string, object>, HttpUtils.ResponseEvent> submit, string prompt)
+    {
+        // The tools put the token in the form themselves where the client doesn't.
+        var form = new Dictionary<string, object> { ["prompt"] = prompt, ["token"] = Config.get().UserBaseInfo.Token };
+        var sent = await Call(cb => submit(form, cb));
+        Assert.False(sent.IsError(), sent.RawData);
+        return sent.GetString("msg.id");
+    }
+
+    /// <summary>Submits, then polls until done: the client's own poll loop, or one call at a time.</summary>
+    private static async Task<ResponseData> Run(Action<Dictionary<string, object>, HttpUtils.ResponseEvent> submit, Action<string, HttpUtils.ResponseEvent> query, string prompt)
+    {
+        string id = await Submit(submit, prompt);
+        ResponseData resp;
+        do resp = await Call(cb => query(id, cb)); while (resp.GetString("msg.status") == "processing");
+        return resp;
+    }
+
+    [Fact]
+    public async Task EditToolApisRunTheirJobs()
+    {
+        Config.get().ServerHostOverride = BaseUrl;
+        Config.get().UserBaseInfo.Token = (await Call(cb => new ServerAPI().login(Account, Password, cb))).GetString("msg.token");
+        StandIn.SetCredits(Account, 12 * StandIn.JobCost);
+
+        var gpt = new GptImage2API();
+        var nano = new NanoBananaProAPI();
+        var nano1 = new NanoBananaV1API();
+        var text2image = new NanoBananaText2ImageAPI(null);
+        var angle = new AIMultiAngleGenAPI();
+        var facade = new ArchFacadeTransferAPI();
+        var furniture = new RoomFurnRemoveAPI();
+        var done = await Task.WhenAll(
+            Run(gpt.predictions, gpt.query, "gpt"),
+            Run(nano.predictions, nano.query, "nano"),
+            Run(nano1.predictions, nano1.query, "nano1"),
+            Run(text2image.text2image, text2image.query, "text"),
+            Run(angle.predictions, angle.query, "angle"),
+            Run(facade.facadeTransfer, facade.Query, "facade"),
+            Run(furniture.roomFurnRemove, furniture.Query, "furniture"));
+        Assert.All(done, d => Assert.Equal("succeeded", d.GetString("msg.status")));
+
+        // These clients answer their polls on the UI thread: their jobs are submitted here, and one
+        // is polled through the edit functions' client.
+        string[] ids = await Task.WhenAll(
+            Submit(new ReplicateAIRedrawAPI().predictions, "redraw"),
+            Submit(new RemoveWatermarkAPI().Predictions, "watermark"),
+            Submit(new LayoutRenderAPI().predictions, "render"),
+            Submit(new LayoutGenerationAPI().predictions, "layout"));
+        var edit = new WinFalEditAPI();
+        ResponseData polled;
+        do polled = await Call(cb => edit.Query(ids[3], cb)); while (polled.GetString("msg.status") == "processing");
+        Assert.Equal("succeeded", polled.GetString("msg.status"));
+
+        string saved = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".bmp");
+        Assert.Equal(saved, (await Call(cb => nano.downloadImg(done[1].GetString("msg.output.0"), saved, cb))).RawData);
+        Assert.Equal((byte)'n', File.ReadAllBytes(saved)[54]);
+
+        var records = await Call(cb => new ScoreDetailsAPI().GetConsumptionRecords(1, 20, cb));
+        var reasons = Enumerable.Range(0, 11).Select(i => records.GetString($"data.consume.list.{i}.reason")).ToList();
+        Assert.Contains("/api/winhfgptimg/predictions", reasons);
+        Assert.Equal(2, reasons.Count(r => r == "/api/winfalnano/predictions"));
+        Assert.Contains("/api/winfalnano/text2image", reasons);
+        Assert.Contains("/api/web8planfinder/layout_gen", reasons);
+        Assert.Equal(StandIn.JobCost, (await Call(cb => new ServerAPI().get_score(cb))).GetInt("msg.score"));
     }
 }
