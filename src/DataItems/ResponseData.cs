@@ -14,7 +14,11 @@ namespace AIDesktopTools.DataItems
         public string RawData { get; set; }
         public bool isError { get; set; }
         public string ErrorInfo { get; set; }
-        public int StatusCode { get; set; }
+        public int HttpStatusCode { get; set; }
+        /// <summary>
+        /// An object handed on beside the text, such as a result's remote URL.
+        /// </summary>
+        public object RawDataObj { get; set; }
         public JToken JSON { get; private set; }
 
         public ResponseData()
@@ -115,9 +119,13 @@ namespace AIDesktopTools.DataItems
             return cur;
         }
 
+        /// <summary>
+        /// True when the dotted path leads to a value other than null.
+        /// </summary>
         public bool IsPathExists(string path)
         {
-            return GetToken(path) != null;
+            JToken token = GetToken(path);
+            return token != null && token.Type != JTokenType.Null;
         }
 
         public string GetString(string path)
