@@ -123,6 +123,23 @@ namespace AIDesktopTools.Server
             httpUtils.Post("/get_model_url", WithToken(new Dictionary<string, string> { { "id", id.ToString() } }), responseEvent);
         }
 
+        /// <summary>
+        /// 首页和用户中心侧栏的通知：msg 为 {title, content, url} 数组。
+        /// </summary>
+        public void get_notices(ResponseEvent responseEvent)
+        {
+            var query = new Dictionary<string, string> { { "lang", LanguageManager.CurrentLanguage == "en-US" ? "en" : "zh-cn" } };
+            httpUtils.Get("/get_notices", query, responseEvent);
+        }
+
+        /// <summary>
+        /// 素材库中一个标签的条目：msg 为 {title, thumb, res_url, desc_url, sort, gh_action} 数组。
+        /// </summary>
+        public void get_matlibs(string tag, ResponseEvent responseEvent)
+        {
+            httpUtils.Post("/get_matlibs", WithToken(new Dictionary<string, string> { { "tag", tag } }), responseEvent);
+        }
+
         public void download(string url, string savePath, ResponseEvent responseEvent)
         {
             httpUtils.DownloadFile(url, savePath, responseEvent);

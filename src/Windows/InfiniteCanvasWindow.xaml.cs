@@ -1,10 +1,14 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 using AIDesktopTools.DataItems;
+using AIDesktopTools.Extends;
 using AIDesktopTools.Modules.Dialogs;
+using AIDesktopTools.Server;
 using AIDesktopTools.Utils;
 
 namespace AIDesktopTools.Windows
@@ -71,6 +75,60 @@ namespace AIDesktopTools.Windows
                 new Point(source.Location.X + source.Width + Gap, source.Location.Y), source.Id, dialog.PromptText);
             Items.Add(result);
             generate(source, result, dialog.SelectedResolution);
+        }
+
+        /// <summary>
+        /// Edits the source picture with the prompt through Nano Banana Pro: submit, poll, then
+        /// download the result into the placeholder.
+        /// </summary>
+        private void generate(CanvasImageItem source, CanvasImageItem result, string resolution)
+        {
+            var api = new NanoBananaProAPI();
+            var form = new Dictionary<string, object>
+            {
+                { "_FILE_", new Dictionary<string, object> { { "input_image[0]", source.ImagePath } } },
+                { "prompt", result.Prompt },
+                { "resolution", resolution },
+                { "aspect_ratio", "auto" },
+                { "mode", "banana2" }
+            };
+            Action<string> fail = error =>
+            {
+                result.IsLoading = false;
+                result.LoadingStatus = error;
+            };
+            api.predictions(form, resp =>
+            {
+                string taskId = resp.IsError() ? null : resp.GetString("msg.id") ?? resp.GetString("msg.request_id");
+                if (string.IsNullOrEmpty(taskId))
+                {
+                    SysUtils.RunOnMain(() => fail(resp.GetErrorInfo()));
+                    return;
+                }
+                api.query(taskId, queryResp =>
+                {
+                    string output = queryResp.IsError() ? null : queryResp.GetString("msg.output");
+                    if (string.IsNullOrEmpty(output))
+                    {
+                        SysUtils.RunOnMain(() => fail(queryResp.GetErrorInfo()));
+                        return;
+                    }
+                    string savePath = Path.Combine(SysUtils.GetAppRootPath(), "cache", "images", ComUtils.GenRandNumString(16) + ".jpg");
+                    api.downloadImg(output, savePath, downloadResp => SysUtils.RunOnMain(() =>
+                    {
+                        if (downloadResp.IsError())
+                        {
+                            fail(downloadResp.GetErrorInfo());
+                            return;
+                        }
+                        result.ImagePath = savePath;
+                        result.ImageSource = ImageUtils.getImageSource(savePath);
+                        result.IsLoading = false;
+                        result.LoadingStatus = "";
+                        MsgBroadcaster.UpdateScoreEvent();
+                    }));
+                });
+            });
         }
 
         private void select(CanvasImageItem item)

@@ -131,6 +131,7 @@ public static class StandIn
             return Ok(new JsonObject { ["recharge_option"] = "[]", ["aichat_models"] = "[]", ["update_info"] = "{}", ["contact_email"] = "", ["api_cost"] = "{}" });
         }
         if (path.EndsWith("/exe_navs")) return Ok(new JsonArray());
+        if (path.EndsWith("/get_notices") || path.EndsWith("/get_matlibs")) return Ok(new JsonArray());
 
         if (token != null && token != "" && user == null) return Fail("INVALID_TOKEN");
         bool isJob = !path.StartsWith("/api/apptools/") && !path.StartsWith("/api/sketchupaccount/");
