@@ -80,8 +80,8 @@ namespace AIDesktopTools.Agent
                 return result;
             }
 
-            var chatUrl   = baseUrl + "/agent/chat";
-            var resultUrl = baseUrl + "/agent/tool_result";
+            var chatUrl   = HttpUtils.ApplyHostOverride(baseUrl + "/agent/chat");
+            var resultUrl = HttpUtils.ApplyHostOverride(baseUrl + "/agent/tool_result");
 
             // 模式解析
             var modelAlias = !string.IsNullOrWhiteSpace(options?.Model)

@@ -652,7 +652,7 @@ namespace AIDesktopTools.Agent
         }
 
         /// <summary>Full async install: bridge script + pip package with the given Python.</summary>
-        public static async Task<(bool success, string message)> InstallAllAsync(RhinoInfo rhino, string pythonPath)
+        public static async Task<(bool Success, string Message)> InstallAllAsync(RhinoInfo rhino, string pythonPath)
         {
             var messages = new List<string>();
             bool allOk = true;

@@ -7,7 +7,7 @@ using Newtonsoft.Json.Linq;
 using AIDesktopTools.DataItems;
 using AIDesktopTools.Server;
 using AIDesktopTools.Utils;
-using AIDesktopTools.Utils.HttpUtils;
+using static AIDesktopTools.Utils.HttpUtils;
 
 namespace AIDesktopTools.Agent.Skills
 {

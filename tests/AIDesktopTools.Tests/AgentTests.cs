@@ -1,0 +1,118 @@
+using System.Text.RegularExpressions;
+using AIDesktopTools.Agent;
+using AIDesktopTools.Agent.Skills;
+using AIDesktopTools.DataItems;
+using HostBridgeStandIn;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace AIDesktopTools.Tests;
+
+public class AgentSkillTests
+{
+    private static async Task<string> Invoke(BuiltinSkill skill, string tool, object args)
+    {
+        var router = new ToolRouter();
+        skill.RegisterTools(router);
+        return await router.InvokeAsync(tool, JObject.FromObject(args).ToString());
+    }
+
+    [Fact]
+    public async Task XlsxIsWrittenAndReadBack()
+    {
+        string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xlsx");
+        var created = await Invoke(new XlsxSkill(), "create_xlsx", new { headers = new[] { "房间", "面积" }, rows = new[] { new[] { "客厅", "32" } }, output_path = path });
+        Assert.Contains(path, created);
+        var read = JObject.Parse(await Invoke(new XlsxSkill(), "read_xlsx", new { file_path = path }));
+        Assert.Equal("房间", read["headers"][0].ToString());
+        Assert.Equal("客厅", read["rows"][0][0].ToString());
+    }
+
+    [Fact]
+    public async Task PdfIsWrittenAndReadBack()
+    {
+        string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".pdf");
+        Assert.Contains(path, await Invoke(new PdfSkill(), "create_pdf", new { title = "Plan", content = "Living room 32 m2", output_path = path }));
+        var read = await Invoke(new PdfSkill(), "read_pdf", new { file_path = path });
+        Assert.StartsWith("PDF 共 1 页", read);
+        // Without a Windows CJK font the PDF uses a built-in CID font, whose text pypdf reads back letter-spaced.
+        Assert.Contains("Livingroom32m2", Regex.Replace(read, @"\s", ""));
+    }
+
+    [Fact]
+    public async Task FailingScriptGivesItsErrorAsTheResult()
+    {
+        var result = await Invoke(new TextFileSkill(), "read_txt", new { file_path = "/no/such/file.txt" });
+        Assert.StartsWith("错误: 文件不存在", result);
+    }
+}
+
+public class AgentBridgeTests
+{
+    [Fact]
+    public async Task McpToolCallReachesTheHostAddon()
+    {
+        using var host = new HostStandIn(0);
+        var skills = new SkillManager();
+        skills.Register(new McpSkill(new McpServerConfig
+        {
+            Id = "blender", Name = "Blender", Command = "dotnet",
+            Args = new[] { Path.Combine(AppContext.BaseDirectory, "HostBridgeStandIn.dll") },
+            Env = new Dictionary<string, string> { ["BLENDER_PORT"] = host.Port.ToString() }
+        }));
+        Assert.Empty(await skills.InitializeEnabledSkillsAsync(CancellationToken.None));
+        var router = new ToolRouter();
+        skills.RegisterEnabledTools(router);
+
+        var scene = JObject.Parse(await router.InvokeAsync("get_scene_info", "{}"));
+        Assert.Equal("Cube", scene["objects"][0]["name"].ToString());
+        Assert.Equal("错误: Object not found: Lamp", await router.InvokeAsync("get_object_info", "{\"name\":\"Lamp\"}"));
+        skills.Dispose();
+    }
+
+    [Fact]
+    public async Task SketchUpClientSpeaksLineJsonRpc()
+    {
+        using var host = new HostStandIn(0, jsonRpcLines: true);
+        var client = new SketchUpBridgeClient(host.Port);
+        Assert.Contains("DesignToolbox SketchUp MCP", (await client.HelloAsync(CancellationToken.None))["result"]["plugin"].ToString());
+        await client.CallToolAsync("create_box", new JObject { ["name"] = "Wall" }, CancellationToken.None);
+        var scene = await client.CallToolAsync("get_scene_info", null, CancellationToken.None);
+        Assert.Equal(2, scene["result"]["object_count"].Value<int>());
+        Assert.Equal(-32000, (await client.CallToolAsync("explode", null, CancellationToken.None))["error"]["code"].Value<int>());
+    }
+}
+
+public class AgentResultTests
+{
+    [Fact]
+    public void UndecodableImageBlockBecomesAWarning()
+    {
+        var result = McpImageResultNormalizer.Default.NormalizeToolCallResult(JObject.Parse(
+            "{\"content\":[{\"type\":\"text\",\"text\":\"viewport\"},{\"type\":\"image\",\"data\":\"abcde\",\"mimeType\":\"image/png\"}]}"));
+        Assert.True(result.HadDecodeError);
+        Assert.Empty(result.Images);
+        Assert.Equal("viewport\n[Image: no data]", result.DisplayText.Replace("\r", ""));
+        var provider = JObject.Parse(result.ProviderText);
+        Assert.Equal("warning", provider["status"].ToString());
+        Assert.Equal("MCP image result was returned but could not be decoded.", provider["summary"].ToString());
+    }
+
+    [Fact]
+    public void SanitizerDropsImageDataAndCutsLongResults()
+    {
+        string dataUri = "data:image/png;base64," + new string('A', 200);
+        Assert.Equal("{\"status\":\"ok\",\"preview\":\"[image data omitted]\"}",
+            AgentToolResultSanitizer.SanitizeForProvider("{\"status\":\"ok\",\"preview\":\"" + dataUri + "\"}"));
+        Assert.Equal("shot: [image data omitted]\nnext", AgentToolResultSanitizer.SanitizeForProvider("shot: " + dataUri + "\nnext"));
+
+        var light = JObject.Parse(AgentToolResultSanitizer.SanitizeForProvider(
+            new JObject { ["status"] = "success", ["log"] = new string('x', 2000) }.ToString(), 200));
+        Assert.Equal("success", light["status"].ToString());
+        Assert.Null(light["log"]);
+        Assert.True(light["_truncated"].Value<bool>());
+
+        var cut = JObject.Parse(AgentToolResultSanitizer.SanitizeForProvider(new string('y', 5000), 200));
+        Assert.Equal(4000, cut["summary"].ToString().Length);
+    }
+}
