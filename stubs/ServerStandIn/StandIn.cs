@@ -1,4 +1,4 @@
-// Stand-in for the program's back end and cloud AI services (sign-in, account, billing, AI jobs), written from the calls in src/Server.
+// Stand-in for the program's back end and cloud AI services (sign-in, account, billing, AI jobs, the agent's model), written from the calls in src/Server.
 using System.Collections.Concurrent;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -36,6 +36,7 @@ public static class StandIn
     private static readonly ConcurrentDictionary<string, User> users = new();
     private static readonly ConcurrentDictionary<string, Job> jobs = new();
     private static readonly ConcurrentDictionary<string, byte[]> files = new();
+    private static readonly ConcurrentDictionary<string, TaskCompletionSource<string>> toolResults = new();
 
     public static async Task Main(string[] args)
     {
@@ -110,6 +111,18 @@ public static class StandIn
         if (path.StartsWith("/standin/stream/") && jobs.TryGetValue(path.Substring(16), out var streamed))
         {
             return Results.Text("event: output\ndata: " + Describe(streamed) + "\n\nevent: done\ndata: {}\n", "text/event-stream");
+        }
+        if (path.EndsWith("/agent/tool_result"))
+        {
+            var posted = JsonNode.Parse(await new StreamReader(req.Body).ReadToEndAsync());
+            var result = posted?["result"];
+            string text = result?.GetValueKind() == System.Text.Json.JsonValueKind.String ? result.GetValue<string>() : result?.ToJsonString() ?? "";
+            return toolResults.TryRemove(posted?["server_call_id"]?.ToString() ?? "", out var waiting) && waiting.TrySetResult(text) ? Results.Ok() : Results.StatusCode(410);
+        }
+        if (path.EndsWith("/agent/chat"))
+        {
+            if (user == null) return Results.StatusCode(401);
+            return await AgentChat(ctx, JsonNode.Parse(await new StreamReader(req.Body).ReadToEndAsync()));
         }
         if (path == "/api/chat")
         {
@@ -220,6 +233,35 @@ public static class StandIn
             return Json(new JsonObject { ["code"] = 1, ["data"] = new JsonObject { ["list"] = new JsonArray(), ["has_more"] = false } });
         }
         return Fail(path.StartsWith("/api/sketchupaccount/") ? "没有订阅或账单" : "未知接口");
+    }
+
+    /// <summary>
+    /// The agent's model, streamed as server-sent events: when the message names one of the offered tools, it
+    /// asks for that tool (the JSON object in the message as arguments), waits for its result on
+    /// /agent/tool_result and answers with it; else it echoes the message.
+    /// </summary>
+    private static async Task<IResult> AgentChat(HttpContext ctx, JsonNode body)
+    {
+        string said = body?["content"]?.ToString() ?? "";
+        string tool = body?["tools"]?.AsArray().Select(t => t?["function"]?["name"]?.ToString()).FirstOrDefault(n => n != null && said.Contains(n));
+        ctx.Response.ContentType = "text/event-stream";
+        async Task Send(JsonObject evt)
+        {
+            await ctx.Response.WriteAsync("data: " + evt.ToJsonString() + "\n\n");
+            await ctx.Response.Body.FlushAsync();
+        }
+        string reply = "收到：" + said;
+        if (tool != null)
+        {
+            int from = said.IndexOf('{'), to = said.LastIndexOf('}');
+            string id = Guid.NewGuid().ToString("N");
+            var result = toolResults[id] = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+            await Send(new JsonObject { ["type"] = "tool_call", ["name"] = tool, ["server_call_id"] = id, ["args"] = from >= 0 && to > from ? JsonNode.Parse(said[from..(to + 1)]) : new JsonObject() });
+            reply = tool + " 返回：" + await result.Task.WaitAsync(TimeSpan.FromMinutes(2));
+        }
+        await Send(new JsonObject { ["type"] = "content", ["content"] = reply });
+        await Send(new JsonObject { ["type"] = "done" });
+        return Results.Empty;
     }
 
     /// <summary>

@@ -2,11 +2,51 @@ using System.Text.RegularExpressions;
 using AIDesktopTools.Agent;
 using AIDesktopTools.Agent.Skills;
 using AIDesktopTools.DataItems;
+using AIDesktopTools.Server;
+using AIDesktopTools.Utils;
 using HostBridgeStandIn;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using ServerStandIn;
 using Xunit;
 
 namespace AIDesktopTools.Tests;
+
+[Collection("Server")]
+public class AgentTurnTests
+{
+    [Fact]
+    public async Task ToolCallRunsHereAndItsResultEndsTheTurn()
+    {
+        string password = Guid.NewGuid().ToString("N");
+        Config.get().ServerHostOverride = StandIn.Start("agent-tester", password);
+        var login = new TaskCompletionSource<ResponseData>();
+        new ServerAPI().login("agent-tester", password, resp => login.TrySetResult(resp));
+        var provider = AgentConfig.CreateDefault().GetProvider("cloud");
+        provider.ApiKey = (await login.Task.WaitAsync(TimeSpan.FromSeconds(60))).GetString("msg.token");
+
+        string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".md");
+        File.WriteAllText(file, "# 客厅\n面积 32 平方米");
+        var skills = new SkillManager();
+        skills.Register(new XlsxSkill());
+        skills.Register(new TextFileSkill());
+        var router = new ToolRouter();
+        skills.RegisterEnabledTools(router);
+        var results = new List<string>();
+        var runner = new AgentRunner(new AgentChatProvider(provider, router), router) { OnToolResult = (name, result) => results.Add(name) };
+
+        var run = await runner.RunAsync("请用 read_txt 读取 {\"file_path\": " + JsonConvert.ToString(file) + "}", CancellationToken.None);
+        Assert.Equal("completed", run.StopReason);
+        Assert.Equal("read_txt 返回：# 客厅\n面积 32 平方米", run.FinalOutput);
+        Assert.Equal(new[] { "read_txt" }, results);
+
+        string error = null;
+        provider.ApiKey = "stale";
+        run = await new AgentRunner(new AgentChatProvider(provider, router), router) { OnError = e => error = e }.RunAsync("你好", CancellationToken.None);
+        Assert.Equal("error", run.StopReason);
+        Assert.Equal("登录已过期或无权限,请重新登录后再试。", error);
+    }
+}
 
 public class AgentSkillTests
 {
@@ -88,8 +128,10 @@ public class AgentResultTests
     [Fact]
     public void UndecodableImageBlockBecomesAWarning()
     {
+        // Well-formed base64 whose bytes are no image.
+        string data = Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes(new string('x', 90)));
         var result = McpImageResultNormalizer.Default.NormalizeToolCallResult(JObject.Parse(
-            "{\"content\":[{\"type\":\"text\",\"text\":\"viewport\"},{\"type\":\"image\",\"data\":\"abcde\",\"mimeType\":\"image/png\"}]}"));
+            "{\"content\":[{\"type\":\"text\",\"text\":\"viewport\"},{\"type\":\"image\",\"data\":\"" + data + "\",\"mimeType\":\"image/png\"}]}"));
         Assert.True(result.HadDecodeError);
         Assert.Empty(result.Images);
         Assert.Equal("viewport\n[Image: no data]", result.DisplayText.Replace("\r", ""));
