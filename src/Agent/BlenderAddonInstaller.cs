@@ -402,9 +402,9 @@ namespace AIDesktopTools.Agent
         /// <summary>
         /// Tries three sources in order: a bundled Python that already imports the server module,
         /// then installing the package into the Python that ScriptExecutor provides, then uvx. On
-        /// success Error holds the resolved executable path, not an error.
+        /// success Message holds the resolved executable path, not an error.
         /// </summary>
-        public static async Task<(bool Ok, string Error)> EnsureBlenderMcpRuntimeAsync(CancellationToken ct = default)
+        public static async Task<(bool Success, string Message)> EnsureBlenderMcpRuntimeAsync(CancellationToken ct = default)
         {
             string bundledPython = ResolveBlenderMcpPython();
             if (!string.IsNullOrEmpty(bundledPython))

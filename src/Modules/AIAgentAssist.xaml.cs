@@ -131,7 +131,9 @@ namespace AIDesktopTools.Modules
         }
 
         /// <summary>
-        /// Builds the skills anew from the settings; the old ones are shut down first.
+        /// Builds the skills anew from the settings; the old ones are shut down first. Each enabled
+        /// design program joins as a skill: SketchUp through its native bridge, the others as MCP
+        /// servers.
         /// </summary>
         public void ResetSkillManager()
         {
@@ -144,6 +146,16 @@ namespace AIDesktopTools.Modules
             skillManager.Register(new PdfSkill());
             skillManager.Register(new TextFileSkill());
             skillManager.Register(new WebSearchSkill());
+            foreach (McpServerConfig server in agentConfig?.McpServers ?? new List<McpServerConfig>())
+            {
+                if (!server.Enabled || string.Equals(server.Id, "powerpoint", StringComparison.OrdinalIgnoreCase))
+                {
+                    continue;
+                }
+                skillManager.Register(string.Equals(server.Id, "sketchup", StringComparison.OrdinalIgnoreCase)
+                    ? new NativeBridgeSkill(new SketchUpNativeBridge(), server.Name)
+                    : (ISkill)new McpSkill(server));
+            }
             skillManager.LoadConfig(agentConfig?.Skills);
         }
 
@@ -304,6 +316,10 @@ namespace AIDesktopTools.Modules
 
             var router = new ToolRouter();
             skillManager.RegisterEnabledTools(router);
+            if (skillManager.IsEnabled("image_processing"))
+            {
+                DesignTools.RegisterAll(router);
+            }
             var runner = new AgentRunner(new AgentChatProvider(GetProviderConfig(), router), router)
                 .WithMaxRounds(agentConfig.MaxRounds)
                 .WithConversationHistory(new List<ConversationMessage>(conversationHistory))

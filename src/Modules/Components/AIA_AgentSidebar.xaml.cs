@@ -12,7 +12,6 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using AIDesktopTools.Agent;
 using AIDesktopTools.DataItems;
-using AIDesktopTools.DataItems.BIMItems;
 using AIDesktopTools.Utils;
 using AIDesktopTools.Windows;
 
@@ -1410,7 +1409,7 @@ namespace AIDesktopTools.Modules.Components
                 }
 
                 var health = await Task.Run(() => SketchUpMcpInstaller.CheckAddonServerCompatibility(2000));
-                bool healthy = health.Ok;
+                bool healthy = health.Compatible;
                 _sketchUpServerResponsive = healthy;
                 // Recording the check time postpones the next periodic probe by a full interval.
                 _lastSketchUpHealthCheckUtc = DateTime.UtcNow;
@@ -1419,7 +1418,7 @@ namespace AIDesktopTools.Modules.Components
                     MessageBoxUtils.InfoDialog(
                         GetText("AgentSidebar_SketchUpMcpNotRespondingBody",
                             "SketchUp 的 MCP 端口已打开,但 ObnoRex 插件没有响应健康检查。请在本应用中重新安装 SketchUp MCP 插件,然后重启 SketchUp。") +
-                        (string.IsNullOrWhiteSpace(health.Message) ? "" : "\n\n" + health.Message),
+                        (string.IsNullOrWhiteSpace(health.Detail) ? "" : "\n\n" + health.Detail),
                         "SketchUp");
                     return;
                 }

@@ -21,21 +21,13 @@ namespace AIDesktopTools.Modules.Components
         public void doInit(IAIAChatHost chatHost)
         {
             this.chatHost = chatHost;
-            reload();
+            RefreshHistory();
         }
 
-        private void reload()
+        public void RefreshHistory()
         {
             LB_Rounds.ItemsSource = new ChatRoundTable().GetRoundHistory("All time");
             TB_Empty.Visibility = LB_Rounds.Items.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
-        }
-
-        private void UserControl_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
-        {
-            if (IsVisible && chatHost != null)
-            {
-                reload();
-            }
         }
 
         private void LB_Rounds_SelectionChanged(object sender, SelectionChangedEventArgs e)
