@@ -12,6 +12,7 @@ namespace AIDesktopTools.DataItems
     public class ResponseData
     {
         public string RawData { get; set; }
+        public byte[] RawDataBin { get; set; }
         public bool isError { get; set; }
         public string ErrorInfo { get; set; }
         public int HttpStatusCode { get; set; }
@@ -117,6 +118,15 @@ namespace AIDesktopTools.DataItems
                 }
             }
             return cur;
+        }
+
+        /// <summary>
+        /// True when the dotted path leads to a value other than null.
+        /// </summary>
+        public bool IsPathExists(string path)
+        {
+            JToken token = GetToken(path);
+            return token != null && token.Type != JTokenType.Null;
         }
 
         public string GetString(string path)

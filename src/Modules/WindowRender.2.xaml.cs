@@ -9,15 +9,11 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using AIDesktopTools.Utils;
-using AIDesktopTools.API;
-using AIDesktopTools.Utils.Servers;
 using AIDesktopTools.DataItems;
 using AIDesktopTools.Modules.Components;
 using Newtonsoft.Json;
-using OpenCvSharp;
 using Image = System.Windows.Controls.Image;
 using Path = System.IO.Path;
-using OpenCvSharp.WpfExtensions;
 using System.Windows.Media.Animation;
 using System.Text;
 

@@ -1,16 +1,7 @@
 using AIDesktopTools.DataItems;
 using AIDesktopTools.Modules.Components;
 using AIDesktopTools.Modules.Dialogs;
-using AIDesktopTools.Renderer;
-using AIDesktopTools.Services;
-using AIDesktopTools.Services.CaptureWindowExt;
-using AIDesktopTools.Services.CloudServiceExt;
-using AIDesktopTools.Services.RenderConfigExt;
 using AIDesktopTools.Utils;
-using Ookii.Dialogs.Wpf;
-using SharpGL;
-using SharpGL.SceneGraph;
-using SharpGL.SceneGraph.Collections;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -473,7 +464,7 @@ namespace AIDesktopTools.Modules {
                 return;
             }
             if (C_WR_CloudService.IsLoaded) {
-                C_WR_CloudService.SetCloudExample(exampleName);
+                C_WR_CloudService.setCloudExampleChecked(exampleName);
                 return;
             }
 
@@ -483,7 +474,7 @@ namespace AIDesktopTools.Modules {
             RoutedEventHandler handler = null;
             handler = (s, args) => {
                 C_WR_CloudService.Loaded -= handler;
-                C_WR_CloudService.SetCloudExample(exampleName);
+                C_WR_CloudService.setCloudExampleChecked(exampleName);
             };
             C_WR_CloudService.Loaded += handler;
         }

@@ -1,5 +1,4 @@
 using Microsoft.Win32;
-using SharpGL;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -21,15 +20,11 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using AIDesktopTools.Darwings;
 using AIDesktopTools.DataItems;
-using AIDesktopTools.RenderEngine;
 using AIDesktopTools.Server;
 using AIDesktopTools.Utils;
 using AIDesktopTools.Windows;
-using HandyControl.Data;
 using Point = System.Windows.Point;
-using DesktopCaptureService.Utils;
 using Win32Screen = System.Windows.Forms.Screen;
 namespace AIDesktopTools.Modules
 {

@@ -18,11 +18,9 @@ using AIDesktopTools;
 using AIDesktopTools.Elements;
 using AIDesktopTools.Server;
 using AIDesktopTools.Utils;
-using AIDesktopTools.Utils.HttpUtils;
+using static AIDesktopTools.Utils.HttpUtils;
 using AIDesktopTools.DataItems;
 using HandyControl.Controls;
-using HandyControl.Data;
-using HandyControl.Tools.Extension;
 using Newtonsoft.Json.Linq;
 
 namespace AIDesktopTools.Modules

@@ -1,26 +1,10 @@
-using AIDesktopTools.Configs;
-using AIDesktopTools.Configs.Items;
 using AIDesktopTools.DataItems;
-using AIDesktopTools.DataItems.Effect;
-using AIDesktopTools.Event;
-using AIDesktopTools.Modules.ImgZoom;
-using AIDesktopTools.Modules.TestFanction;
-using AIDesktopTools.Modules.UserDefinedPrompts;
-using AIDesktopTools.Project;
-using AIDesktopTools.Render.Base;
-using AIDesktopTools.Render.DXCores;
 using AIDesktopTools.Server;
-using AIDesktopTools.UI_Component;
 using AIDesktopTools.Utils;
-using AIDesktopTools.Utils.Caps;
 using HandyControl.Controls;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Ookii.Dialogs.Wpf;
-using OpenCvSharp.Internal.Vectors;
-using SharpGL;
-using SharpGL.Enumerations;
 using System;
 using System.ComponentModel;
 using System.Data;
@@ -40,7 +24,7 @@ namespace AIDesktopTools.Modules
     {
         private void GenImgWithWorkflow(string workflowKey)
         {
-            bool isEnglish = (bool)MainWindow.GetInstance()?.LANG.Equals("English");
+            bool isEnglish = LanguageManager.CurrentLanguage == "en-US";
             
             string workflowPath = workflowKey;
             bool hasRefImage = false;
@@ -380,46 +364,6 @@ namespace AIDesktopTools.Modules
             });
         }
 
-        /// <summary>
-        /// The seed comes from a GUID hash rather than the default time-based seed, so instances
-        /// created within the same tick still differ. The range is 0..int.MaxValue-1.
-        /// </summary>
-        private static long GenerateNoiseSeed() =>
-            new Random(Guid.NewGuid().GetHashCode()).Next(0, int.MaxValue);
-
-        private static bool TrySetWorkflowNoiseSeed(JObject wf, long noiseSeed)
-        {
-            // Known sampler nodes are checked first. Otherwise the first node in document order
-            // that has a noise_seed is used. Only one node is ever changed, and only an existing
-            // field is overwritten.
-            string[] preferredNodes = { "92:73", "92:83", "88", "98", "98:73", "98:83" };
-            foreach (string nodeId in preferredNodes)
-            {
-                var inputs = wf[nodeId]?["inputs"] as JObject;
-                if (inputs == null)
-                    continue;
-                if (inputs["noise_seed"] == null)
-                    continue;
-                inputs["noise_seed"] = noiseSeed;
-                return true;
-            }
-
-            foreach (var prop in wf.Properties())
-            {
-                var node = prop.Value as JObject;
-                var inputs = node?["inputs"] as JObject;
-                if (inputs == null)
-                    continue;
-                if (inputs["noise_seed"] == null)
-                    continue;
-                inputs["noise_seed"] = noiseSeed;
-                return true;
-            }
-
-            // False means no node has a noise_seed input.
-            return false;
-        }
-
         private static int CalcLongEdgeFromBigDataArea()
         {
             try
@@ -448,48 +392,5 @@ namespace AIDesktopTools.Modules
         /// The long edge times a fixed 1080 short side. For example, 1280 gives 1.3824.
         /// </summary>
         private static double CalcMegapixelsByMaxLongEdge(int maxLongEdge) => (maxLongEdge * 1080.0) / 1000000.0;
-
-        /// <summary>
-        /// 进阶工作流参考图 megapixels：按原图长宽比计算，短边固定 1080 时 megapixels = 1920*1080/1000000 = 2.0736。
-        /// </summary>
-        private static double CalcMegapixelsByMaxLongEdge(string refImagePath, int shortEdge = 1080)
-        {
-            // The fallback assumes a 1920-wide frame, so a short edge of 960 gives 1.8432. It is
-            // returned for a missing file, an unreadable image or a zero dimension.
-            double defaultMp = (1920.0 * shortEdge) / 1000000.0;
-            try
-            {
-                if (string.IsNullOrEmpty(refImagePath) || !File.Exists(refImagePath))
-                    return defaultMp;
-                // The file is read into memory first, so the image is decoded without holding the
-                // file open.
-                using (var ms = new MemoryStream(File.ReadAllBytes(refImagePath)))
-                using (var img = System.Drawing.Image.FromStream(ms))
-                {
-                    int refW = img.Width;
-                    int refH = img.Height;
-                    if (refW <= 0 || refH <= 0)
-                        return defaultMp;
-                    double ratio = (double)refW / refH;
-                    int newW, newH;
-                    // The shorter side is pinned to shortEdge and the other side scales with the
-                    // aspect ratio. Truncation to int can shave a pixel.
-                    if (ratio >= 1.0)
-                    {
-                        newW = (int)(ratio * shortEdge);
-                        newH = shortEdge;
-                    }
-                    else
-                    {
-                        newW = shortEdge;
-                        newH = (int)((1.0 / ratio) * shortEdge);
-                    }
-                    // For example, a 3000×2000 image at 960 gives 1440×960, which is 1.3824. A
-                    // 2000×3000 portrait gives the same value.
-                    return (newW * newH) / 1000000.0;
-                }
-            }
-            catch { return defaultMp; }
-        }
     }
 }

@@ -485,6 +485,7 @@ namespace AIDesktopTools.Modules
         public WindowRender()
         {
             this.InitializeComponent();
+            P_ModelSelectorMenu.CustomPopupPlacementCallback = ModelSelectorPopupPlacement;
             this.DataContext = this;
             updateModelSelectorLanguage(); //更新模型语言选择
             updateText2ImageBtnTips(); //更新按钮提示

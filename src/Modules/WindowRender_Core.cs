@@ -16,13 +16,8 @@ using Microsoft.Win32;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using AIDesktopTools.DataItems;
-using AIDesktopTools.Modules.Actions;
 using AIDesktopTools.Server;
 using AIDesktopTools.Utils;
-using AIDesktopTools.Utils.Action;
-using static AIDesktopTools.Utils.LayerConfigManager;
-using static AIDesktopTools.Utils.Event.ImgPreviewHelper;
-using static AIDesktopTools.Utils.WPFTools;
 
 namespace AIDesktopTools.Modules
 {
@@ -957,6 +952,97 @@ namespace AIDesktopTools.Modules
 
             // Returns false when no node has a noise_seed input, leaving the workflow unchanged.
             return false;
+        }
+
+        /// <summary>
+        /// Runs a ComfyUI workflow template on the uploaded capture: the capture, the prompt, a
+        /// fresh noise seed and, when given, the uploaded reference image go into the template's
+        /// nodes; the first output image is saved with the other images and shown.
+        /// </summary>
+        private void ExecuteComfyUIWorkflow_New(string templatePath, ResponseData uploadResp, string localRefImagePath)
+        {
+            bool isEnglish = LanguageManager.CurrentLanguage == "en-US";
+            Action<string> fail = message =>
+            {
+                stopSimGening();
+                isLocalComfyUIGenerating = false;
+                update_Btn_Run_Status(false, GetGenerateButtonText(0));
+                MessageBoxUtils.Error(message);
+            };
+            Action<string> submit = refUploadedName =>
+            {
+                JObject wf;
+                try
+                {
+                    wf = JObject.Parse(File.ReadAllText(templatePath));
+                    if (wf["76"]?["inputs"] != null) wf["76"]["inputs"]["image"] = uploadResp.GetString("name");
+                    // The reference template keeps its prompt in node 92:74, the other one in 75:74.
+                    string posNode = refUploadedName != null ? "92:74" : "75:74";
+                    string posText = TB_PosText?.Text;
+                    if (!string.IsNullOrEmpty(posText) && wf[posNode]?["inputs"] != null) wf[posNode]["inputs"]["text"] = posText;
+                    if (!TrySetWorkflowNoiseSeed(wf, GenerateNoiseSeed())) Trace.WriteLine("ComfyUI workflow missing noise_seed field");
+                    if (refUploadedName != null)
+                    {
+                        if (wf["81"]?["inputs"] != null) wf["81"]["inputs"]["image"] = refUploadedName;
+                        double refMp = CalcMegapixelsByMaxLongEdge(localRefImagePath, 960);
+                        if (refMp > 0 && wf["92:85"]?["inputs"] != null) wf["92:85"]["inputs"]["megapixels"] = refMp;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    fail((isEnglish ? "Workflow error: " : "工作流错误: ") + ex.Message);
+                    return;
+                }
+                comfyUILocalAPI.QueuePrompt(wf.ToString(Formatting.None), promptResp =>
+                {
+                    string promptId = promptResp.GetString("prompt_id");
+                    if (promptResp.IsError() || string.IsNullOrEmpty(promptId))
+                    {
+                        fail((isEnglish ? "Submit failed: " : "提交任务失败: ") + promptResp.GetErrorInfo());
+                        return;
+                    }
+                    comfyUILocalAPI.PollHistory(promptId, 120, historyResp =>
+                    {
+                        // The save node is "9" in the fast template and "94" in the reference one.
+                        JObject outputs = historyResp.IsError() ? null : historyResp.GetJObject("outputs.9") ?? historyResp.GetJObject("outputs.94");
+                        JObject firstImage = (outputs?["images"] as JArray)?.FirstOrDefault() as JObject;
+                        if (firstImage == null)
+                        {
+                            fail(historyResp.IsError() ? (isEnglish ? "Generation failed: " : "生成失败: ") + historyResp.GetErrorInfo() : (isEnglish ? "No output images found" : "未找到输出图片"));
+                            return;
+                        }
+                        string savePath = Path.Combine(AIDesktopTools.Utils.Config.get().SaveImgPath, $"{DateTime.Now:yyyyMMdd_HHmmssfff}_{ComUtils.GenRandNumString(6)}.png");
+                        comfyUILocalAPI.DownloadImage(firstImage["filename"]?.ToString() ?? "", firstImage["subfolder"]?.ToString() ?? "", firstImage["type"]?.ToString() ?? "output", savePath, downloadResp =>
+                        {
+                            if (downloadResp.IsError())
+                            {
+                                fail((isEnglish ? "Download failed: " : "下载图片失败: ") + downloadResp.GetErrorInfo());
+                                return;
+                            }
+                            stopSimGening();
+                            isLocalComfyUIGenerating = false;
+                            update_Btn_Run_Status(false, GetGenerateButtonText(0));
+                            SetPreviewImageFromPath(savePath);
+                            mainWindow?.M_SaveImages?.AddImageItem(savePath);
+                        });
+                    });
+                });
+            };
+            if (string.IsNullOrEmpty(localRefImagePath))
+            {
+                submit(null);
+                return;
+            }
+            comfyUILocalAPI.UploadImage(localRefImagePath, refResp =>
+            {
+                string refUploadedName = refResp.IsError() ? null : refResp.GetString("name");
+                if (string.IsNullOrEmpty(refUploadedName))
+                {
+                    fail(isEnglish ? "Reference image upload failed" : "参考图上传失败");
+                    return;
+                }
+                submit(refUploadedName);
+            });
         }
     }
 }

@@ -5,6 +5,7 @@ using System.IO;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 
@@ -31,18 +32,52 @@ namespace AIDesktopTools.Server
         }
 
         /// <summary>
+        /// Posts the result to the caller's SynchronizationContext, as HttpUtils does; without one
+        /// the callback runs on the pool thread.
+        /// </summary>
+        private static void Reply(SynchronizationContext context, Action<ResponseData> callback, ResponseData result)
+        {
+            if (context != null)
+            {
+                context.Post(_ => callback?.Invoke(result), null);
+            }
+            else
+            {
+                callback?.Invoke(result);
+            }
+        }
+
+        /// <summary>
+        /// Whether ComfyUI answers GET /system_stats within three seconds; blocks the caller.
+        /// </summary>
+        public bool IsServerRunning()
+        {
+            try
+            {
+                using var client = new HttpClient();
+                client.Timeout = TimeSpan.FromSeconds(3);
+                return client.GetAsync($"{baseUrl}/system_stats").GetAwaiter().GetResult().IsSuccessStatusCode;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
         /// 上传图片到 ComfyUI /upload/image 端点
         /// 返回 ResponseData，RawData 中为 {"name":"xxx.png","subfolder":"","type":"input"}
         /// </summary>
         public void UploadImage(string imagePath, Action<ResponseData> callback)
         {
             // Each public method runs its work on the thread pool and hands the result back on the
-            // UI thread. The callback therefore fires exactly once, on the UI thread, even when an
-            // error occurs.
+            // caller's thread (the UI thread for UI callers), so the callback fires exactly once,
+            // even when an error occurs.
+            SynchronizationContext context = SynchronizationContext.Current;
             Task.Run(async () =>
             {
                 var result = await UploadImageAsync(imagePath);
-                SysUtils.RunOnMain(() => callback?.Invoke(result));
+                Reply(context, callback, result);
             });
         }
 
@@ -108,10 +143,11 @@ namespace AIDesktopTools.Server
         /// </summary>
         public void QueuePrompt(string workflowJson, Action<ResponseData> callback)
         {
+            SynchronizationContext context = SynchronizationContext.Current;
             Task.Run(async () =>
             {
                 var result = await QueuePromptAsync(workflowJson);
-                SysUtils.RunOnMain(() => callback?.Invoke(result));
+                Reply(context, callback, result);
             });
         }
 
@@ -163,10 +199,11 @@ namespace AIDesktopTools.Server
         /// </summary>
         public void PollHistory(string promptId, int maxWaitSeconds, Action<ResponseData> callback)
         {
+            SynchronizationContext context = SynchronizationContext.Current;
             Task.Run(async () =>
             {
                 var result = await PollHistoryAsync(promptId, maxWaitSeconds);
-                SysUtils.RunOnMain(() => callback?.Invoke(result));
+                Reply(context, callback, result);
             });
         }
 
@@ -240,10 +277,11 @@ namespace AIDesktopTools.Server
         /// </summary>
         public void DownloadImage(string filename, string subfolder, string type, string savePath, Action<ResponseData> callback)
         {
+            SynchronizationContext context = SynchronizationContext.Current;
             Task.Run(async () =>
             {
                 var result = await DownloadImageAsync(filename, subfolder, type, savePath);
-                SysUtils.RunOnMain(() => callback?.Invoke(result));
+                Reply(context, callback, result);
             });
         }
 

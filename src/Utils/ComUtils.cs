@@ -21,15 +21,15 @@ public class ComUtils
     }
 
     /// <summary>
-    /// Top-level properties of the object; plain values become their .NET values, nested objects
-    /// and arrays stay as JToken.
+    /// Properties of the object; plain values become their .NET values, nested objects dictionaries
+    /// (so a "_FILE_" object is a form's file map), arrays stay as JToken.
     /// </summary>
     public static Dictionary<string, object> JObjectToDictionary(JObject obj)
     {
         Dictionary<string, object> dict = new Dictionary<string, object>();
         foreach (JProperty prop in obj.Properties())
         {
-            dict[prop.Name] = prop.Value is JValue value ? value.Value : prop.Value;
+            dict[prop.Name] = prop.Value is JObject nested ? JObjectToDictionary(nested) : prop.Value is JValue value ? value.Value : prop.Value;
         }
         return dict;
     }

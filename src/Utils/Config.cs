@@ -34,6 +34,13 @@ namespace AIDesktopTools.Utils
         public string CropTmpImgFilePath { get; set; } = Path.Combine(SysUtils.GetAppRootPath(), "cache", "crop_tmp.png");
         public string CustomConfigPath { get; set; } = "";
         public string SDWebUICustomConfigPath { get; set; } = "";
+        /// <summary>
+        /// The user's own renderers on this machine: the SD web UI's address and launch script, and
+        /// ComfyUI's address.
+        /// </summary>
+        public string SDWebUIAddress { get; set; } = "http://127.0.0.1:7860";
+        public string SDWebUILaunchFile { get; set; } = "";
+        public string ComfyUIAddress { get; set; } = "http://127.0.0.1:8188/";
         public string AppUpdateInfo { get; set; } = "";
         public string SkipUpdateVersion { get; set; } = "";
         public bool IsAutoUpdate { get; set; } = false;

@@ -106,7 +106,8 @@ namespace AIDesktopTools.Utils
                             }
                             else
                             {
-                                data.RawData = await response.Content.ReadAsStringAsync(cts.Token);
+                                data.RawDataBin = await response.Content.ReadAsByteArrayAsync(cts.Token);
+                                data.RawData = System.Text.Encoding.UTF8.GetString(data.RawDataBin);
                                 data.ParseJSON(data.RawData);
                             }
                             if (!response.IsSuccessStatusCode)
@@ -162,6 +163,12 @@ namespace AIDesktopTools.Utils
             {
                 Content = new FormUrlEncodedContent(form ?? new Dictionary<string, string>())
             }, responseEvent, headers);
+        }
+
+        public void PostJson(string path, JObject body, ResponseEvent responseEvent)
+        {
+            string url = BuildUrl(path);
+            Send(() => new HttpRequestMessage(HttpMethod.Post, url) { Content = new StringContent(body.ToString(), System.Text.Encoding.UTF8, "application/json") }, responseEvent, null);
         }
 
         public void PostForm(string path, JObject form, ResponseEvent responseEvent, Dictionary<string, string> headers = null)

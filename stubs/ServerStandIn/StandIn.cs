@@ -1,4 +1,4 @@
-// Stand-in for the program's back end and cloud AI services (sign-in, account, billing, AI jobs), written from the calls in src/Server.
+// Stand-in for the program's back end and cloud AI services (sign-in, account, billing, AI jobs) and for the user's local ComfyUI, written from the calls in src/Server.
 using System.Collections.Concurrent;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -111,6 +111,32 @@ public static class StandIn
         {
             return Results.Text("event: output\ndata: " + Describe(streamed) + "\n\nevent: done\ndata: {}\n", "text/event-stream");
         }
+        // The user's own ComfyUI: an upload is kept by its name, a prompt runs at once on the image
+        // its node "76" names (or on its prompt text), and its history lists the output under node "9".
+        if (path == "/system_stats") return Json(new JsonObject());
+        if (path == "/upload/image")
+        {
+            string name = Guid.NewGuid().ToString("N") + ".bmp";
+            files["comfy_" + name] = upload;
+            return Json(new JsonObject { ["name"] = name, ["subfolder"] = "", ["type"] = "input" });
+        }
+        if (path == "/prompt")
+        {
+            var nodes = JsonNode.Parse(await new StreamReader(req.Body).ReadToEndAsync())?["prompt"]?.AsObject();
+            string image = nodes?["76"]?["inputs"]?["image"]?.ToString() ?? "";
+            string text = nodes?.Select(n => n.Value?["inputs"]?["text"]?.ToString()).FirstOrDefault(t => t != null) ?? "";
+            string id = Guid.NewGuid().ToString("N");
+            files["comfy_" + id + ".bmp"] = Image(files.GetValueOrDefault("comfy_" + image), text);
+            return Json(new JsonObject { ["prompt_id"] = id, ["number"] = 0 });
+        }
+        if (path.StartsWith("/history/"))
+        {
+            string id = path.Substring(9);
+            var output = new JsonObject { ["images"] = new JsonArray(new JsonObject { ["filename"] = id + ".bmp", ["subfolder"] = "", ["type"] = "output" }) };
+            var entry = new JsonObject { ["status"] = new JsonObject { ["completed"] = true, ["status_str"] = "success" }, ["outputs"] = new JsonObject { ["9"] = output } };
+            return Json(files.ContainsKey("comfy_" + id + ".bmp") ? new JsonObject { [id] = entry } : new JsonObject());
+        }
+        if (path == "/view") return files.TryGetValue("comfy_" + F("filename"), out var view) ? Results.Bytes(view, "image/bmp") : Results.NotFound();
         if (path == "/api/chat")
         {
             var body = JsonNode.Parse(await new StreamReader(req.Body).ReadToEndAsync());
@@ -245,6 +271,16 @@ public static class StandIn
             files[name] = model ? Model(job.Input) : Image(job.Input, job.Prompt);
             msg["status"] = "succeeded";
             msg["output"] = new JsonArray(baseUrl + "/standin/files/" + name);
+        }
+        // The window render answers its result as one address; the screen and collage renders also
+        // report an upscale step that ends with the render.
+        string first = msg["output"] is JsonArray outputs && outputs.Count > 0 ? outputs[0].ToString() : null;
+        if (job.Path.Contains("winlocalwindowrender")) msg["output"] = first;
+        if (job.Path.Contains("screenrender") || job.Path.Contains("collagerender"))
+        {
+            string status = msg["status"].ToString();
+            msg["upscale_status"] = status == "succeeded" ? "completed" : status;
+            msg["upscaled_output"] = first;
         }
         return msg;
     }

@@ -25,7 +25,7 @@ namespace AIDesktopTools.Modules.Components
         /// The order matters. Index 0 is the default selection, and RefreshLanguage restores the
         /// selection by position, so reordering keys shifts the user's choice.
         /// </summary>
-        private static readonly string[] EmptyRoomTypeKeys = new[]
+        internal static readonly string[] EmptyRoomTypeKeys = new[]
         {
             "Room_LivingRoom",
             "Room_Bedroom",
@@ -36,7 +36,7 @@ namespace AIDesktopTools.Modules.Components
             "Room_Bathroom"
         };
 
-        private static readonly string[] EmptyRoomStyleKeys = new[]
+        internal static readonly string[] EmptyRoomStyleKeys = new[]
         {
             "Style_Nordic",
             "Style_ModernMinimalist",

@@ -472,7 +472,7 @@ namespace AIDesktopTools.Modules.Components
             {
                 curGenNums = genNums;
                 wr_CloudService.windowRender.CloudGenImages.Clear();
-                wr_CloudService.windowRender.switchImgPreviewLayout();
+                wr_CloudService.windowRender.switchImgPreviewLayout("cloud");
             }
             wr_CloudService.windowRender.sim_progress_step = genNums;
             wr_CloudService.isGening = true;

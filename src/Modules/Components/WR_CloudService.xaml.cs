@@ -15,7 +15,6 @@ using System.Linq;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using System.Windows.Threading;
-using AIDesktopTools.Utils.Http;
 
 namespace AIDesktopTools.Modules.Components
 {

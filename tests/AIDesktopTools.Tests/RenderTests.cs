@@ -1,0 +1,98 @@
+using System.Collections.ObjectModel;
+using AIDesktopTools.DataItems;
+using AIDesktopTools.Server;
+using AIDesktopTools.Utils;
+using Newtonsoft.Json.Linq;
+using ServerStandIn;
+using Xunit;
+
+namespace AIDesktopTools.Tests;
+
+[Collection("Server")]
+public class RenderTests
+{
+    private const string Account = "render-tester";
+    private static readonly string Password = Guid.NewGuid().ToString("N");
+    private static readonly string BaseUrl = StandIn.Start(Account, Password);
+
+    private static Task<ResponseData> Await(Action<Action<ResponseData>> call)
+    {
+        var done = new TaskCompletionSource<ResponseData>(TaskCreationOptions.RunContinuationsAsynchronously);
+        call(resp => done.TrySetResult(resp));
+        return done.Task.WaitAsync(TimeSpan.FromSeconds(60));
+    }
+
+    [Fact]
+    public async Task CaptureIsRenderedInTheCloudAsTheCollagePanelRunsIt()
+    {
+        Config.get().ServerHostOverride = BaseUrl;
+        var login = await Await(cb => new ServerAPI().login(Account, Password, r => cb(r)));
+        Config.get().UserBaseInfo.Token = login.GetString("msg.token");
+        StandIn.SetCredits(Account, StandIn.JobCost);
+        // A 2x1 24-bit BMP capture under a name that gets no WPF preparation.
+        byte[] capture = Convert.FromBase64String("Qk0+AAAAAAAAADYAAAAoAAAAAgAAAAEAAAABABgAAAAAAAgAAAAAAAAAAAAAAAAAAAAAAAAAEiM0VmZ4AAA=");
+        string input = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".raw");
+        File.WriteAllBytes(input, capture);
+
+        var api = new ReplitcolleagerenderAPI();
+        var form = new Dictionary<string, object>
+        {
+            { "token", Config.get().UserBaseInfo.Token }, { "example_type", CloudExampleMaps.SuRender }, { "async", "true" },
+            { "render_type", "EffectFirst" }, { "_FILE_", new Dictionary<string, object> { { "input_image", input } } }
+        };
+        var submitted = await Await(cb => api.predictions(form, r => cb(r)));
+        // Polled as the collage panel queues it: the task id with its example and service.
+        var task = new TaskQueueData { task_id = submitted.GetString("msg.id"), renderType = "EffectFirst" };
+        task.AddExtraData("example_type", CloudExampleMaps.SuRender);
+        task.AddExtraData("cloud_service_type", "RoomSpaceDesign");
+        Assert.Equal("processing", (await Await(cb => api.query(task, r => cb(r)))).GetString("msg.upscale_status"));
+        var done = await Await(cb => api.query(task, r => cb(r)));
+        Assert.Equal("succeeded", done.GetString("msg.status"));
+        Assert.Equal("completed", done.GetString("msg.upscale_status"));
+
+        string saved = Path.Combine(Path.GetTempPath(), task.task_id + ".bmp");
+        Assert.False((await Await(cb => api.downloadImg(done.GetString("msg.upscaled_output"), saved, r => cb(r)))).isError);
+        Assert.Equal(capture.Skip(54).Select(b => (byte)~b), File.ReadAllBytes(saved).Skip(54));
+    }
+
+    [Fact]
+    public async Task LocalComfyUIWorkflowIsQueuedPolledAndDownloaded()
+    {
+        var comfy = new ComfyUILocalAPI(BaseUrl + "/");
+        Assert.True(comfy.IsServerRunning());
+        Assert.False(new ComfyUILocalAPI("http://127.0.0.1:9").IsServerRunning());
+
+        string prompt = "white model, warm light";
+        var workflow = new JObject { ["75:74"] = new JObject { ["inputs"] = new JObject { ["text"] = prompt } } };
+        string promptId = (await Await(cb => comfy.QueuePrompt(workflow.ToString(), cb))).GetString("prompt_id");
+        var history = await Await(cb => comfy.PollHistory(promptId, 10, cb));
+        var image = history.GetJObject("outputs.9")["images"][0];
+        string saved = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "comfyui.bmp");
+        var download = await Await(cb => comfy.DownloadImage(image["filename"].ToString(), image["subfolder"].ToString(), image["type"].ToString(), saved, cb));
+        Assert.Equal(saved, download.RawData);
+        // With no image in node "76", the stand-in draws the prompt's bytes as grey pixels.
+        Assert.Equal((byte)prompt[0], File.ReadAllBytes(saved)[54]);
+
+        var unknown = await Await(cb => comfy.PollHistory("unknown", 2, cb));
+        Assert.Equal("Polling timeout after 2s", unknown.ErrorInfo);
+    }
+
+    [Fact]
+    public void RoomServiceOffersEveryExampleThePanelsRouteOn()
+    {
+        var services = CloudServiceTypeItem.GetCloudServiceTypeItems();
+        Assert.Equal("RoomSpaceDesign", services[0].Name);
+        Assert.Contains(services, s => s.FromArch);
+
+        var examples = CloudExampleMaps.getExamples("RoomSpaceDesign");
+        Assert.Equal(new[] { CloudExampleMaps.Render3DDetailed, CloudExampleMaps.SuRender, CloudExampleMaps.MaoPiAutoRender,
+            CloudExampleMaps.EmptyRoomNSoftDesign, CloudExampleMaps.MaoPi, CloudExampleMaps.TiKuai }, examples.Select(e => e["name"]));
+        Assert.All(examples, e => Assert.NotEqual("CloudExample_" + e["name"], e["title"]));
+        Assert.Empty(CloudExampleMaps.getExamples("ArchDesign"));
+
+        var items = new ObservableCollection<CloudExampleItem>(examples.Select(e => new CloudExampleItem(e["image"], e["title"], e["name"], e["score"])));
+        items[0].setChecked(items, true);
+        items[2].setChecked(items, true);
+        Assert.Equal(new[] { items[2] }, items.Where(i => i.IsChecked));
+    }
+}
