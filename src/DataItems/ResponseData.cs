@@ -12,6 +12,7 @@ namespace AIDesktopTools.DataItems
     public class ResponseData
     {
         public string RawData { get; set; }
+        public byte[] RawDataBin { get; set; }
         public bool isError { get; set; }
         public string ErrorInfo { get; set; }
         public int HttpStatusCode { get; set; }
