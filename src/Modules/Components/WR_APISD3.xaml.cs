@@ -65,6 +65,16 @@ namespace AIDesktopTools.Modules.Components
             return true;
         }
 
+        /// <summary>
+        /// The history's description of an SD3 render, read from the form saved beside it.
+        /// </summary>
+        public static string buildLargeImgDesc(JSONParser jTool)
+        {
+            return "Prompt: " + jTool.GetString("prompt") + "\n"
+                + "Negative prompt: " + jTool.GetString("negative_prompt") + "\n"
+                + "Strength: " + jTool.GetString("strength");
+        }
+
         public void exportRenderConfig(string config_path)
         {
             File.WriteAllText(config_path + ".ini", renderConfig);

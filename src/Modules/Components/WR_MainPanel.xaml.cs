@@ -80,6 +80,18 @@ namespace AIDesktopTools.Modules.Components
             }
         }
 
+        /// <summary>
+        /// The history's description of a local SD render, read from its saved settings ("extra").
+        /// </summary>
+        public static string buildLargeImgDesc(JSONParser jTool)
+        {
+            return "Model: " + jTool.GetString("extra.model") + "\n"
+                + "Prompt: " + jTool.GetString("extra.prompt") + "\n"
+                + "Negative prompt: " + jTool.GetString("extra.negative_prompt") + "\n"
+                + "Steps: " + jTool.GetString("extra.steps") + ", CFG: " + jTool.GetString("extra.cfg_scale")
+                + ", Size: " + jTool.GetString("extra.width") + "x" + jTool.GetString("extra.height");
+        }
+
         public Dictionary<string, string> getConfig()
         {
             return new Dictionary<string, string>
