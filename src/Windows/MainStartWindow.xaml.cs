@@ -6,8 +6,9 @@ using AIDesktopTools.Utils;
 namespace AIDesktopTools.Windows
 {
     /// <summary>
-    /// The start window: signs in through ServerAPI, by itself for a remembered user, then opens
-    /// the main window.
+    /// The start window: signs in through ServerAPI, then opens the main window. A remembered
+    /// user's token is checked with the server first and, while valid, opens the main window
+    /// without asking; a remembered password only fills the form.
     /// </summary>
     public partial class MainStartWindow : Window
     {
@@ -23,10 +24,23 @@ namespace AIDesktopTools.Windows
             UserBaseInfo userBaseInfo = Config.get().UserBaseInfo;
             TB_Account.Text = userBaseInfo.Account;
             PB_Password.Password = userBaseInfo.GetDecryptedPassword();
-            if (!string.IsNullOrEmpty(TB_Account.Text) && !string.IsNullOrEmpty(PB_Password.Password))
+            if (string.IsNullOrEmpty(userBaseInfo.Token))
             {
-                login();
+                return;
             }
+
+            Btn_Login.IsEnabled = false;
+            TBL_Status.Text = LanguageManager.GetString("Start_SigningIn");
+            serverAPI.get_uinfo(userBaseInfo.Token, (ResponseData resp) =>
+            {
+                if (!resp.IsError())
+                {
+                    openMainWindow();
+                    return;
+                }
+                Btn_Login.IsEnabled = true;
+                TBL_Status.Text = "";
+            });
         }
 
         private void Btn_Login_Click(object sender, RoutedEventArgs e)
@@ -60,12 +74,16 @@ namespace AIDesktopTools.Windows
                 userBaseInfo.Token = resp.GetString("msg.token");
                 userBaseInfo.SetPasswordEncrypted(CB_Remember.IsChecked == true ? password : "");
                 Config.save();
-
-                MainWindow mainWindow = new MainWindow();
-                Application.Current.MainWindow = mainWindow;
-                mainWindow.Show();
-                Close();
+                openMainWindow();
             });
+        }
+
+        private void openMainWindow()
+        {
+            MainWindow mainWindow = new MainWindow();
+            Application.Current.MainWindow = mainWindow;
+            mainWindow.Show();
+            Close();
         }
     }
 }
