@@ -312,12 +312,12 @@ public static class StandIn
             string name = job.Id + (model ? ".obj" : ".bmp");
             files[name] = model ? Model(job.Input) : Image(job.Input, job.Prompt);
             msg["status"] = "succeeded";
-            msg["output"] = new JsonArray(baseUrl + "/standin/files/" + name);
+            // An image comes back as one address, as the tools read it; a model in a list.
+            string url = baseUrl + "/standin/files/" + name;
+            msg["output"] = model ? new JsonArray(url) : url;
         }
-        // The window render answers its result as one address; the screen and collage renders also
-        // report an upscale step that ends with the render.
-        string first = msg["output"] is JsonArray outputs && outputs.Count > 0 ? outputs[0].ToString() : null;
-        if (job.Path.Contains("winlocalwindowrender")) msg["output"] = first;
+        // The screen and collage renders also report an upscale step that ends with the render.
+        string first = msg["output"] is JsonArray outputs ? outputs.FirstOrDefault()?.ToString() : msg["output"]?.ToString();
         if (job.Path.Contains("screenrender") || job.Path.Contains("collagerender"))
         {
             string status = msg["status"].ToString();

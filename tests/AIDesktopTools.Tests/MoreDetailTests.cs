@@ -180,7 +180,7 @@ public class MoreDetailApiTests
         Assert.Equal("succeeded", polled.GetString("msg.status"));
 
         string saved = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".bmp");
-        Assert.Equal(saved, (await Call(cb => nano.downloadImg(done[1].GetString("msg.output.0"), saved, cb))).RawData);
+        Assert.Equal(saved, (await Call(cb => nano.downloadImg(done[1].GetString("msg.output"), saved, cb))).RawData);
         Assert.Equal((byte)'n', File.ReadAllBytes(saved)[54]);
 
         var records = await Call(cb => new ScoreDetailsAPI().GetConsumptionRecords(1, 20, cb));

@@ -81,7 +81,7 @@ public class ServerTests
         Assert.Equal("succeeded", done.GetString("msg.status"));
 
         string saved = Path.Combine(Path.GetTempPath(), id + ".bmp");
-        var download = await Call(cb => api.downloadImg(done.GetString("msg.output.0"), saved, cb));
+        var download = await Call(cb => api.downloadImg(done.GetString("msg.output"), saved, cb));
         Assert.Equal(saved, download.RawData);
         byte[] result = File.ReadAllBytes(saved);
         Assert.Equal(bmp.Take(54), result.Take(54));
