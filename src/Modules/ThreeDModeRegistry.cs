@@ -76,7 +76,7 @@ namespace AIDesktopTools.Modules
             string modeId,
             string displayNameKey,
             string apiName,
-            Type componentType,
+            Func<Type> componentType,
             ThreeDInputKind inputKind,
             int minImages,
             int maxImages,
@@ -93,7 +93,7 @@ namespace AIDesktopTools.Modules
             ModeId = modeId;
             DisplayNameKey = displayNameKey;
             ApiName = apiName;
-            ComponentType = componentType;
+            this.componentType = componentType;
             InputKind = inputKind;
             MinImages = minImages;
             MaxImages = maxImages;
@@ -111,7 +111,12 @@ namespace AIDesktopTools.Modules
         public string ModeId { get; private set; }
         public string DisplayNameKey { get; private set; }
         public string ApiName { get; private set; }
-        public Type ComponentType { get; private set; }
+        /// <summary>
+        /// The component's type is looked up only when read, so the modes' rules and prices can be
+        /// used where the UI types cannot be loaded.
+        /// </summary>
+        public Type ComponentType => componentType();
+        private readonly Func<Type> componentType;
         public ThreeDInputKind InputKind { get; private set; }
         public int MinImages { get; private set; }
         public int MaxImages { get; private set; }
@@ -225,11 +230,11 @@ namespace AIDesktopTools.Modules
         /// </summary>
         private static readonly ReadOnlyCollection<ThreeDModeDescriptor> modes = new ReadOnlyCollection<ThreeDModeDescriptor>(new List<ThreeDModeDescriptor>
         {
-            new ThreeDModeDescriptor("trellis_single", "ThreeD_Mode_TrellisSingle", "FalTrellisAPI", typeof(TDM_FalTrellis), ThreeDInputKind.SingleImage, 1, 1, false, 0, false, state => ParseCost(APICost.FalTrellisAPI, 10), TrellisExampleAsset, true, "FalTrellis", "faltrellis", false),
-            new ThreeDModeDescriptor("hunyuan_turbo", "ThreeD_Mode_HunyuanTurbo", "FalHunyuanTurboAPI", typeof(TDM_HunyuanTurbo), ThreeDInputKind.SingleImage, 1, 1, false, 0, false, state => 40, TrellisExampleAsset, true, "HunyuanTurbo", "hunyuanturbo", false),
-            new ThreeDModeDescriptor("trellis_multi", "ThreeD_Mode_TrellisMulti", "FalTrellisMultiAPI", typeof(TDM_FalTrellisMulti), ThreeDInputKind.MultiImage, 2, 4, false, 0, false, state => ParseCost(APICost.FalTrellisMultiAPI, 10), TrellisExampleAsset, true, "FalTrellisMulti", "faltrellis_multi", false),
-            new ThreeDModeDescriptor("sam_body", "ThreeD_Mode_SamBody", "FalSamBodyAPI", typeof(TDM_FalSamBody), ThreeDInputKind.HumanImage, 1, 1, false, 0, false, state => ParseCost(APICost.FalSamBodyAPI, 10), SamBodyExampleAsset, true, "SamBody", "sambody", false),
-            new ThreeDModeDescriptor("multi_objects", "ThreeD_Mode_MultiObjects", "MultiObjectsAPI", typeof(TDM_MultiObjects), ThreeDInputKind.ImageWithBoxes, 1, 1, true, 6, false, state => Math.Max(0, state == null ? 0 : state.ValidBoxCount) * ParseCost(APICost.MultiObjectsAPI, 10), MultiObjectsExampleAsset, true, "MultiObjects", "multiobjects", false)
+            new ThreeDModeDescriptor("trellis_single", "ThreeD_Mode_TrellisSingle", "FalTrellisAPI", () => typeof(TDM_FalTrellis), ThreeDInputKind.SingleImage, 1, 1, false, 0, false, state => ParseCost(APICost.FalTrellisAPI, 10), TrellisExampleAsset, true, "FalTrellis", "faltrellis", false),
+            new ThreeDModeDescriptor("hunyuan_turbo", "ThreeD_Mode_HunyuanTurbo", "FalHunyuanTurboAPI", () => typeof(TDM_HunyuanTurbo), ThreeDInputKind.SingleImage, 1, 1, false, 0, false, state => 40, TrellisExampleAsset, true, "HunyuanTurbo", "hunyuanturbo", false),
+            new ThreeDModeDescriptor("trellis_multi", "ThreeD_Mode_TrellisMulti", "FalTrellisMultiAPI", () => typeof(TDM_FalTrellisMulti), ThreeDInputKind.MultiImage, 2, 4, false, 0, false, state => ParseCost(APICost.FalTrellisMultiAPI, 10), TrellisExampleAsset, true, "FalTrellisMulti", "faltrellis_multi", false),
+            new ThreeDModeDescriptor("sam_body", "ThreeD_Mode_SamBody", "FalSamBodyAPI", () => typeof(TDM_FalSamBody), ThreeDInputKind.HumanImage, 1, 1, false, 0, false, state => ParseCost(APICost.FalSamBodyAPI, 10), SamBodyExampleAsset, true, "SamBody", "sambody", false),
+            new ThreeDModeDescriptor("multi_objects", "ThreeD_Mode_MultiObjects", "MultiObjectsAPI", () => typeof(TDM_MultiObjects), ThreeDInputKind.ImageWithBoxes, 1, 1, true, 6, false, state => Math.Max(0, state == null ? 0 : state.ValidBoxCount) * ParseCost(APICost.MultiObjectsAPI, 10), MultiObjectsExampleAsset, true, "MultiObjects", "multiobjects", false)
         });
 
         public static IList<ThreeDModeDescriptor> Modes => modes;

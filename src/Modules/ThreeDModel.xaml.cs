@@ -1,6 +1,7 @@
 using AIDesktopTools.DataItems;
 using AIDesktopTools.Extends;
 using AIDesktopTools.Modules.Components;
+using AIDesktopTools.Modules.sub_modules;
 using AIDesktopTools.Modules.ThreeDWorkspace;
 using AIDesktopTools.Utils;
 using Microsoft.Win32;
@@ -503,7 +504,7 @@ namespace AIDesktopTools.Modules
 
             if (componentName.Equals(typeof(TDM_Tripo3D).Name))
             {
-                var tripo = new TDM_Tripo3D();
+                var tripo = new TDM_Tripo3D(this);
                 components[componentName] = tripo;
                 C_TDM_Tripo3D = tripo;
                 SetCurrentComponent(tripo);

@@ -8,10 +8,28 @@ namespace CefSharp
 {
     public static class Cef
     {
+        public static bool IsInitialized { get; private set; }
+
+        public static bool Initialize(CefSettingsBase settings)
+        {
+            IsInitialized = true;
+            return true;
+        }
+
+        public static void Shutdown()
+        {
+            IsInitialized = false;
+        }
+
         public static uint ColorSetARGB(uint a, uint r, uint g, uint b)
         {
             return (a << 24) | (r << 16) | (g << 8) | b;
         }
+    }
+
+    public class CefSettingsBase
+    {
+        public System.Collections.Generic.IDictionary<string, string> CefCommandLineArgs { get; } = new System.Collections.Generic.Dictionary<string, string>();
     }
 
     public class BrowserSettings
@@ -52,11 +70,15 @@ namespace CefSharp
 
 namespace CefSharp.Wpf
 {
+    public class CefSettings : CefSharp.CefSettingsBase
+    {
+    }
+
     /// <summary>
     /// Shows a note instead of a page. LoadHtml raises FrameLoadEnd for the main frame afterwards
     /// on the dispatcher, so callers go on as after a real load; scripts run nowhere.
     /// </summary>
-    public class ChromiumWebBrowser : ContentControl
+    public class ChromiumWebBrowser : ContentControl, IDisposable
     {
         private class MainFrame : IFrame
         {
@@ -95,6 +117,10 @@ namespace CefSharp.Wpf
         public Task<JavascriptResponse> EvaluateScriptAsync(string script)
         {
             return Task.FromResult(new JavascriptResponse { Success = false, Message = "Embedded browser not available" });
+        }
+
+        public void Dispose()
+        {
         }
     }
 }

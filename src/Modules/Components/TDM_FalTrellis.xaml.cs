@@ -2,7 +2,6 @@ using AIDesktopTools.Server;
 using AIDesktopTools.Utils;
 using CefSharp;
 using CefSharp.Wpf;
-using Ookii.Dialogs.Wpf;
 using System;
 using System.ComponentModel;
 using System.Diagnostics;

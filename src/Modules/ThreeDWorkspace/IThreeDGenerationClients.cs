@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using AIDesktopTools.Services.ThreeDWorkspace.Fal;
-using AIDesktopTools.Services.ThreeDWorkspace.Hunyuan;
 
 namespace AIDesktopTools.Modules.ThreeDWorkspace
 {

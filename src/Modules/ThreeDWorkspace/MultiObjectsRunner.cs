@@ -21,7 +21,7 @@ namespace AIDesktopTools.Modules.ThreeDWorkspace {
         private readonly TimeSpan pollingInterval;
         private readonly TimeSpan queryTimeout;
         /// <summary>
-        /// Cancelled only by a workspace close, and it is never reset, so once cancelled every
+        /// Cancelled only by an application exit, and it is never reset, so once cancelled every
         /// later observation on this instance stops at its first cancellation check.
         /// </summary>
         private readonly CancellationTokenSource shutdown = new CancellationTokenSource();
@@ -154,7 +154,7 @@ namespace AIDesktopTools.Modules.ThreeDWorkspace {
                             case "processing":
                                 observer.OnRunUpdated(Update(
                                     context,
-                                    status == "pending" ? ThreeDJobStatus.Queued : ThreeDJobStatus.Running,
+                                    status == "pending" ? ThreeDJobStatus.Pending : ThreeDJobStatus.Processing,
                                     remoteTaskId,
                                     remoteStatus: status,
                                     queuePosition: query.QueuePosition,
@@ -251,8 +251,9 @@ namespace AIDesktopTools.Modules.ThreeDWorkspace {
         }
 
         public void ShutdownObservation(ThreeDShutdownReason reason) {
-            // Only a workspace close stops observation. Other reasons leave running polls alone.
-            if (reason == ThreeDShutdownReason.WorkspaceClose && !shutdown.IsCancellationRequested) {
+            // Only an application exit stops observation, and the cancellation is sent at most
+            // once.
+            if (reason == ThreeDShutdownReason.ApplicationExit && !shutdown.IsCancellationRequested) {
                 shutdown.Cancel();
             }
         }

@@ -1,6 +1,6 @@
 using AIDesktopTools.DataItems;
 using AIDesktopTools.Server;
-using AIDesktopTools.Utils.HttpUtils;
+using static AIDesktopTools.Utils.HttpUtils;
 using System;
 using System.Threading;
 using System.Threading.Tasks;

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using AIDesktopTools.Server;
-using AIDesktopTools.Utils.HttpUtils;
+using static AIDesktopTools.Utils.HttpUtils;
 using DataResponse = AIDesktopTools.DataItems.ResponseData;
 
 namespace AIDesktopTools.Modules.ThreeDWorkspace

@@ -157,7 +157,7 @@ namespace AIDesktopTools.Modules.ThreeDWorkspace
                         if (normalizedStatus == "pending" || normalizedStatus == "processing")
                         {
                             ThreeDJobStatus activeStatus = normalizedStatus == "pending"
-                                ? ThreeDJobStatus.Queued
+                                ? ThreeDJobStatus.Pending
                                 : ThreeDJobStatus.Processing;
                             observer.OnRunUpdated(Update(
                                 context, activeStatus, remoteTaskId,
@@ -189,7 +189,7 @@ namespace AIDesktopTools.Modules.ThreeDWorkspace
                                         context.ModeId, context.InputSnapshot, response.ModelUrl),
                                     observeToken).ConfigureAwait(false);
                                 observer.OnRunUpdated(Update(
-                                    context, ThreeDJobStatus.Success, remoteTaskId,
+                                    context, ThreeDJobStatus.Succeeded, remoteTaskId,
                                     remoteStatus: normalizedStatus,
                                     elapsedSeconds: elapsedSeconds, result: result));
                                 return;
@@ -222,7 +222,7 @@ namespace AIDesktopTools.Modules.ThreeDWorkspace
         {
             // Only an application exit stops observation, and the cancellation is sent at most
             // once.
-            if (reason == ThreeDShutdownReason.ApplicationExitRequested && !shutdown.IsCancellationRequested)
+            if (reason == ThreeDShutdownReason.ApplicationExit && !shutdown.IsCancellationRequested)
                 shutdown.Cancel();
         }
 

@@ -1,17 +1,15 @@
 namespace AIDesktopTools.Modules.sub_modules
 {
-    public class SubModuleBase { }
-
-    public class TDM_Tripo3d : SubModuleBase
+    /// <summary>
+    /// Shows and saves the Tripo3D models kept in the history; the shell starts no new jobs of
+    /// this kind.
+    /// </summary>
+    public partial class TDM_Tripo3D : SubModuleBase
     {
-        /// <summary>
-        /// Holds the window passed at construction.
-        /// </summary>
-        private ThreeDModel parentWindow;
-
-        public TDM_Tripo3d(ThreeDModel threeDModel)
+        public TDM_Tripo3D(ThreeDModel threeDModel)
         {
             parentWindow = threeDModel;
+            InitializeComponent();
         }
     }
 }
