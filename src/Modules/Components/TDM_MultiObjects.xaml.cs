@@ -132,8 +132,8 @@ namespace AIDesktopTools.Modules.Components
                 preferredGlbUrl = assemblyGlb;
             }
 
-            JArray? individualGlbs = assembly?["individual_glbs"] as JArray ?? assembly?["individualGlbs"] as JArray;
-            if (individualGlbs == null || individualGlbs.Count == 0)
+            JArray? assemblyGlbs = assembly?["individual_glbs"] as JArray ?? assembly?["individualGlbs"] as JArray;
+            if (assemblyGlbs == null || assemblyGlbs.Count == 0)
             {
                 return null;
             }
@@ -144,16 +144,16 @@ namespace AIDesktopTools.Modules.Components
             // has them.
             JObject viewerData = new JObject
             {
-                ["individual_glbs"] = individualGlbs.DeepClone(),
+                ["individual_glbs"] = assemblyGlbs.DeepClone(),
                 ["img_w"] = savedInputWidth,
                 ["img_h"] = savedInputHeight,
                 ["metadata_authoritative"] = true
             };
 
-            JArray? metadata = assembly?["metadata"] as JArray;
-            if (metadata != null)
+            JArray? assemblyMetadata = assembly?["metadata"] as JArray;
+            if (assemblyMetadata != null)
             {
-                viewerData["metadata"] = metadata.DeepClone();
+                viewerData["metadata"] = assemblyMetadata.DeepClone();
             }
 
             // A parse failure leaves box_prompts out. The page then has no boxes (hasBox false)
