@@ -38,7 +38,7 @@ namespace AIDesktopTools.Utils
                     if (items[index] is JObject item)
                     {
                         string name = item.Value<string>("name");
-                        item["name"] = (string.IsNullOrEmpty(name) ? arrayName.TrimEnd('s') + "_" + index : name) + "_" + suffix;
+                        item["name"] = (string.IsNullOrEmpty(name) ? arrayName + "_" + index : name) + "_" + suffix;
                     }
                 }
             }
