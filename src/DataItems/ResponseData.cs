@@ -14,7 +14,7 @@ namespace AIDesktopTools.DataItems
         public string RawData { get; set; }
         public bool isError { get; set; }
         public string ErrorInfo { get; set; }
-        public int StatusCode { get; set; }
+        public int HttpStatusCode { get; set; }
         /// <summary>
         /// An object handed on beside the text, such as a result's remote URL.
         /// </summary>
@@ -117,6 +117,15 @@ namespace AIDesktopTools.DataItems
                 }
             }
             return cur;
+        }
+
+        /// <summary>
+        /// True when the dotted path leads to a value other than null.
+        /// </summary>
+        public bool IsPathExists(string path)
+        {
+            JToken token = GetToken(path);
+            return token != null && token.Type != JTokenType.Null;
         }
 
         public string GetString(string path)
