@@ -27,7 +27,7 @@ public static class StandIn
 
     private sealed class Job
     {
-        public string Id, Path, Prompt, Error;
+        public string Id, Path, Prompt, Boxes, Error;
         public byte[] Input;
         public int Polls;
         public bool Canceled;
@@ -89,7 +89,7 @@ public static class StandIn
             if (f.Files.Count > 0)
             {
                 using var ms = new MemoryStream();
-                await f.Files[0].CopyToAsync(ms);
+                foreach (var file in f.Files) await file.CopyToAsync(ms);
                 upload = ms.ToArray();
             }
         }
@@ -189,7 +189,7 @@ public static class StandIn
         {
             // A field naming an earlier upload (by its id) makes that upload the input.
             byte[] input = upload ?? form.Values.Select(v => jobs.GetValueOrDefault(v)?.Input).FirstOrDefault(b => b != null);
-            var job = new Job { Id = Guid.NewGuid().ToString("N"), Path = path, Prompt = F("prompt"), Input = input };
+            var job = new Job { Id = Guid.NewGuid().ToString("N"), Path = path, Prompt = F("prompt"), Boxes = F("box_prompts"), Input = input };
             if ((input == null || input.Length == 0) && job.Prompt == "") job.Error = "未收到输入图片或提示词";
             else if (user.Credits < JobCost) return Fail("积分不足，请先充值");
             else
@@ -307,18 +307,43 @@ public static class StandIn
             msg["status"] = "succeeded";
             msg["output"] = new JsonArray(Describe(job));
         }
+        else if (done && job.Path.Contains("image2model"))
+        {
+            // 3D jobs: a GLB box with the input's proportions; a multi-object job adds one part
+            // per box prompt, shaped like its box, with its centre in the metadata.
+            var (w, h) = Size(job.Input);
+            files[job.Id + ".glb"] = Glb(w / (double)Math.Max(w, h), h / (double)Math.Max(w, h));
+            msg["status"] = "succeeded";
+            msg["glb_url"] = baseUrl + "/standin/files/" + job.Id + ".glb";
+            if (job.Path.Contains("multiobjects"))
+            {
+                msg["model_glb"] = new JsonObject { ["url"] = msg["glb_url"].ToString() };
+                var parts = new JsonArray();
+                var metadata = new JsonArray();
+                foreach (var box in JsonNode.Parse(job.Boxes == "" ? "[]" : job.Boxes).AsArray())
+                {
+                    double x0 = (double)box["x_min"], y0 = (double)box["y_min"], x1 = (double)box["x_max"], y1 = (double)box["y_max"];
+                    string name = job.Id + "_part" + parts.Count + ".glb";
+                    files[name] = Glb((x1 - x0) / Math.Max(w, h), (y1 - y0) / Math.Max(w, h));
+                    metadata.Add(new JsonObject { ["object_index"] = parts.Count, ["translation"] = new JsonArray((x0 + x1) / 2 / w, (y0 + y1) / 2 / h, 0), ["scale"] = new JsonArray(1, 1, 1), ["rotation"] = new JsonArray(0, 0, 0, 1) });
+                    parts.Add(new JsonObject { ["url"] = baseUrl + "/standin/files/" + name });
+                }
+                msg["individual_glbs"] = parts;
+                msg["metadata"] = metadata;
+            }
+        }
         else if (done)
         {
             bool model = new[] { "image2model", "mesh", "tripo3d", "/runpod/run", "multiobjects" }.Any(job.Path.Contains);
             string name = job.Id + (model ? ".obj" : ".bmp");
             files[name] = model ? Model(job.Input) : Image(job.Input, job.Prompt);
             msg["status"] = "succeeded";
-            msg["output"] = new JsonArray(baseUrl + "/standin/files/" + name);
+            // An image comes back as one address, as the tools read it; a model in a list.
+            string url = baseUrl + "/standin/files/" + name;
+            msg["output"] = model ? new JsonArray(url) : url;
         }
-        // The window render answers its result as one address; the screen and collage renders also
-        // report an upscale step that ends with the render.
-        string first = msg["output"] is JsonArray outputs && outputs.Count > 0 ? outputs[0].ToString() : null;
-        if (job.Path.Contains("winlocalwindowrender")) msg["output"] = first;
+        // The screen and collage renders also report an upscale step that ends with the render.
+        string first = msg["output"] is JsonArray outputs ? outputs.FirstOrDefault()?.ToString() : msg["output"]?.ToString();
         if (job.Path.Contains("screenrender") || job.Path.Contains("collagerender"))
         {
             string status = msg["status"].ToString();
@@ -387,6 +412,35 @@ public static class StandIn
         for (int i = 0; i < 8; i++) obj.Append(FormattableString.Invariant($"v {(i & 1) * x} {(i >> 1 & 1) * y} {(i >> 2 & 1) * 0.1}\n"));
         obj.Append("f 1 3 4 2\nf 5 6 8 7\nf 1 2 6 5\nf 3 7 8 4\nf 1 5 7 3\nf 2 4 8 6\n");
         return Encoding.ASCII.GetBytes(obj.ToString());
+    }
+
+    /// <summary>
+    /// A binary glTF box x by y by 0.1, its one node named "standin".
+    /// </summary>
+    private static byte[] Glb(double x, double y)
+    {
+        var bin = new MemoryStream();
+        var w = new BinaryWriter(bin);
+        for (int i = 0; i < 8; i++) { w.Write((float)((i & 1) * x)); w.Write((float)((i >> 1 & 1) * y)); w.Write((float)((i >> 2 & 1) * 0.1)); }
+        foreach (int v in new[] { 0, 2, 3, 0, 3, 1, 4, 5, 7, 4, 7, 6, 0, 1, 5, 0, 5, 4, 2, 6, 7, 2, 7, 3, 0, 4, 6, 0, 6, 2, 1, 3, 7, 1, 7, 5 }) w.Write((ushort)v);
+        var gltf = new JsonObject
+        {
+            ["asset"] = new JsonObject { ["version"] = "2.0" }, ["scene"] = 0, ["scenes"] = new JsonArray(new JsonObject { ["nodes"] = new JsonArray(0) }),
+            ["nodes"] = new JsonArray(new JsonObject { ["mesh"] = 0, ["name"] = "standin" }),
+            ["meshes"] = new JsonArray(new JsonObject { ["primitives"] = new JsonArray(new JsonObject { ["attributes"] = new JsonObject { ["POSITION"] = 0 }, ["indices"] = 1 }) }),
+            ["accessors"] = new JsonArray(
+                new JsonObject { ["bufferView"] = 0, ["componentType"] = 5126, ["count"] = 8, ["type"] = "VEC3", ["min"] = new JsonArray(0, 0, 0), ["max"] = new JsonArray((float)x, (float)y, 0.1f) },
+                new JsonObject { ["bufferView"] = 1, ["componentType"] = 5123, ["count"] = 36, ["type"] = "SCALAR" }),
+            ["bufferViews"] = new JsonArray(new JsonObject { ["buffer"] = 0, ["byteLength"] = 96 }, new JsonObject { ["buffer"] = 0, ["byteOffset"] = 96, ["byteLength"] = 72 }),
+            ["buffers"] = new JsonArray(new JsonObject { ["byteLength"] = 168 })
+        }.ToJsonString();
+        gltf = gltf.PadRight((gltf.Length + 3) & ~3);
+        var glb = new MemoryStream();
+        var g = new BinaryWriter(glb);
+        g.Write(0x46546C67); g.Write(2); g.Write(12 + 8 + gltf.Length + 8 + 168);
+        g.Write(gltf.Length); g.Write(0x4E4F534A); g.Write(Encoding.ASCII.GetBytes(gltf));
+        g.Write(168); g.Write(0x004E4942); g.Write(bin.ToArray());
+        return glb.ToArray();
     }
 
     private static IResult Json(JsonNode node) => Results.Text(node.ToJsonString(), "application/json");
