@@ -199,6 +199,62 @@ namespace AIDesktopTools.DataItems
             set { if (isSelected != value) { isSelected = value; PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsSelected))); } }
         }
 
+        /// <summary>
+        /// PromptFirst and CaptureFirst can run with no image. ReferencePair needs exactly two, and
+        /// every other mode needs one.
+        /// </summary>
+        public static int GetDefaultMinImages(SkillInputMode inputMode)
+        {
+            switch (inputMode)
+            {
+                case SkillInputMode.PromptFirst:
+                case SkillInputMode.CaptureFirst:
+                    return 0;
+                case SkillInputMode.ReferencePair:
+                    return 2;
+                default:
+                    return 1;
+            }
+        }
+
+        public static int GetDefaultMaxImages(SkillInputMode inputMode)
+        {
+            switch (inputMode)
+            {
+                case SkillInputMode.PromptFirst:
+                    return 0;
+                case SkillInputMode.CaptureFirst:
+                    return 1;
+                case SkillInputMode.ReferencePair:
+                    return 2;
+                default:
+                    return 1;
+            }
+        }
+
+        /// <summary>
+        /// Action names that get a larger cap are matched case-insensitively before falling back to
+        /// the cap for the input mode. For example, "nanobanana" in PromptFirst mode gets 4, not 0.
+        /// </summary>
+        public static int GetDefaultMaxImages(string action, SkillInputMode inputMode)
+        {
+            if (string.Equals(action, "NanoBananaPro", System.StringComparison.OrdinalIgnoreCase)
+                || string.Equals(action, "NanoBanana", System.StringComparison.OrdinalIgnoreCase)
+                || string.Equals(action, "GptImage2", System.StringComparison.OrdinalIgnoreCase))
+            {
+                return 4;
+            }
+
+            if (string.Equals(action, "MaoPiAutoRender", System.StringComparison.OrdinalIgnoreCase)
+                || string.Equals(action, "EmptyRoomNSoftDesign", System.StringComparison.OrdinalIgnoreCase)
+                || string.Equals(action, "MaoPi", System.StringComparison.OrdinalIgnoreCase))
+            {
+                return 2;
+            }
+
+            return GetDefaultMaxImages(inputMode);
+        }
+
         public event PropertyChangedEventHandler PropertyChanged;
     }
 

@@ -17,13 +17,10 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using AIDesktopTools.Configs;
 using AIDesktopTools.DataItems;
 using AIDesktopTools.Services;
 using AIDesktopTools.Utils;
 using AIDesktopTools.Windows;
-using HandyControl.Controls;
-using HcKeyEventArgs = HandyControl.Data.KeyEventArgs;
 using Image = System.Windows.Controls.Image;
 using Size = System.Windows.Size;
 using Clipboard = System.Windows.Clipboard;
@@ -75,7 +72,7 @@ public partial class SkillsShell : UserControl, INotifyPropertyChanged
             OnPropertyChanged(nameof(InteriorRequirementsPlaceholder));
             OnPropertyChanged(nameof(CurrentSkillChipTitle));
             // Composer defaults are reset so that option labels match the new language.
-            RefreshCollageRenderTypeComposerParamsForCurrentSkill(resetDefaults: true);
+            RefreshCollageRenderTypeComposerParamsForCurrentSkill(preserveSelection: false);
         });
     }
 

@@ -1,7 +1,6 @@
 using AIDesktopTools.DataItems;
 using AIDesktopTools.Services;
 using AIDesktopTools.Utils;
-using Ookii.Dialogs.Wpf;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

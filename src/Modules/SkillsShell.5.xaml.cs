@@ -9,10 +9,8 @@ using System.Windows.Input;
 using System.Collections;
 using AIDesktopTools.DataItems;
 using AIDesktopTools.Services;
-using ImageMagick;
 using AIDesktopTools.Elements;
 using AIDesktopTools.Utils;
-using AIDesktopTools.Helpers;
 using Microsoft.Win32;
 
 namespace AIDesktopTools.Modules

@@ -9,10 +9,8 @@ using System.Windows.Controls;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using AIDesktopTools.Elements;
-using DocumentFormat.OpenXml.Packaging;
 using Microsoft.Win32;
 using Newtonsoft.Json;
-using Ookii.Dialogs.Wpf;
 
 namespace AIDesktopTools.Modules
 {

@@ -133,7 +133,7 @@ namespace AIDesktopTools.Modules
             string title,
             string shortTitle,
             SkillInputMode inputMode,
-            bool placeholders)
+            bool isFeatured = false)
         {
             // Img2Desc produces text, takes no prompt and has no parameter drawer; FileOutput
             // modes produce a file and everything else an image.
@@ -152,14 +152,14 @@ namespace AIDesktopTools.Modules
                     : inputMode == SkillInputMode.FileOutput
                         ? SkillOutputKind.File
                         : SkillOutputKind.Image,
-                MinImages = GetDefaultMinImages(inputMode),
-                MaxImages = GetDefaultMaxImages(action, inputMode),
+                MinImages = SkillDescriptor.GetDefaultMinImages(inputMode),
+                MaxImages = SkillDescriptor.GetDefaultMaxImages(action, inputMode),
                 PromptRequired = inputMode == SkillInputMode.PromptFirst ||
                                  inputMode == SkillInputMode.MultiImage ||
                                  string.Equals(action, "Img2Video", StringComparison.OrdinalIgnoreCase),
                 SupportsPrompt = !isExtraction,
                 HasParameterDrawer = !isExtraction && inputMode != SkillInputMode.PromptFirst,
-                ShowExamplePlaceholders = placeholders
+                ShowExamplePlaceholders = isFeatured
             };
         }
 

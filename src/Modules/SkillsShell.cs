@@ -1,6 +1,5 @@
 using AIDesktopTools.DataItems;
 using AIDesktopTools.Elements;
-using AIDesktopTools.Modules.Design_Toolset;
 using AIDesktopTools.Utils;
 using System;
 using System.Collections.Generic;
@@ -635,7 +634,5 @@ namespace AIDesktopTools.Modules
         public string ExampleTitle => CurrentSkill != null && CurrentSkill.InputMode == SkillInputMode.PromptFirst
             ? LanguageManager.GetString("Skills_PromptIdeas")
             : LanguageManager.GetString("Skills_TryExample");
-
-        public event PropertyChangedEventHandler PropertyChanged;
     }
 }
