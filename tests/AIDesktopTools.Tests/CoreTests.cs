@@ -2,6 +2,9 @@ using AIDesktopTools.DataItems;
 using AIDesktopTools.Utils;
 using Xunit;
 
+// The program's settings are one shared instance, so the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace AIDesktopTools.Tests;
 
 public class CoreTests
