@@ -1230,6 +1230,7 @@ namespace AIDesktopTools.Modules
     private void BTN_ModelHistory_Click(object sender, MouseButtonEventArgs e) { SwitchHistoryTab(ViewMode.Model3D); }
     private void BTN_VideoHistory_Click(object sender, MouseButtonEventArgs e) { SwitchHistoryTab(ViewMode.Video); }
     private void BTN_OtherHistory_Click(object sender, MouseButtonEventArgs e) { SwitchHistoryTab(ViewMode.Other); }
+    private void BTN_Canvas_Click(object sender, MouseButtonEventArgs e) { mainWindow?.OpenCanvasWindow(); }
 
     /// <summary>
     /// 切换历史记录标签页（图片/模型/视频/其他）
