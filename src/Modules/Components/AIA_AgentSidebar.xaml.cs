@@ -12,7 +12,6 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using AIDesktopTools.Agent;
 using AIDesktopTools.DataItems;
-using AIDesktopTools.DataItems.BIMItems;
 using AIDesktopTools.Utils;
 using AIDesktopTools.Windows;
 
@@ -1143,7 +1142,7 @@ namespace AIDesktopTools.Modules.Components
             bool legacyBridgeDetected = legacySelected && RhinoMcpBackends.IsLegacyBridgeListening();
             Btn_StartRhinoMcp.Visibility = Visibility.Visible;
             Btn_StartRhinoMcp.IsEnabled = true;
-            bool rhinoRunning = RhinoCodeCli.IsRhinoRunning();
+            bool rhinoRunning = RhinoMcpInstaller.IsRhinoRunning();
 
             if (CB_RhinoEnabled.IsChecked != true)
             {
@@ -1238,7 +1237,7 @@ namespace AIDesktopTools.Modules.Components
             if (_rhinoBackendInstalled != true) return;
             if (_rhinoBackendCurrent != true) return;
             if (CB_RhinoEnabled.IsChecked != true) return;
-            if (!RhinoCodeCli.IsRhinoRunning()) return;
+            if (!RhinoMcpInstaller.IsRhinoRunning()) return;
             if (!RhinoMcpBackends.IsLegacyBridgeListening()) return;
 
             var now = DateTime.UtcNow;
@@ -1410,7 +1409,7 @@ namespace AIDesktopTools.Modules.Components
                 }
 
                 var health = await Task.Run(() => SketchUpMcpInstaller.CheckAddonServerCompatibility(2000));
-                bool healthy = health.Ok;
+                bool healthy = health.Compatible;
                 _sketchUpServerResponsive = healthy;
                 // Recording the check time postpones the next periodic probe by a full interval.
                 _lastSketchUpHealthCheckUtc = DateTime.UtcNow;
@@ -1419,7 +1418,7 @@ namespace AIDesktopTools.Modules.Components
                     MessageBoxUtils.InfoDialog(
                         GetText("AgentSidebar_SketchUpMcpNotRespondingBody",
                             "SketchUp 的 MCP 端口已打开,但 ObnoRex 插件没有响应健康检查。请在本应用中重新安装 SketchUp MCP 插件,然后重启 SketchUp。") +
-                        (string.IsNullOrWhiteSpace(health.Message) ? "" : "\n\n" + health.Message),
+                        (string.IsNullOrWhiteSpace(health.Detail) ? "" : "\n\n" + health.Detail),
                         "SketchUp");
                     return;
                 }
@@ -1524,7 +1523,7 @@ namespace AIDesktopTools.Modules.Components
                 var rhinoTag = (CB_RhinoVersion.SelectedItem as ComboBoxItem)?.Tag as string;
                 if (string.Equals(rhinoTag, "7", StringComparison.OrdinalIgnoreCase))
                 {
-                    if (RhinoCodeCli.IsRhinoRunning() && RhinoMcpBackends.IsLegacyBridgeListening())
+                    if (RhinoMcpInstaller.IsRhinoRunning() && RhinoMcpBackends.IsLegacyBridgeListening())
                     {
                         _rhinoManualConnectInFlight = true;
                         UpdateRhinoMcpStatusRow();
@@ -1543,7 +1542,7 @@ namespace AIDesktopTools.Modules.Components
                     return;
                 }
 
-                if (!RhinoCodeCli.IsRhinoRunning())
+                if (!RhinoMcpInstaller.IsRhinoRunning())
                 {
                     MessageBoxUtils.HCInfo(
                         GetText("AgentSidebar_RhinoNotOpenBody", "请先打开 Rhino 8,再点「连接」。"),
