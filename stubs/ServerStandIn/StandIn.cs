@@ -191,11 +191,15 @@ public static class StandIn
             byte[] input = upload ?? form.Values.Select(v => jobs.GetValueOrDefault(v)?.Input).FirstOrDefault(b => b != null);
             var job = new Job { Id = Guid.NewGuid().ToString("N"), Path = path, Prompt = F("prompt"), Boxes = F("box_prompts"), Input = input };
             if ((input == null || input.Length == 0) && job.Prompt == "") job.Error = "未收到输入图片或提示词";
-            else if (user.Credits < JobCost) return Fail("积分不足，请先充值");
             else
             {
-                user.Credits -= JobCost;
-                user.Consumed.Insert(0, new JsonObject { ["reason"] = path, ["score"] = JobCost, ["add_time"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds() });
+                // Jobs arrive in parallel: the charge and its record are taken together.
+                lock (user)
+                {
+                    if (user.Credits < JobCost) return Fail("积分不足，请先充值");
+                    user.Credits -= JobCost;
+                    user.Consumed.Insert(0, new JsonObject { ["reason"] = path, ["score"] = JobCost, ["add_time"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds() });
+                }
             }
             jobs[job.Id] = job;
             // The image-to-prompt call answers at once: a prompt in msg.output, or with
