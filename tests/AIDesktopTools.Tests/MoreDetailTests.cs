@@ -5,6 +5,7 @@ using AIDesktopTools.Utils;
 using OpenCvSharp;
 using ServerStandIn;
 using Xunit;
+using static AIDesktopTools.Tests.StandInSession;
 
 namespace AIDesktopTools.Tests;
 
@@ -118,13 +119,6 @@ public class MoreDetailApiTests
     private static readonly string Password = Guid.NewGuid().ToString("N");
     private static readonly string BaseUrl = StandIn.Start(Account, Password);
 
-    private static Task<ResponseData> Call(Action<HttpUtils.ResponseEvent> call)
-    {
-        var done = new TaskCompletionSource<ResponseData>(TaskCreationOptions.RunContinuationsAsynchronously);
-        call(resp => done.TrySetResult(resp));
-        return done.Task.WaitAsync(TimeSpan.FromSeconds(60));
-    }
-
     private static async Task<string> Submit(Action<Dictionary<string, object>, HttpUtils.ResponseEvent> submit, string prompt)
     {
         // The tools put the token in the form themselves where the client doesn't.
@@ -146,9 +140,7 @@ public class MoreDetailApiTests
     [Fact]
     public async Task EditToolApisRunTheirJobs()
     {
-        Config.get().ServerHostOverride = BaseUrl;
-        Config.get().UserBaseInfo.Token = (await Call(cb => new ServerAPI().login(Account, Password, cb))).GetString("msg.token");
-        StandIn.SetCredits(Account, 12 * StandIn.JobCost);
+        await SignIn(BaseUrl, Account, Password, 12 * StandIn.JobCost);
 
         var gpt = new GptImage2API();
         var nano = new NanoBananaProAPI();

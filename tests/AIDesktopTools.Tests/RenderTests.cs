@@ -25,10 +25,7 @@ public class RenderTests
     [Fact]
     public async Task CaptureIsRenderedInTheCloudAsTheCollagePanelRunsIt()
     {
-        Config.get().ServerHostOverride = BaseUrl;
-        var login = await Await(cb => new ServerAPI().login(Account, Password, r => cb(r)));
-        Config.get().UserBaseInfo.Token = login.GetString("msg.token");
-        StandIn.SetCredits(Account, StandIn.JobCost);
+        await StandInSession.SignIn(BaseUrl, Account, Password, StandIn.JobCost);
         // A 2x1 24-bit BMP capture under a name that gets no WPF preparation.
         byte[] capture = Convert.FromBase64String("Qk0+AAAAAAAAADYAAAAoAAAAAgAAAAEAAAABABgAAAAAAAgAAAAAAAAAAAAAAAAAAAAAAAAAEiM0VmZ4AAA=");
         string input = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".raw");

@@ -4,6 +4,7 @@ using AIDesktopTools.Server;
 using AIDesktopTools.Utils;
 using ServerStandIn;
 using Xunit;
+using static AIDesktopTools.Tests.StandInSession;
 
 namespace AIDesktopTools.Tests;
 
@@ -18,22 +19,7 @@ public class ServerTests
     private static readonly string Password = Guid.NewGuid().ToString("N");
     private static readonly string BaseUrl = StandIn.Start(Account, Password);
 
-    private static Task<ResponseData> Call(Action<HttpUtils.ResponseEvent> call)
-    {
-        var done = new TaskCompletionSource<ResponseData>(TaskCreationOptions.RunContinuationsAsynchronously);
-        call(resp => done.TrySetResult(resp));
-        return done.Task.WaitAsync(TimeSpan.FromSeconds(60));
-    }
-
-    private static async Task<string> SignIn(int credits)
-    {
-        Config.get().ServerHostOverride = BaseUrl;
-        var resp = await Call(cb => new ServerAPI().login(Account, Password, cb));
-        Assert.False(resp.IsError());
-        Config.get().UserBaseInfo.Token = resp.GetString("msg.token");
-        StandIn.SetCredits(Account, credits);
-        return Config.get().UserBaseInfo.Token;
-    }
+    private static Task<string> SignIn(int credits) => StandInSession.SignIn(BaseUrl, Account, Password, credits);
 
     /// <summary>Submits a job through the render client with a file that gets no image policy.</summary>
     private static async Task<string> Submit(string file)

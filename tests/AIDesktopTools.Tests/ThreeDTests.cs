@@ -7,6 +7,7 @@ using AIDesktopTools.Utils;
 using Newtonsoft.Json.Linq;
 using ServerStandIn;
 using Xunit;
+using static AIDesktopTools.Tests.StandInSession;
 
 namespace AIDesktopTools.Tests;
 
@@ -25,20 +26,7 @@ public class ThreeDTests
     // A 2x1 24-bit BMP, under a name that doesn't look like an image.
     private static readonly byte[] Bmp = Convert.FromBase64String("Qk0+AAAAAAAAADYAAAAoAAAAAgAAAAEAAAABABgAAAAAAAgAAAAAAAAAAAAAAAAAAAAAAAAAEiM0VmZ4AAA=");
 
-    private static Task<ResponseData> Call(Action<HttpUtils.ResponseEvent> call)
-    {
-        var done = new TaskCompletionSource<ResponseData>(TaskCreationOptions.RunContinuationsAsynchronously);
-        call(resp => done.TrySetResult(resp));
-        return done.Task.WaitAsync(TimeSpan.FromSeconds(60));
-    }
-
-    private static async Task<string> SignIn()
-    {
-        Config.get().ServerHostOverride = BaseUrl;
-        var resp = await Call(cb => new ServerAPI().login(Account, Password, cb));
-        StandIn.SetCredits(Account, 100);
-        return Config.get().UserBaseInfo.Token = resp.GetString("msg.token");
-    }
+    private static Task<string> SignIn() => StandInSession.SignIn(BaseUrl, Account, Password, 100);
 
     private static string Input(byte[] bytes)
     {
