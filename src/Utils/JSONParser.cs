@@ -1,37 +1,26 @@
 using System.Globalization;
+using AIDesktopTools.DataItems;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace AIDesktopTools.Utils;
 
 /// <summary>
-/// Reads values from a JSON text by dotted paths such as "3.score". Text that is not JSON reads as
-/// empty; a missing value reads as "" or 0.
+/// Reads values from a JSON text by dotted paths such as "3.score", as ResponseData does. Text that
+/// is not JSON reads as empty; a missing value reads as "" or 0.
 /// </summary>
 public class JSONParser
 {
-    private JToken root;
+    private readonly ResponseData data = new ResponseData();
 
     public JSONParser(string json)
     {
-        try
-        {
-            root = string.IsNullOrWhiteSpace(json) ? null : JToken.Parse(json);
-        }
-        catch (JsonException)
-        {
-            root = null;
-        }
+        data.ParseJSON(json);
     }
 
     public string GetString(string path)
     {
-        JToken token = GetToken(path);
-        if (token == null || token.Type == JTokenType.Null)
-        {
-            return "";
-        }
-        return token.Type == JTokenType.String ? token.ToString() : token.ToString(Formatting.None);
+        return data.GetString(path) ?? "";
     }
 
     public int GetInt(string path)
@@ -54,10 +43,7 @@ public class JSONParser
     /// </summary>
     public void SetJObjectByKeyValue(string key, string value)
     {
-        if (root is not JObject obj)
-        {
-            root = obj = new JObject();
-        }
+        JObject obj = data.JSON as JObject ?? new JObject();
         try
         {
             obj[key] = JToken.Parse(value);
@@ -66,6 +52,7 @@ public class JSONParser
         {
             obj[key] = value;
         }
+        data.ParseJSON(obj.ToString(Formatting.None));
     }
 
     private double GetDouble(string path)
@@ -73,26 +60,5 @@ public class JSONParser
         double value;
         double.TryParse(GetString(path), NumberStyles.Float, CultureInfo.InvariantCulture, out value);
         return value;
-    }
-
-    private JToken GetToken(string path)
-    {
-        JToken cur = root;
-        foreach (string part in path.Split('.'))
-        {
-            if (cur is JObject obj)
-            {
-                cur = obj[part];
-            }
-            else if (cur is JArray arr && int.TryParse(part, out int idx) && idx >= 0 && idx < arr.Count)
-            {
-                cur = arr[idx];
-            }
-            else
-            {
-                return null;
-            }
-        }
-        return cur;
     }
 }
