@@ -5,7 +5,6 @@ using System.IO;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
-using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 
@@ -32,22 +31,6 @@ namespace AIDesktopTools.Server
         }
 
         /// <summary>
-        /// Posts the result to the caller's SynchronizationContext, as HttpUtils does; without one
-        /// the callback runs on the pool thread.
-        /// </summary>
-        private static void Reply(SynchronizationContext context, Action<ResponseData> callback, ResponseData result)
-        {
-            if (context != null)
-            {
-                context.Post(_ => callback?.Invoke(result), null);
-            }
-            else
-            {
-                callback?.Invoke(result);
-            }
-        }
-
-        /// <summary>
         /// Whether ComfyUI answers GET /system_stats within three seconds; blocks the caller.
         /// </summary>
         public bool IsServerRunning()
@@ -71,17 +54,16 @@ namespace AIDesktopTools.Server
         public void UploadImage(string imagePath, Action<ResponseData> callback)
         {
             // Each public method runs its work on the thread pool and hands the result back on the
-            // caller's thread (the UI thread for UI callers), so the callback fires exactly once,
-            // even when an error occurs.
-            SynchronizationContext context = SynchronizationContext.Current;
+            // UI thread. The callback therefore fires exactly once, on the UI thread, even when an
+            // error occurs.
             Task.Run(async () =>
             {
                 var result = await UploadImageAsync(imagePath);
-                Reply(context, callback, result);
+                SysUtils.RunOnMain(() => callback?.Invoke(result));
             });
         }
 
-        private async Task<ResponseData> UploadImageAsync(string imagePath)
+        internal async Task<ResponseData> UploadImageAsync(string imagePath)
         {
             ResponseData responseData = new ResponseData();
             PreparedUploadImage prepared = null;
@@ -143,15 +125,14 @@ namespace AIDesktopTools.Server
         /// </summary>
         public void QueuePrompt(string workflowJson, Action<ResponseData> callback)
         {
-            SynchronizationContext context = SynchronizationContext.Current;
             Task.Run(async () =>
             {
                 var result = await QueuePromptAsync(workflowJson);
-                Reply(context, callback, result);
+                SysUtils.RunOnMain(() => callback?.Invoke(result));
             });
         }
 
-        private async Task<ResponseData> QueuePromptAsync(string workflowJson)
+        internal async Task<ResponseData> QueuePromptAsync(string workflowJson)
         {
             ResponseData responseData = new ResponseData();
             try
@@ -199,15 +180,14 @@ namespace AIDesktopTools.Server
         /// </summary>
         public void PollHistory(string promptId, int maxWaitSeconds, Action<ResponseData> callback)
         {
-            SynchronizationContext context = SynchronizationContext.Current;
             Task.Run(async () =>
             {
                 var result = await PollHistoryAsync(promptId, maxWaitSeconds);
-                Reply(context, callback, result);
+                SysUtils.RunOnMain(() => callback?.Invoke(result));
             });
         }
 
-        private async Task<ResponseData> PollHistoryAsync(string promptId, int maxWaitSeconds)
+        internal async Task<ResponseData> PollHistoryAsync(string promptId, int maxWaitSeconds)
         {
             ResponseData responseData = new ResponseData();
             try
@@ -277,15 +257,14 @@ namespace AIDesktopTools.Server
         /// </summary>
         public void DownloadImage(string filename, string subfolder, string type, string savePath, Action<ResponseData> callback)
         {
-            SynchronizationContext context = SynchronizationContext.Current;
             Task.Run(async () =>
             {
                 var result = await DownloadImageAsync(filename, subfolder, type, savePath);
-                Reply(context, callback, result);
+                SysUtils.RunOnMain(() => callback?.Invoke(result));
             });
         }
 
-        private async Task<ResponseData> DownloadImageAsync(string filename, string subfolder, string type, string savePath)
+        internal async Task<ResponseData> DownloadImageAsync(string filename, string subfolder, string type, string savePath)
         {
             ResponseData responseData = new ResponseData();
             try

@@ -15,13 +15,6 @@ public class RenderTests
     private static readonly string Password = Guid.NewGuid().ToString("N");
     private static readonly string BaseUrl = StandIn.Start(Account, Password);
 
-    private static Task<ResponseData> Await(Action<Action<ResponseData>> call)
-    {
-        var done = new TaskCompletionSource<ResponseData>(TaskCreationOptions.RunContinuationsAsynchronously);
-        call(resp => done.TrySetResult(resp));
-        return done.Task.WaitAsync(TimeSpan.FromSeconds(60));
-    }
-
     [Fact]
     public async Task CaptureIsRenderedInTheCloudAsTheCollagePanelRunsIt()
     {
@@ -37,18 +30,18 @@ public class RenderTests
             { "token", Config.get().UserBaseInfo.Token }, { "example_type", CloudExampleMaps.SuRender }, { "async", "true" },
             { "render_type", "EffectFirst" }, { "_FILE_", new Dictionary<string, object> { { "input_image", input } } }
         };
-        var submitted = await Await(cb => api.predictions(form, r => cb(r)));
+        var submitted = await StandInSession.Call(cb => api.predictions(form, cb));
         // Polled as the collage panel queues it: the task id with its example and service.
         var task = new TaskQueueData { task_id = submitted.GetString("msg.id"), renderType = "EffectFirst" };
         task.AddExtraData("example_type", CloudExampleMaps.SuRender);
         task.AddExtraData("cloud_service_type", "RoomSpaceDesign");
-        Assert.Equal("processing", (await Await(cb => api.query(task, r => cb(r)))).GetString("msg.upscale_status"));
-        var done = await Await(cb => api.query(task, r => cb(r)));
+        Assert.Equal("processing", (await StandInSession.Call(cb => api.query(task, cb))).GetString("msg.upscale_status"));
+        var done = await StandInSession.Call(cb => api.query(task, cb));
         Assert.Equal("succeeded", done.GetString("msg.status"));
         Assert.Equal("completed", done.GetString("msg.upscale_status"));
 
         string saved = Path.Combine(Path.GetTempPath(), task.task_id + ".bmp");
-        Assert.False((await Await(cb => api.downloadImg(done.GetString("msg.upscaled_output"), saved, r => cb(r)))).isError);
+        Assert.False((await StandInSession.Call(cb => api.downloadImg(done.GetString("msg.upscaled_output"), saved, cb))).isError);
         Assert.Equal(capture.Skip(54).Select(b => (byte)~b), File.ReadAllBytes(saved).Skip(54));
     }
 
@@ -61,16 +54,17 @@ public class RenderTests
 
         string prompt = "white model, warm light";
         var workflow = new JObject { ["75:74"] = new JObject { ["inputs"] = new JObject { ["text"] = prompt } } };
-        string promptId = (await Await(cb => comfy.QueuePrompt(workflow.ToString(), cb))).GetString("prompt_id");
-        var history = await Await(cb => comfy.PollHistory(promptId, 10, cb));
+        // The public calls hand their answer to the UI thread; the work they run is called here.
+        string promptId = (await comfy.QueuePromptAsync(workflow.ToString())).GetString("prompt_id");
+        var history = await comfy.PollHistoryAsync(promptId, 10);
         var image = history.GetJObject("outputs.9")["images"][0];
         string saved = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "comfyui.bmp");
-        var download = await Await(cb => comfy.DownloadImage(image["filename"].ToString(), image["subfolder"].ToString(), image["type"].ToString(), saved, cb));
+        var download = await comfy.DownloadImageAsync(image["filename"].ToString(), image["subfolder"].ToString(), image["type"].ToString(), saved);
         Assert.Equal(saved, download.RawData);
         // With no image in node "76", the stand-in draws the prompt's bytes as grey pixels.
         Assert.Equal((byte)prompt[0], File.ReadAllBytes(saved)[54]);
 
-        var unknown = await Await(cb => comfy.PollHistory("unknown", 2, cb));
+        var unknown = await comfy.PollHistoryAsync("unknown", 2);
         Assert.Equal("Polling timeout after 2s", unknown.ErrorInfo);
     }
 
