@@ -15,14 +15,14 @@ namespace AIDesktopTools.Server
 
         public void GetSubscriptionStatus(HttpUtils.ResponseEvent responseEvent)
         {
-            httpUtils.Get("/sketchupaccount/subscription_status", null, responseEvent, ServerAPI.TokenHeaders());
+            httpUtils.Get("/sketchupaccount/subscription_status", null, responseEvent, ServerAPI.WithToken());
         }
 
         public void GetInvoices(int page, HttpUtils.ResponseEvent responseEvent)
         {
             // The page number is sent as a query-string value.
             var query = new Dictionary<string, string> { { "page", page.ToString() } };
-            httpUtils.Get("/sketchupaccount/list_invoices", query, responseEvent, ServerAPI.TokenHeaders());
+            httpUtils.Get("/sketchupaccount/list_invoices", query, responseEvent, ServerAPI.WithToken());
         }
 
         public void CancelSubscription(HttpUtils.ResponseEvent responseEvent)
@@ -54,7 +54,7 @@ namespace AIDesktopTools.Server
         /// </summary>
         private static Dictionary<string, string> CreateMutationHeaders()
         {
-            var headers = ServerAPI.TokenHeaders();
+            var headers = ServerAPI.WithToken();
             headers["X-Requested-With"] = "XMLHttpRequest";
             return headers;
         }

@@ -28,7 +28,7 @@ namespace AIDesktopTools.Server
             };
             // Sends the form as query data, with the fixed type "consume" so only spending records
             // are listed.
-            httpUtils.Get("/addons/toolbox/scoredetails/get_list", form, responseEvent, ServerAPI.TokenHeaders());
+            httpUtils.Get("/addons/toolbox/scoredetails/get_list", form, responseEvent, ServerAPI.WithToken());
         }
     }
 }

@@ -21,21 +21,22 @@ namespace AIDesktopTools.Server
         private readonly HttpUtils httpUtils = new HttpUtils(SERVER_BASE);
 
         /// <summary>
-        /// The signed-in user's token, for calls whose form carries no token field.
+        /// The form with the signed-in user's token added (or the given one); with no form, just the
+        /// token, as the header of calls whose form carries no token field.
         /// </summary>
-        internal static Dictionary<string, string> TokenHeaders()
-        {
-            return new Dictionary<string, string> { { "token", Config.get().UserBaseInfo?.Token ?? "" } };
-        }
-
-        /// <summary>
-        /// The form with the signed-in user's token added (or the given one).
-        /// </summary>
-        private static Dictionary<string, string> WithToken(Dictionary<string, string> form = null, string token = null)
+        internal static Dictionary<string, string> WithToken(Dictionary<string, string> form = null, string token = null)
         {
             var data = form == null ? new Dictionary<string, string>() : new Dictionary<string, string>(form);
             data["token"] = token ?? Config.get().UserBaseInfo?.Token ?? "";
             return data;
+        }
+
+        /// <summary>
+        /// The interface language, for lists whose texts the server gives in it.
+        /// </summary>
+        private static Dictionary<string, string> LangQuery()
+        {
+            return new Dictionary<string, string> { { "lang", LanguageManager.CurrentLanguage == "en-US" ? "en" : "zh-cn" } };
         }
 
         /// <summary>
@@ -88,8 +89,7 @@ namespace AIDesktopTools.Server
 
         public void exe_navs(ResponseEvent responseEvent)
         {
-            var query = new Dictionary<string, string> { { "lang", LanguageManager.CurrentLanguage == "en-US" ? "en" : "zh-cn" } };
-            httpUtils.Get("/exe_navs", query, responseEvent);
+            httpUtils.Get("/exe_navs", LangQuery(), responseEvent);
         }
 
         /// <summary>
@@ -128,8 +128,7 @@ namespace AIDesktopTools.Server
         /// </summary>
         public void get_notices(ResponseEvent responseEvent)
         {
-            var query = new Dictionary<string, string> { { "lang", LanguageManager.CurrentLanguage == "en-US" ? "en" : "zh-cn" } };
-            httpUtils.Get("/get_notices", query, responseEvent);
+            httpUtils.Get("/get_notices", LangQuery(), responseEvent);
         }
 
         /// <summary>
