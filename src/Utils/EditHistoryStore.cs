@@ -32,7 +32,7 @@ namespace AIDesktopTools.Utils
                 Prompt = prompt ?? "",
                 ToolApiName = genType ?? "",
                 ToolTitle = genTypeText ?? "",
-                Timestamp = DateTimeOffset.UtcNow.ToUnixTimeSeconds()
+                Timestamp = DateTimeUtils.GetNowTimestamp()
             };
             file.Add(item);
             MsgBroadcaster.Broadcast(new MsgBroadcastData { Action = MsgBroadcastAction.EditHistoryUpdated });

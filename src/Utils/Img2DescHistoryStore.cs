@@ -25,7 +25,7 @@ namespace AIDesktopTools.Utils
                 Id = Guid.NewGuid().ToString("N"),
                 Content = content ?? "",
                 ImagePath = imagePath ?? "",
-                Timestamp = DateTimeOffset.UtcNow.ToUnixTimeSeconds()
+                Timestamp = DateTimeUtils.GetNowTimestamp()
             };
             file.Add(item);
             HistoryChanged?.Invoke();

@@ -30,7 +30,7 @@ namespace AIDesktopTools.Utils
                 ThumbnailPath = output ?? "",
                 Prompt = prompt ?? "",
                 ModelName = modelName ?? "",
-                Timestamp = DateTimeOffset.UtcNow.ToUnixTimeSeconds()
+                Timestamp = DateTimeUtils.GetNowTimestamp()
             };
             file.Add(item);
             MsgBroadcaster.Broadcast(new MsgBroadcastData { Action = MsgBroadcastAction.RenderHistoryUpdated });
