@@ -134,7 +134,7 @@ namespace AIDesktopTools.DataItems
             JToken token = GetToken(path);
             if (token == null || token.Type == JTokenType.Null)
             {
-                return null;
+                return InvalidValue.String;
             }
             return token.Type == JTokenType.String ? token.ToString() : token.ToString(Formatting.None);
         }
@@ -149,14 +149,14 @@ namespace AIDesktopTools.DataItems
             JToken token = GetToken(path);
             if (token == null)
             {
-                return 0;
+                return InvalidValue.INT;
             }
             double value;
             if (double.TryParse(token.ToString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out value))
             {
                 return (int)value;
             }
-            return 0;
+            return InvalidValue.INT;
         }
 
         public JArray GetArray(string path)

@@ -25,11 +25,8 @@ namespace AIDesktopTools.Server
                 { "img2prompt", isImg2Prompt ? "1" : "0" },
                 { "cn_model", isCnModelType ? "1" : "0" }
             };
-            string token = Config.get().UserBaseInfo?.Token;
-            if (!ignoreToken && !string.IsNullOrEmpty(token))
-            {
-                form["token"] = token;
-            }
+            // A guest call names an empty token, so that the HTTP layer adds none.
+            form["token"] = ignoreToken ? "" : Config.get().UserBaseInfo?.Token ?? "";
             httpUtils.PostForm("/qwenvl_predictions", form, responseEvent);
         }
     }

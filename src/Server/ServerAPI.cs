@@ -11,11 +11,15 @@ namespace AIDesktopTools.Server
     /// </summary>
     public class ServerAPI : APIBase
     {
-        private const string SERVER_BASE = "https://toolhost.example/api/apptools";
+        private const string SITE_ROOT = "https://toolhost.example";
+        private const string SERVER_BASE = SITE_ROOT + "/api/apptools";
 
+        /// <summary>
+        /// The site root, to which callers append site paths (pages, material downloads, add-on APIs).
+        /// </summary>
         public static string getServerBaseUrl()
         {
-            return HttpUtils.ApplyHostOverride(SERVER_BASE);
+            return HttpUtils.ApplyHostOverride(SITE_ROOT).TrimEnd('/');
         }
 
         private readonly HttpUtils httpUtils = new HttpUtils(SERVER_BASE);

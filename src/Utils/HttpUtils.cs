@@ -21,6 +21,16 @@ namespace AIDesktopTools.Utils
 
         private static readonly HttpClient sharedClient = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
 
+        /// <summary>
+        /// The hosts of the program's own services: a call to them that names no token carries the
+        /// signed-in user's, and their INVALID_TOKEN or TOKEN_EXPIRED answer ends the sign-in.
+        /// </summary>
+        private static readonly HashSet<string> OwnHosts = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+        {
+            "toolhost.example", "obnorex.example", "obnorex.ai", "service.example", "imaging.example",
+            "render-service.example", "api.example", "ai-service.example"
+        };
+
         private readonly string apiBase;
         private TimeSpan timeout = TimeSpan.FromSeconds(100);
         private CancellationTokenSource cancelSource = new CancellationTokenSource();
@@ -60,6 +70,19 @@ namespace AIDesktopTools.Utils
             cancelSource = new CancellationTokenSource();
         }
 
+        private bool IsOwnHost(string path)
+        {
+            return Uri.TryCreate(isHttpUrl(path) ? path : apiBase, UriKind.Absolute, out Uri uri) && OwnHosts.Contains(uri.Host);
+        }
+
+        /// <summary>
+        /// The signed-in user's token for a call to the program's own hosts that names none; else null.
+        /// </summary>
+        private string TokenFor(string path, bool named)
+        {
+            return !named && IsOwnHost(path) ? Config.get().UserBaseInfo?.Token : null;
+        }
+
         private string BuildUrl(string path, Dictionary<string, string> query = null)
         {
             string url = isHttpUrl(path) ? path : apiBase.TrimEnd('/') + (string.IsNullOrEmpty(path) || path.StartsWith("/") ? path : "/" + path);
@@ -71,7 +94,7 @@ namespace AIDesktopTools.Utils
             return ApplyHostOverride(url);
         }
 
-        private void Send(Func<HttpRequestMessage> makeRequest, ResponseEvent responseEvent, Dictionary<string, string> headers, Action cleanup = null, string savePath = null)
+        private void Send(Func<HttpRequestMessage> makeRequest, ResponseEvent responseEvent, Dictionary<string, string> headers, Action cleanup = null, string savePath = null, bool ownHost = false, TimeSpan? callTimeout = null)
         {
             SynchronizationContext context = SynchronizationContext.Current;
             CancellationToken token = cancelSource.Token;
@@ -83,7 +106,7 @@ namespace AIDesktopTools.Utils
                     using (HttpRequestMessage request = makeRequest())
                     using (CancellationTokenSource cts = CancellationTokenSource.CreateLinkedTokenSource(token))
                     {
-                        cts.CancelAfter(timeout);
+                        cts.CancelAfter(callTimeout ?? timeout);
                         if (headers != null)
                         {
                             foreach (var header in headers)
@@ -109,6 +132,11 @@ namespace AIDesktopTools.Utils
                                 data.RawDataBin = await response.Content.ReadAsByteArrayAsync(cts.Token);
                                 data.RawData = System.Text.Encoding.UTF8.GetString(data.RawDataBin);
                                 data.ParseJSON(data.RawData);
+                            }
+                            string answer = data.GetString("msg").ToUpperInvariant();
+                            if (ownHost && data.GetInt("code") == 0 && (answer == "INVALID_TOKEN" || answer == "TOKEN_EXPIRED") && !string.IsNullOrEmpty(Config.get().UserBaseInfo?.Token))
+                            {
+                                MsgBroadcaster.Broadcast(new MsgBroadcastData { Action = MsgBroadcastAction.AuthExpiredEvent });
                             }
                             if (!response.IsSuccessStatusCode)
                             {
@@ -150,7 +178,7 @@ namespace AIDesktopTools.Utils
         public void Get(string path, Dictionary<string, string> query, ResponseEvent responseEvent, Dictionary<string, string> headers = null)
         {
             string url = BuildUrl(path, query);
-            Send(() => new HttpRequestMessage(HttpMethod.Get, url), responseEvent, headers);
+            Send(() => new HttpRequestMessage(HttpMethod.Get, url), responseEvent, headers, null, null, IsOwnHost(path));
         }
 
         /// <summary>
@@ -159,16 +187,22 @@ namespace AIDesktopTools.Utils
         public void Post(string path, Dictionary<string, string> form, ResponseEvent responseEvent, Dictionary<string, string> headers = null)
         {
             string url = BuildUrl(path);
+            form = form ?? new Dictionary<string, string>();
+            string token = TokenFor(path, form.ContainsKey("token"));
+            if (!string.IsNullOrEmpty(token))
+            {
+                form = new Dictionary<string, string>(form) { ["token"] = token };
+            }
             Send(() => new HttpRequestMessage(HttpMethod.Post, url)
             {
-                Content = new FormUrlEncodedContent(form ?? new Dictionary<string, string>())
-            }, responseEvent, headers);
+                Content = new FormUrlEncodedContent(form)
+            }, responseEvent, headers, null, null, IsOwnHost(path));
         }
 
         public void PostJson(string path, JObject body, ResponseEvent responseEvent)
         {
             string url = BuildUrl(path);
-            Send(() => new HttpRequestMessage(HttpMethod.Post, url) { Content = new StringContent(body.ToString(), System.Text.Encoding.UTF8, "application/json") }, responseEvent, null);
+            Send(() => new HttpRequestMessage(HttpMethod.Post, url) { Content = new StringContent(body.ToString(), System.Text.Encoding.UTF8, "application/json") }, responseEvent, null, null, null, IsOwnHost(path));
         }
 
         public void PostForm(string path, JObject form, ResponseEvent responseEvent, Dictionary<string, string> headers = null)
@@ -178,7 +212,8 @@ namespace AIDesktopTools.Utils
 
         /// <summary>
         /// Posts multipart form data. "_FILE_" maps field names to file paths; "_IMAGE_POLICIES_"
-        /// says how image fields are prepared before upload.
+        /// says how image fields are prepared before upload; "_TIMEOUT_" is this call's timeout in
+        /// milliseconds.
         /// </summary>
         public void PostForm(string path, Dictionary<string, object> form, ResponseEvent responseEvent, Dictionary<string, string> headers = null)
         {
@@ -193,6 +228,17 @@ namespace AIDesktopTools.Utils
                 return;
             }
             string url = BuildUrl(path);
+            TimeSpan? callTimeout = null;
+            if (prepared.FormData.TryGetValue("_TIMEOUT_", out object milliseconds))
+            {
+                prepared.FormData.Remove("_TIMEOUT_");
+                callTimeout = TimeSpan.FromMilliseconds(Convert.ToDouble(milliseconds, System.Globalization.CultureInfo.InvariantCulture));
+            }
+            string token = TokenFor(path, prepared.FormData.ContainsKey("token"));
+            if (!string.IsNullOrEmpty(token))
+            {
+                prepared.FormData["token"] = token;
+            }
             Send(() =>
             {
                 MultipartFormDataContent content = new MultipartFormDataContent();
@@ -211,7 +257,7 @@ namespace AIDesktopTools.Utils
                     }
                 }
                 return new HttpRequestMessage(HttpMethod.Post, url) { Content = content };
-            }, responseEvent, headers, prepared.Dispose);
+            }, responseEvent, headers, prepared.Dispose, null, IsOwnHost(path), callTimeout);
         }
 
         private static void AddFile(MultipartFormDataContent content, string field, string filePath)
@@ -236,7 +282,8 @@ namespace AIDesktopTools.Utils
         }
 
         /// <summary>
-        /// Uploads files under one field name; with a policy each image is prepared first.
+        /// Uploads files under one field name; with a policy each image is prepared first. A null token
+        /// is the signed-in user's, an empty one none (a guest call).
         /// </summary>
         public void UploadFiles(string path, string fieldName, List<string> filePaths, ImageUploadPolicy policy, ResponseEvent responseEvent, string token = null)
         {
@@ -257,6 +304,7 @@ namespace AIDesktopTools.Utils
                 return;
             }
             string url = BuildUrl(path);
+            token = token ?? TokenFor(path, false);
             Send(() =>
             {
                 MultipartFormDataContent content = new MultipartFormDataContent();
@@ -269,7 +317,7 @@ namespace AIDesktopTools.Utils
                     content.Add(new StringContent(token), "token");
                 }
                 return new HttpRequestMessage(HttpMethod.Post, url) { Content = content };
-            }, responseEvent, null, () => prepared.ForEach(p => p.Dispose()));
+            }, responseEvent, null, () => prepared.ForEach(p => p.Dispose()), null, IsOwnHost(path));
         }
 
         /// <summary>

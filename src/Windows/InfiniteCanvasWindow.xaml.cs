@@ -99,7 +99,7 @@ namespace AIDesktopTools.Windows
             };
             api.predictions(form, resp =>
             {
-                string taskId = resp.IsError() ? null : resp.GetString("msg.id") ?? resp.GetString("msg.request_id");
+                string taskId = resp.IsError() ? null : resp.IsPathExists("msg.id") ? resp.GetString("msg.id") : resp.GetString("msg.request_id");
                 if (string.IsNullOrEmpty(taskId))
                 {
                     SysUtils.RunOnMain(() => fail(resp.GetErrorInfo()));

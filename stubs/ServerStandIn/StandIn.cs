@@ -173,7 +173,7 @@ public static class StandIn
         if (path.EndsWith("/get_notices") || path.EndsWith("/get_matlibs")) return Ok(new JsonArray());
 
         if (token != null && token != "" && user == null) return Fail("INVALID_TOKEN");
-        bool isJob = !path.StartsWith("/api/apptools/") && !path.StartsWith("/api/sketchupaccount/");
+        bool isJob = !path.StartsWith("/api/apptools/") && !path.StartsWith("/api/sketchupaccount/") && !path.StartsWith("/addons/");
         bool isPoll = isJob && path.Contains("query");
         if (isPoll || path.EndsWith("/cancel_task"))
         {

@@ -18,7 +18,9 @@ public class CoreTests
         Assert.Equal("2.1", resp.GetString("msg.update_info.app_version"));
         Assert.Equal("a", resp.GetString("msg.list.0.n"));
         Assert.Single(resp.GetArray("msg.list"));
-        Assert.Null(resp.GetString("msg.missing.deeper"));
+        Assert.Equal(InvalidValue.String, resp.GetString("msg.missing.deeper"));
+        Assert.Equal(InvalidValue.INT, resp.GetInt("msg.missing"));
+        Assert.Equal(InvalidValue.INT, resp.GetInt("msg.list.0.n"));
     }
 
     [Fact]
@@ -27,7 +29,7 @@ public class CoreTests
         var refused = new ResponseData("{\"code\":0,\"msg\":\"token invalid\"}");
         Assert.True(refused.IsError());
         Assert.Equal("token invalid", refused.GetErrorInfo());
-        Assert.False(refused.IsError(r => r.GetString("msg") == null));
+        Assert.False(refused.IsError(r => r.GetString("msg") == InvalidValue.String));
 
         var transport = new ResponseData { isError = true, ErrorInfo = "timeout" };
         Assert.True(transport.IsError(r => false));

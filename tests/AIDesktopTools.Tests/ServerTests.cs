@@ -21,10 +21,11 @@ public class ServerTests
 
     private static Task<string> SignIn(int credits) => StandInSession.SignIn(BaseUrl, Account, Password, credits);
 
-    /// <summary>Submits a job through the render client with a file that gets no image policy.</summary>
+    /// <summary>Submits a job through the render client with a file that gets no image policy; the form names
+    /// no token, as the SuRender panel's doesn't: the HTTP layer adds the signed-in user's.</summary>
     private static async Task<string> Submit(string file)
     {
-        var form = new Dictionary<string, object> { { "token", Config.get().UserBaseInfo.Token } };
+        var form = new Dictionary<string, object>();
         if (file != null)
         {
             form["_FILE_"] = new Dictionary<string, object> { { "img", file } };
@@ -120,11 +121,6 @@ public class ServerTests
         Assert.True(failed.isError);
         Assert.Equal("未收到输入图片或提示词", failed.ErrorInfo);
 
-        Config.get().UserBaseInfo.Token = "stale";
-        var refused = await Call(cb => new FalHunyuanTurboAPI().query(id, cb));
-        Assert.True(refused.isError);
-        Assert.Equal("INVALID_TOKEN", refused.GetErrorInfo());
-
         // Polls that keep failing in transport end after the client's limit: 1 poll and 6 retries.
         StandIn.QueryOutages = 8;
         var limited = await Call(cb => new ReplicateImg2VideoAPI().query(id, cb));
@@ -132,5 +128,53 @@ public class ServerTests
         Assert.Equal(503, limited.HttpStatusCode);
         Assert.Equal(1, StandIn.QueryOutages);
         StandIn.QueryOutages = 0;
+
+        Config.get().UserBaseInfo.Token = "stale";
+        var refused = await Call(cb => new FalHunyuanTurboAPI().query(id, cb));
+        Assert.True(refused.isError);
+        Assert.Equal("INVALID_TOKEN", refused.GetErrorInfo());
+    }
+
+    [Fact]
+    public async Task NewerSignInExpiresTheOlderOne()
+    {
+        await SignIn(0);
+        int expired = 0;
+        EventHandler<MsgBroadcaster.MsgEventArgs> onMsg = (s, e) =>
+        {
+            if (e.Data.Action == MsgBroadcastAction.AuthExpiredEvent) Interlocked.Increment(ref expired);
+        };
+        MsgBroadcaster.MsgReceived += onMsg;
+        try
+        {
+            Assert.False((await Call(cb => new ServerAPI().login(Account, Password, cb))).IsError());
+            Assert.Equal(0, expired);
+            Assert.Equal("INVALID_TOKEN", (await Call(cb => new ServerAPI().get_score(cb))).GetErrorInfo());
+            Assert.Equal(1, expired);
+        }
+        finally
+        {
+            MsgBroadcaster.MsgReceived -= onMsg;
+        }
+    }
+
+    [Fact]
+    public async Task FormTimeoutIsTheCallsOwnAndNotSent()
+    {
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        string address = "http://127.0.0.1:" + ((System.Net.IPEndPoint)probe.LocalEndpoint).Port + "/";
+        probe.Stop();
+        using var listener = new System.Net.HttpListener();
+        listener.Prefixes.Add(address);
+        listener.Start();
+        Config.get().ServerHostOverride = address;
+        var received = listener.GetContextAsync();
+        // The listener never answers: the call ends after its own 300 ms, not the default 100 s.
+        var answer = Call(cb => new HttpUtils(address).PostForm("/render", new Dictionary<string, object> { { "prompt", "p" }, { "_TIMEOUT_", 300 } }, cb));
+        string body = await new StreamReader((await received).Request.InputStream).ReadToEndAsync();
+        Assert.Contains("prompt", body);
+        Assert.DoesNotContain("_TIMEOUT_", body);
+        Assert.True((await answer).isError);
     }
 }
