@@ -161,6 +161,7 @@ namespace AIDesktopTools.Modules
         MessageBoxUtils.UCError(LanguageManager.GetString("History_NoRecords"), null);
         return;
       }
+      imageItem = new ImageItem(path, 0);
        // 显示大图预览
         isLargePreview = true;
         SetHistoryThumbnailListVisibility(Visibility.Collapsed);
