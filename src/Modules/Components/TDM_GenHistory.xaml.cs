@@ -79,6 +79,12 @@ namespace AIDesktopTools.Modules.Components
             if (modelItem == null)
                 return;
 
+            // From the history page the 3D page is opened first, as the cloud models are.
+            if (!(MainWindow.Instance.CurrentModule is ThreeDModel))
+            {
+                MainWindow.Instance.setNavChecked("ThreeDModel");
+                threeDModel = MainWindow.Instance.M_ThreeDModel;
+            }
             threeDModel?.loadHistoryModel(modelItem);
         }
 
