@@ -184,6 +184,20 @@ public class ThreeDTests
         Assert.Equal(Enumerable.Repeat("charged", 5), setup.Billing);
     }
 
+    /// <summary>The example pane loads each mode's example model from beside the program.</summary>
+    [Fact]
+    public void ExampleModelsShipAsGlb()
+    {
+        foreach (string asset in ThreeDModeRegistry.Modes.Select(m => m.ExampleAsset).Distinct())
+        {
+            byte[] glb = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, asset));
+            Assert.Equal("glTF", Encoding.ASCII.GetString(glb, 0, 4));
+            Assert.Equal(glb.Length, BitConverter.ToInt32(glb, 8));
+            var json = JObject.Parse(Encoding.UTF8.GetString(glb, 20, BitConverter.ToInt32(glb, 12)));
+            Assert.Equal("2.0", (string)json["asset"]["version"]);
+        }
+    }
+
     [Fact]
     public async Task FailedCancelledAndRefusedRuns()
     {
