@@ -1131,6 +1131,12 @@ namespace AIDesktopTools.Modules
 
         public void doSaveImage(bool isShowResultTips = true)
         {
+            // The DXF tool's result is a drawing, not a bitmap: it is saved through its own dialog.
+            if (CurrentComponentTop is MD_Img2DXF img2Dxf)
+            {
+                img2Dxf.SaveDxfAs();
+                return;
+            }
             Utils.SysUtils.RunOnMain(() =>
             {
                 string filename = Utils.FileUtils.genImageName(".png", "", "");
@@ -1190,6 +1196,11 @@ namespace AIDesktopTools.Modules
             if (CurrentComponent is MD_Img2Video img2VideoForSave)
             {
                 img2VideoForSave.DownloadGeneratedVideoAs();
+                return;
+            }
+            if (CurrentComponentTop is MD_Img2DXF img2DxfForSave)
+            {
+                img2DxfForSave.SaveDxfAs();
                 return;
             }
             Utils.SysUtils.RunOnMain(() =>

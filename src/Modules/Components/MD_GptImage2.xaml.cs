@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
@@ -11,14 +12,19 @@ using AIDesktopTools.Utils;
 namespace AIDesktopTools.Modules.Components
 {
     /// <summary>
-    /// GPT Image 2: a prompt and an optional reference image; resolution and quality come from the
-    /// mid-right bar. The result is shown in the module's result view and kept in the edit history.
+    /// GPT Image 2: a prompt and up to four optional reference images; resolution and quality come
+    /// from the mid-right bar. The result is shown in the module's result view and kept in the edit history.
     /// </summary>
     public partial class MD_GptImage2 : UserControl
     {
         private MoreDetail moreDetail;
         private GptImage2API gptImage2API;
+        private const int MAX_IMAGES = 4;
         private string selected_upfile = "";
+        /// <summary>
+        /// Every input image, sent in order; selected_upfile mirrors the first one.
+        /// </summary>
+        private List<string> selectedImageFiles = new List<string>();
         private BitmapSource genImageCache;
         /// <summary>
         /// Each run and each cancel bumps it; callbacks of an older run are dropped.
@@ -46,7 +52,8 @@ namespace AIDesktopTools.Modules.Components
             int runId = Interlocked.Increment(ref currentRunId);
             gptImage2API?.CancelQuery();
             var api = gptImage2API = new GptImage2API();
-            string input = File.Exists(selected_upfile) ? selected_upfile : "";
+            var images = selectedImageFiles.Where(File.Exists).ToList();
+            string input = images.FirstOrDefault() ?? "";
             string prompt = TB_Prompt.Text.Trim();
             var data = new Dictionary<string, object>
             {
@@ -55,9 +62,9 @@ namespace AIDesktopTools.Modules.Components
                 ["quality"] = moreDetail.GetGptImage2Quality(),
                 ["aspect_ratio"] = (CB_AspectRatio.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? "auto"
             };
-            if (input.Length > 0)
+            if (images.Count > 0)
             {
-                data["_FILE_"] = new Dictionary<string, object> { ["input_image"] = input };
+                data["_FILE_"] = images.Select((path, i) => (path, i)).ToDictionary(p => $"input_image[{p.i}]", p => (object)p.path);
             }
             moreDetail.C_MD_MoreDetail.SetSingleResultMode(true, input);
             moreDetail.C_MD_MoreDetail.startProgressTimer(360);
@@ -143,6 +150,7 @@ namespace AIDesktopTools.Modules.Components
             if (!isShow)
             {
                 selected_upfile = "";
+                selectedImageFiles.Clear();
             }
             Img_UploadPreview.Source = isShow ? ImageUtils.getImageSource(selected_upfile) : null;
             Img_UploadPreview.Visibility = isShow ? Visibility.Visible : Visibility.Hidden;
@@ -152,7 +160,16 @@ namespace AIDesktopTools.Modules.Components
 
         private void setImage(string img_file)
         {
-            selected_upfile = img_file;
+            SetSkillInputImages(new[] { img_file });
+        }
+
+        /// <summary>
+        /// The skills composer's images: existing files, up to four; the first is previewed.
+        /// </summary>
+        public void SetSkillInputImages(IEnumerable<string> imagePaths)
+        {
+            selectedImageFiles = imagePaths.Where(File.Exists).Distinct(System.StringComparer.OrdinalIgnoreCase).Take(MAX_IMAGES).ToList();
+            selected_upfile = selectedImageFiles.FirstOrDefault() ?? "";
             showUploadPreview();
         }
 
