@@ -14,10 +14,11 @@ namespace HostBridgeStandIn
     /// </summary>
     public sealed class HostStandIn : IDisposable
     {
-        private static readonly string[] Commands = { "get_capabilities", "get_scene_info", "get_object_info", "create_box" };
+        private static readonly string[] Commands = { "get_capabilities", "get_scene_info", "get_object_info", "get_selection", "create_box" };
         private readonly TcpListener _listener;
         private readonly bool _jsonRpcLines;
         private readonly List<JsonObject> _objects = new List<JsonObject>();
+        private List<JsonObject> _selection = new List<JsonObject>();
 
         public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
 
@@ -49,8 +50,13 @@ namespace HostBridgeStandIn
                     case "get_scene_info":
                         return new JsonObject { ["object_count"] = _objects.Count, ["objects"] = new JsonArray(_objects.Select(o => o.DeepClone()).ToArray()) };
                     case "get_object_info":
-                        return _objects.FirstOrDefault(o => o["name"].ToString() == args["name"]?.ToString())?.DeepClone()
+                        var named = _objects.FirstOrDefault(o => o["name"].ToString() == args["name"]?.ToString())
                             ?? throw new InvalidOperationException("Object not found: " + args["name"]);
+                        _selection = new List<JsonObject> { named };
+                        return named.DeepClone();
+                    case "get_selection":
+                        // The objects last created or named.
+                        return new JsonObject { ["count"] = _selection.Count, ["entities"] = new JsonArray(_selection.Select(o => o.DeepClone()).ToArray()) };
                     case "create_box":
                         var box = new JsonObject
                         {
@@ -59,6 +65,7 @@ namespace HostBridgeStandIn
                             ["dimensions"] = args["dimensions"]?.DeepClone() ?? new JsonArray(1, 1, 1)
                         };
                         _objects.Add(box);
+                        _selection = new List<JsonObject> { box };
                         return box.DeepClone();
                     default:
                         throw new InvalidOperationException("Unknown command type: " + command);

@@ -22,7 +22,7 @@ public static class StandIn
         public string Account, Password, Token = "";
         public int Credits;
         public bool SignedToday;
-        public readonly List<JsonObject> Consumed = new(), Saved = new();
+        public readonly List<JsonObject> Consumed = new(), Saved = new(), Models = new();
     }
 
     private sealed class Job
@@ -30,13 +30,16 @@ public static class StandIn
         public string Id, Path, Prompt, Boxes, Error;
         public byte[] Input;
         public int Polls;
-        public bool Canceled;
+        public bool Canceled, Recorded;
+        public User Owner;
     }
 
     private static readonly ConcurrentDictionary<string, User> users = new();
     private static readonly ConcurrentDictionary<string, Job> jobs = new();
     private static readonly ConcurrentDictionary<string, byte[]> files = new();
     private static readonly ConcurrentDictionary<string, TaskCompletionSource<string>> toolResults = new();
+    // The stand-in's own lists (home cards, notices, materials and their files) and the API name of each 3D path.
+    private static readonly JsonNode Data = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "StandInData.json")));
 
     public static async Task Main(string[] args)
     {
@@ -169,8 +172,17 @@ public static class StandIn
         {
             return Ok(new JsonObject { ["recharge_option"] = "[]", ["aichat_models"] = "[]", ["update_info"] = "{}", ["contact_email"] = "", ["api_cost"] = "{}" });
         }
-        if (path.EndsWith("/exe_navs")) return Ok(new JsonArray());
-        if (path.EndsWith("/get_notices") || path.EndsWith("/get_matlibs")) return Ok(new JsonArray());
+        string lang = F("lang") == "en" ? "en" : "zh-cn";
+        if (path.EndsWith("/exe_navs")) return Ok(Listed("exe_navs", lang, baseUrl, e => true));
+        if (path.EndsWith("/get_notices")) return Ok(Listed("notices", lang, baseUrl, e => true));
+        if (path.EndsWith("/get_matlibs")) return Ok(Listed("matlibs", lang, baseUrl, e => e["tag"].ToString() == F("tag")));
+        if (path.StartsWith("/standin/matlibs/"))
+        {
+            // A material's file as the data holds it; its thumbnail ("<file>.bmp") is a grey picture of the file.
+            string name = path.Substring(17), text = Data["files"][name]?.ToString(), pictured = Data["files"][Path.GetFileNameWithoutExtension(name)]?.ToString();
+            return text != null ? Results.Bytes(Encoding.UTF8.GetBytes(text), "application/octet-stream")
+                : pictured != null && name.EndsWith(".bmp") ? Results.Bytes(Image(null, pictured), "image/bmp") : Results.NotFound();
+        }
 
         if (token != null && token != "" && user == null) return Fail("INVALID_TOKEN");
         bool isJob = !path.StartsWith("/api/apptools/") && !path.StartsWith("/api/sketchupaccount/");
@@ -189,7 +201,7 @@ public static class StandIn
         {
             // A field naming an earlier upload (by its id) makes that upload the input.
             byte[] input = upload ?? form.Values.Select(v => jobs.GetValueOrDefault(v)?.Input).FirstOrDefault(b => b != null);
-            var job = new Job { Id = Guid.NewGuid().ToString("N"), Path = path, Prompt = F("prompt"), Boxes = F("box_prompts"), Input = input };
+            var job = new Job { Id = Guid.NewGuid().ToString("N"), Path = path, Prompt = F("prompt"), Boxes = F("box_prompts"), Input = input, Owner = user };
             if ((input == null || input.Length == 0) && job.Prompt == "") job.Error = "未收到输入图片或提示词";
             else
             {
@@ -230,18 +242,33 @@ public static class StandIn
         }
         if (path.EndsWith("/save_webai"))
         {
-            var record = new JsonObject { ["id"] = user.Saved.Count + 1, ["task_id"] = F("task_id"), ["api_type"] = F("gen_type"), ["img_url"] = F("img_url"), ["result_url"] = F("img_url"), ["input_img"] = F("img_url"), ["prompt"] = F("prompt"), ["add_time"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds() };
-            user.Saved.Insert(0, record);
+            // What the program sent under its own names (img_url, task_id, gen_type, prompt), the address also
+            // under the name the video list reads.
+            var record = new JsonObject(form.Where(kv => kv.Key != "token").Select(kv => KeyValuePair.Create(kv.Key, (JsonNode)kv.Value)));
+            record["output_url"] = F("img_url");
+            record["add_time"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            lock (user)
+            {
+                record["id"] = user.Saved.Count + 1;
+                user.Saved.Insert(0, record);
+            }
             return Ok(new JsonObject { ["id"] = record["id"].GetValue<int>() });
         }
         if (path.EndsWith("_logs"))
         {
-            string kind = path.Contains("video") ? "video" : path.Contains("model") ? "model" : "";
-            return Ok(new JsonArray(user.Saved.Where(r => r["api_type"].ToString().ToLowerInvariant().Contains(kind)).Select(r => (JsonNode)r.DeepClone()).ToArray()));
+            // 3D jobs for the model list, videos (by their gen_type) for the video list, all saved records
+            // for the others; 30 a page.
+            int page = Math.Max(1, int.TryParse(F("page"), out var p) ? p : 1);
+            lock (user)
+            {
+                var records = path.EndsWith("/get_model_logs") ? user.Models
+                    : user.Saved.Where(r => !path.EndsWith("/get_video_logs") || r["gen_type"]?.ToString().Contains("video", StringComparison.OrdinalIgnoreCase) == true);
+                return Ok(new JsonArray(records.Skip((page - 1) * 30).Take(30).Select(r => r.DeepClone()).ToArray()));
+            }
         }
         if (path.EndsWith("/get_model_url"))
         {
-            var record = user.Saved.FirstOrDefault(r => r["id"].ToString() == F("id"));
+            var record = user.Models.FirstOrDefault(r => r["id"].ToString() == F("id"));
             return record == null ? Fail("记录不存在") : Ok(record.DeepClone());
         }
         if (path.EndsWith("/upload_presign"))
@@ -319,6 +346,21 @@ public static class StandIn
             files[job.Id + ".glb"] = Glb(w / (double)Math.Max(w, h), h / (double)Math.Max(w, h));
             msg["status"] = "succeeded";
             msg["glb_url"] = baseUrl + "/standin/files/" + job.Id + ".glb";
+            // The finished job goes into its user's model history once, under the program's name for its API.
+            lock (job.Owner)
+            {
+                if (!job.Recorded)
+                {
+                    job.Recorded = true;
+                    files[job.Id + "_input"] = job.Input;
+                    string api = Data["model_api_types"].AsObject().FirstOrDefault(t => job.Path.EndsWith(t.Key)).Value?.ToString();
+                    job.Owner.Models.Insert(0, new JsonObject
+                    {
+                        ["id"] = job.Owner.Models.Count + 1, ["task_id"] = job.Id, ["api_type"] = api, ["result_url"] = msg["glb_url"].ToString(),
+                        ["input_img"] = baseUrl + "/standin/files/" + job.Id + "_input", ["add_time"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds()
+                    });
+                }
+            }
             if (job.Path.Contains("multiobjects"))
             {
                 msg["model_glb"] = new JsonObject { ["url"] = msg["glb_url"].ToString() };
@@ -445,6 +487,15 @@ public static class StandIn
         g.Write(gltf.Length); g.Write(0x4E4F534A); g.Write(Encoding.ASCII.GetBytes(gltf));
         g.Write(168); g.Write(0x004E4942); g.Write(bin.ToArray());
         return glb.ToArray();
+    }
+
+    /// <summary>
+    /// A list from the stand-in's data: each text given per language in the one asked for, each address on this server.
+    /// </summary>
+    private static JsonArray Listed(string name, string lang, string baseUrl, Func<JsonNode, bool> keep)
+    {
+        return new JsonArray(Data[name].AsArray().Where(keep).Select(e => (JsonNode)new JsonObject(e.AsObject().Select(f => KeyValuePair.Create(f.Key,
+            f.Value is JsonObject text ? text[lang].DeepClone() : f.Value.ToString().StartsWith("/standin/") ? JsonValue.Create(baseUrl + f.Value) : f.Value.DeepClone())))).ToArray());
     }
 
     private static IResult Json(JsonNode node) => Results.Text(node.ToJsonString(), "application/json");

@@ -113,7 +113,9 @@ public class AgentBridgeTests
     [Fact]
     public async Task SketchUpClientSpeaksLineJsonRpc()
     {
-        using var host = new HostStandIn(0, jsonRpcLines: true);
+        // On the plugin's port, where the program's own check finds it and its required tools.
+        using var host = new HostStandIn(SketchUpMcpInstaller.DefaultMcpPort, jsonRpcLines: true);
+        Assert.Equal((true, ""), SketchUpMcpInstaller.CheckAddonServerCompatibility());
         var client = new SketchUpBridgeClient(host.Port);
         Assert.Contains("DesignToolbox SketchUp MCP", (await client.HelloAsync(CancellationToken.None))["result"]["plugin"].ToString());
         await client.CallToolAsync("create_box", new JObject { ["name"] = "Wall" }, CancellationToken.None);

@@ -86,6 +86,19 @@ public class ServerTests
     }
 
     [Fact]
+    public async Task SavedVideoIsListedAsAVideo()
+    {
+        await SignIn(0);
+        // As the image-to-video panel saves its result; the address has no video extension.
+        string url = BaseUrl + "/standin/files/" + Guid.NewGuid().ToString("N");
+        var saved = new Dictionary<string, string> { ["img_url"] = url, ["task_id"] = "t", ["gen_type"] = "ReplicateImg2VideoAPI", ["prompt"] = "p" };
+        Assert.False((await Call(cb => new ServerAPI().save_webai(saved, cb))).IsError());
+        var record = (await Call(cb => new ServerAPI().get_sync_logs(1, cb))).GetArray("msg")[0];
+        Assert.True(CloudHistoryClassifier.IsVideoRecord(record["img_url"].ToString(), record["gen_type"]?.ToString()));
+        Assert.Equal(url, (await Call(cb => new ServerAPI().get_video_logs(1, cb))).GetArray("msg")[0]["output_url"].ToString());
+    }
+
+    [Fact]
     public async Task DescriptionStreamIsBroadcastUntilItsEndFlag()
     {
         await SignIn(StandIn.JobCost);

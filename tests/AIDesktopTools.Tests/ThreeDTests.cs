@@ -171,6 +171,14 @@ public class ThreeDTests
             Assert.Same(job.Result, noticed.Last());
         }
 
+        // The history page's 3D tab lists each finished job as the mode that made it; its record gives the model.
+        var logged = (await Call(cb => new ServerAPI().get_model_logs(1, cb))).GetArray("msg").Take(runs.Length).Reverse().ToList();
+        Assert.Equal(runs.Select(r => ThreeDModeRegistry.FindByModeId(r.Mode).HistoryModelType), logged.Select(r => CloudHistoryClassifier.MapModelApiType(r["api_type"].ToString())));
+        var record = await Call(cb => new ServerAPI().get_model_url(logged[0]["id"].Value<long>(), cb));
+        string cloudModel = Path.Combine(Root, "cloud.glb");
+        Assert.False((await Call(cb => new ServerAPI().download(record.GetString("msg.result_url"), cloudModel, cb))).IsError());
+        Assert.Equal(new[] { "standin" }, ReadGlb(cloudModel).Names);
+
         var assembly = noticed.Last().ViewerPayload;
         Assert.Equal(ThreeDViewerPayloadKind.MultiObjectAssembly, assembly.Kind);
         var part = Assert.Single(assembly.Parts);
