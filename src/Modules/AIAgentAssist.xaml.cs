@@ -133,7 +133,7 @@ namespace AIDesktopTools.Modules
         /// <summary>
         /// Builds the skills anew from the settings; the old ones are shut down first. Each enabled
         /// design program joins as a skill: SketchUp through its native bridge, the others as MCP
-        /// servers.
+        /// servers (Rhino's active backend while Rhino is on, each entry configured on a copy).
         /// </summary>
         public void ResetSkillManager()
         {
@@ -146,15 +146,22 @@ namespace AIDesktopTools.Modules
             skillManager.Register(new PdfSkill());
             skillManager.Register(new TextFileSkill());
             skillManager.Register(new WebSearchSkill());
+            McpServerConfig rhino = RhinoMcpBackends.GetActiveServer(agentConfig);
+            if (rhino != null)
+            {
+                skillManager.Register(new McpSkill(rhino));
+            }
             foreach (McpServerConfig server in agentConfig?.McpServers ?? new List<McpServerConfig>())
             {
                 if (!server.Enabled || string.Equals(server.Id, "powerpoint", StringComparison.OrdinalIgnoreCase))
                 {
                     continue;
                 }
+                McpServerConfig entry = JsonConvert.DeserializeObject<McpServerConfig>(JsonConvert.SerializeObject(server));
+                BlenderAddonInstaller.ConfigureBlenderMcpServer(entry);
                 skillManager.Register(string.Equals(server.Id, "sketchup", StringComparison.OrdinalIgnoreCase)
                     ? new NativeBridgeSkill(new SketchUpNativeBridge(), server.Name)
-                    : (ISkill)new McpSkill(server));
+                    : (ISkill)new McpSkill(entry));
             }
             skillManager.LoadConfig(agentConfig?.Skills);
         }

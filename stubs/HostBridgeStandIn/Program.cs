@@ -13,7 +13,8 @@ namespace HostBridgeStandIn
     {
         public static async Task Main()
         {
-            int port = int.Parse(Environment.GetEnvironmentVariable("BLENDER_PORT") ?? "17654");
+            // Unset, it looks where the add-on used to listen (BlenderAddonInstaller.LegacyMcpPort), not on today's add-on port.
+            int port = int.Parse(Environment.GetEnvironmentVariable("BLENDER_PORT") ?? "9876");
             var schema = JsonDocument.Parse("{\"type\":\"object\"}").RootElement;
             var options = new McpServerOptions
             {

@@ -92,14 +92,12 @@ public class AgentBridgeTests
     [Fact]
     public async Task McpToolCallReachesTheHostAddon()
     {
-        using var host = new HostStandIn(0);
+        // The Blender entry as the agent configures it points the MCP server at the add-on's port.
+        using var host = new HostStandIn(BlenderAddonInstaller.DefaultMcpPort);
+        var blender = new McpServerConfig { Id = "blender", Name = "Blender", Command = "dotnet", Args = new[] { Path.Combine(AppContext.BaseDirectory, "HostBridgeStandIn.dll") } };
+        BlenderAddonInstaller.ConfigureBlenderMcpServer(blender);
         var skills = new SkillManager();
-        skills.Register(new McpSkill(new McpServerConfig
-        {
-            Id = "blender", Name = "Blender", Command = "dotnet",
-            Args = new[] { Path.Combine(AppContext.BaseDirectory, "HostBridgeStandIn.dll") },
-            Env = new Dictionary<string, string> { ["BLENDER_PORT"] = host.Port.ToString() }
-        }));
+        skills.Register(new McpSkill(blender));
         Assert.Empty(await skills.InitializeEnabledSkillsAsync(CancellationToken.None));
         var router = new ToolRouter();
         skills.RegisterEnabledTools(router);
@@ -107,6 +105,29 @@ public class AgentBridgeTests
         var scene = JObject.Parse(await router.InvokeAsync("get_scene_info", "{}"));
         Assert.Equal("Cube", scene["objects"][0]["name"].ToString());
         Assert.Equal("错误: Object not found: Lamp", await router.InvokeAsync("get_object_info", "{\"name\":\"Lamp\"}"));
+        skills.Dispose();
+    }
+
+    [Fact]
+    public async Task RhinoJoinsAsItsActiveBackendWhileSwitchedOn()
+    {
+        var config = AgentConfig.CreateDefault();
+        config.ActiveRhinoBackendId = RhinoMcpBackends.Legacy;
+        Assert.Null(RhinoMcpBackends.GetActiveServer(config));
+        config.RhinoMcpEnabled = true;
+        // Rhino's add-on is the host stand-in; the MCP stand-in in place of rhino_mcp.server finds it through BLENDER_PORT.
+        using var host = new HostStandIn(0);
+        var stored = config.McpServers.First(s => s.Id == RhinoMcpBackends.Legacy);
+        stored.Command = "dotnet";
+        stored.Args = new[] { Path.Combine(AppContext.BaseDirectory, "HostBridgeStandIn.dll") };
+        stored.Env = new Dictionary<string, string> { ["BLENDER_PORT"] = host.Port.ToString() };
+        var skills = new SkillManager();
+        skills.Register(new McpSkill(RhinoMcpBackends.GetActiveServer(config)));
+        Assert.Empty(await skills.InitializeSkillAsync("rhino_legacy", CancellationToken.None));
+        var router = new ToolRouter();
+        skills.RegisterEnabledTools(router);
+        await router.InvokeAsync("create_box", "{\"name\":\"Wall\"}");
+        Assert.Equal("Wall", host.Run("get_object_info", new System.Text.Json.Nodes.JsonObject { ["name"] = "Wall" })["name"].ToString());
         skills.Dispose();
     }
 
