@@ -89,8 +89,10 @@ namespace AIDesktopTools.Modules
             if (isHostedInSkills)
             {
                 // Skills-hosted mode keeps its own panel instance, separate from the components
-                // cache, so the main layout's C_WR_MainPanel is never reused inside the host.
+                // cache, so the main layout's C_WR_MainPanel is never reused inside the host; it
+                // becomes the current component, so Run no longer goes to an earlier cloud panel.
                 panel = GetOrCreateHostedWindowCaptureParameterPanel();
+                CurrentComponent = panel;
             }
             else
             {
@@ -399,6 +401,14 @@ namespace AIDesktopTools.Modules
             if (IsText2ImageMode())
             {
                 SubmitText2ImageTask();
+                return;
+            }
+
+            // The window-capture skill renders the capture as the capture panel chooses: in the
+            // cloud, or on the user's connected ComfyUI; else the SD web UI's path below runs.
+            if (selectedModelType == "windowcap" && C_WR_Windows != null && (C_WR_Windows.isCloudAPI || C_WR_Windows.isLocalConnected))
+            {
+                triggerWindowRenderGenerate();
                 return;
             }
 

@@ -235,6 +235,10 @@ namespace AIDesktopTools.Modules {
         /// A null panel shows the function list; otherwise the panel is shown as a detail page.
         /// </summary>
         private void ShowRenderLeft(UIElement panel) {
+            // Inside skills the SD web UI's connection panel shows above the window capture panel.
+            if (isHostedInSkills && panel is BootSDWebUI && hostedWindowCaptureParameterPanel != null) {
+                hostedWindowCaptureParameterPanel.CC_Connect.Content = panel;
+            }
             if (mainWindow == null || isHostedInSkills) {
                 return;
             }

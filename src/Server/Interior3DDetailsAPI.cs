@@ -181,6 +181,7 @@ namespace AIDesktopTools.Server
                         Thread.Sleep(3000);
                         Query(id, responseEvent);
                     }, "Interior3DDetails");
+                    return;
                 }
                 else if (status.Equals("processing"))
                 {
@@ -190,6 +191,7 @@ namespace AIDesktopTools.Server
                         Thread.Sleep(3000);
                         Query(id, responseEvent);
                     }, "Interior3DDetails");
+                    return;
                 }
                 else if (status.Equals("failed"))
                 {

@@ -45,15 +45,20 @@ public class RenderTests
         Assert.Equal(capture.Skip(54).Select(b => (byte)~b), File.ReadAllBytes(saved).Skip(54));
     }
 
-    [Fact]
-    public async Task LocalComfyUIWorkflowIsQueuedPolledAndDownloaded()
+    [Theory]
+    [InlineData("designtoolbox_wo_ref_fast.json", "75:74")]
+    [InlineData("designtoolbox_w_ref.json", "92:74")]
+    public async Task ShippedComfyUIWorkflowIsQueuedPolledAndDownloaded(string file, string promptNode)
     {
         var comfy = new ComfyUILocalAPI(BaseUrl + "/");
         Assert.True(comfy.IsServerRunning());
         Assert.False(new ComfyUILocalAPI("http://127.0.0.1:9").IsServerRunning());
 
+        // The workflow as the build puts it beside the program, with the prompt where the window render writes it.
         string prompt = "white model, warm light";
-        var workflow = new JObject { ["75:74"] = new JObject { ["inputs"] = new JObject { ["text"] = prompt } } };
+        var workflow = JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "localrender", file)));
+        Assert.NotNull(workflow["76"]["inputs"]["image"]);
+        workflow[promptNode]["inputs"]["text"] = prompt;
         // The public calls hand their answer to the UI thread; the work they run is called here.
         string promptId = (await comfy.QueuePromptAsync(workflow.ToString())).GetString("prompt_id");
         var history = await comfy.PollHistoryAsync(promptId, 10);
@@ -61,11 +66,26 @@ public class RenderTests
         string saved = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "comfyui.bmp");
         var download = await comfy.DownloadImageAsync(image["filename"].ToString(), image["subfolder"].ToString(), image["type"].ToString(), saved);
         Assert.Equal(saved, download.RawData);
-        // With no image in node "76", the stand-in draws the prompt's bytes as grey pixels.
+        // With no upload under node "76"'s name, the stand-in draws the prompt's bytes as grey pixels.
         Assert.Equal((byte)prompt[0], File.ReadAllBytes(saved)[54]);
 
         var unknown = await comfy.PollHistoryAsync("unknown", 2);
         Assert.Equal("Polling timeout after 2s", unknown.ErrorInfo);
+    }
+
+    [Fact]
+    public async Task RoomRenderPollCallsBackOnceWithTheFinalAnswer()
+    {
+        await StandInSession.SignIn(BaseUrl, Account, Password, StandIn.JobCost);
+        var api = new Interior3DDetailsAPI();
+        var form = new Dictionary<string, object> { { "prompt", "a warm living room" }, { "mode", Interior3DDetailsAPI.MODE_FLUX_20 }, { "example_type", CloudExampleMaps.Render3DDetailed } };
+        string id = (await StandInSession.Call(cb => api.Predictions(form, cb))).GetString("msg.id");
+
+        // The stand-in answers "processing" first: the panel takes the first callback as the end of the job.
+        int callbacks = 0;
+        var answer = await StandInSession.Call(cb => api.Query(id, resp => { Interlocked.Increment(ref callbacks); cb(resp); }));
+        Assert.Equal("succeeded", answer.GetString("msg.status"));
+        Assert.Equal(1, callbacks);
     }
 
     [Fact]
