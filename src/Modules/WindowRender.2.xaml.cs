@@ -89,9 +89,9 @@ namespace AIDesktopTools.Modules
             if (isHostedInSkills)
             {
                 // Skills-hosted mode keeps its own panel instance, separate from the components
-                // cache, so the main layout's C_WR_MainPanel is never reused inside the host; it
-                // becomes the current component, so Run no longer goes to an earlier cloud panel.
+                // cache, so the main layout's C_WR_MainPanel is never reused inside the host.
                 panel = GetOrCreateHostedWindowCaptureParameterPanel();
+                // It becomes the current component, so Run no longer goes to an earlier cloud panel.
                 CurrentComponent = panel;
             }
             else
