@@ -166,13 +166,18 @@ namespace AIDesktopTools.Modules
             skillManager.LoadConfig(agentConfig?.Skills);
         }
 
+        /// <summary>
+        /// A reconnect forgets the remembered failed connects, so a design program started after this one is reached.
+        /// </summary>
         public Task<List<string>> ReconnectSkillAsync(string skillId)
         {
+            skillManager.ResetFailedConnections();
             return skillManager.InitializeSkillAsync(skillId, CancellationToken.None);
         }
 
         public Task<List<string>> ReconnectSkillsAsync()
         {
+            skillManager.ResetFailedConnections();
             return skillManager.InitializeEnabledSkillsAsync(CancellationToken.None);
         }
 

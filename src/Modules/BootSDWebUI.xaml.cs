@@ -46,6 +46,8 @@ namespace AIDesktopTools.Modules
             Config.save();
             mainWindow.sdWebUIServer?.StopWorker();
             mainWindow.sdWebUIServer = new SDWebUIServer(Config.get().SDWebUIAddress);
+            // The window render's settings panel asks for the ControlNet lists once the web UI answers.
+            mainWindow.sdWebUIServer.Connected += () => mainWindow.M_WindowRender?.C_WR_MainPanel?.LoadControlNetLists();
             mainWindow.sdWebUIServer.StartServer(Config.get().SDWebUILaunchFile);
         }
     }

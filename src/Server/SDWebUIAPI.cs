@@ -11,15 +11,24 @@ namespace AIDesktopTools.Server
     /// <summary>
     /// Client for the user's own SD web UI (its /sdapi/v1 API, at the SDWebUIAddress setting). The
     /// first txt2Img for a data_id starts the job; once query_txt2Img answers "ready", txt2Img for
-    /// that data_id hands back the image. Callbacks run on the UI thread.
+    /// that data_id hands back the image. Callbacks run on the thread that made this client (in the
+    /// program, the UI thread), though the window render calls it from its worker thread.
     /// </summary>
     public class SDWebUIAPI
     {
         private static int lastDataId = 0;
         private readonly HttpUtils httpUtils;
         private readonly Dictionary<int, ResponseData> results = new Dictionary<int, ResponseData>();
+        private readonly SynchronizationContext context = SynchronizationContext.Current;
 
-        public SDWebUIAPI(MainWindow mainWindow)
+        public SDWebUIAPI(MainWindow mainWindow) : this()
+        {
+        }
+
+        /// <summary>
+        /// The client needs nothing of the main window: the web UI's address comes from the settings.
+        /// </summary>
+        public SDWebUIAPI()
         {
             httpUtils = new HttpUtils(Config.get().SDWebUIAddress);
         }
@@ -76,7 +85,7 @@ namespace AIDesktopTools.Server
                         results[data.data_id] = resp;
                     }
                 });
-                SysUtils.RunOnMain(() => callback(reply));
+                OnMain(() => callback(reply));
                 return;
             }
             string image = done.isError ? null : done.GetString("images.0");
@@ -90,7 +99,7 @@ namespace AIDesktopTools.Server
                     Msg = new MemoryStream(Convert.FromBase64String(image))
                 });
             }
-            SysUtils.RunOnMain(() => callback(reply));
+            OnMain(() => callback(reply));
         }
 
         /// <summary>
@@ -112,7 +121,7 @@ namespace AIDesktopTools.Server
                 ready = results.TryGetValue(dataId, out ResponseData done) && done != null;
             }
             SDWebUIAPIData reply = new SDWebUIAPIData { data_id = dataId, data = ready ? "ready" : "running" };
-            SysUtils.RunOnMain(() => callback(reply));
+            OnMain(() => callback(reply));
         }
 
         public void interrupt(Action<SDWebUIAPIData> callback)
@@ -126,7 +135,7 @@ namespace AIDesktopTools.Server
             {
                 SDWebUIAPIData reply = new SDWebUIAPIData { data = resp.RawData ?? "" };
                 reply.SetError(resp.isError);
-                SysUtils.RunOnMain(() => callback(reply));
+                OnMain(() => callback(reply));
             };
             if (body == null)
             {
@@ -135,6 +144,18 @@ namespace AIDesktopTools.Server
             else
             {
                 httpUtils.PostJson(path, body, handle);
+            }
+        }
+
+        private void OnMain(Action action)
+        {
+            if (context != null)
+            {
+                context.Post(_ => action(), null);
+            }
+            else
+            {
+                action();
             }
         }
     }

@@ -1,3 +1,4 @@
+using System;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
@@ -12,6 +13,8 @@ namespace AIDesktopTools.Server
     public class SDWebUIServer
     {
         public bool isConnected = false;
+        /// <summary>Raised on the worker's thread when the web UI first answers, and again after it was lost.</summary>
+        public event Action Connected;
         public readonly string baseUrl;
         private Process process;
         private volatile bool isWorkerExit;
@@ -36,7 +39,15 @@ namespace AIDesktopTools.Server
             {
                 while (!isWorkerExit)
                 {
-                    http.Get("/sdapi/v1/progress", resp => isConnected = !resp.isError);
+                    http.Get("/sdapi/v1/progress", resp =>
+                    {
+                        bool wasConnected = isConnected;
+                        isConnected = !resp.isError;
+                        if (isConnected && !wasConnected)
+                        {
+                            Connected?.Invoke();
+                        }
+                    });
                     Thread.Sleep(2000);
                 }
             }) { IsBackground = true }.Start();

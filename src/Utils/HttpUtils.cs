@@ -70,9 +70,13 @@ namespace AIDesktopTools.Utils
             cancelSource = new CancellationTokenSource();
         }
 
+        /// <summary>
+        /// One of the program's own hosts, or the ServerHostOverride's host that stands in for them.
+        /// </summary>
         private bool IsOwnHost(string path)
         {
-            return Uri.TryCreate(isHttpUrl(path) ? path : apiBase, UriKind.Absolute, out Uri uri) && OwnHosts.Contains(uri.Host);
+            return Uri.TryCreate(isHttpUrl(path) ? path : apiBase, UriKind.Absolute, out Uri uri)
+                && (OwnHosts.Contains(uri.Host) || Uri.TryCreate(Config.get().ServerHostOverride, UriKind.Absolute, out Uri own) && own.Authority == uri.Authority);
         }
 
         /// <summary>

@@ -21,7 +21,7 @@ public static class StandIn
     {
         public string Account, Password, Token = "";
         public int Credits;
-        public bool SignedToday;
+        public DateTime SignedOn;
         public readonly List<JsonObject> Consumed = new(), Saved = new(), Models = new();
     }
 
@@ -38,6 +38,8 @@ public static class StandIn
     private static readonly ConcurrentDictionary<string, Job> jobs = new();
     private static readonly ConcurrentDictionary<string, byte[]> files = new();
     private static readonly ConcurrentDictionary<string, TaskCompletionSource<string>> toolResults = new();
+    // The id of each ComfyUI prompt's SaveImage node, under which its history lists the output.
+    private static readonly ConcurrentDictionary<string, string> comfySaveNodes = new();
     // The stand-in's own lists (home cards, notices, materials and their files) and the API name of each 3D path.
     private static readonly JsonNode Data = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "StandInData.json")));
 
@@ -62,6 +64,8 @@ public static class StandIn
 
     /// <summary>Test-only: this many next job polls answer 503.</summary>
     public static int QueryOutages;
+
+    private static int sdRunning;
 
     private static WebApplication Build(string[] args)
     {
@@ -127,8 +131,30 @@ public static class StandIn
             if (user == null) return Results.StatusCode(401);
             return await AgentChat(ctx, JsonNode.Parse(await new StreamReader(req.Body).ReadToEndAsync()));
         }
+        // The user's own SD web UI: progress is 1 once no txt2img is running, and txt2img answers the
+        // ControlNet unit's input image computed as the jobs compute theirs, else a grey picture of its size.
+        if (path == "/sdapi/v1/progress") return Json(new JsonObject { ["progress"] = Volatile.Read(ref sdRunning) > 0 ? 0.5 : 1.0 });
+        if (path == "/sdapi/v1/interrupt") return Json(new JsonObject());
+        if (path == "/controlnet/module_list") return Json(new JsonObject { ["module_list"] = new JsonArray("canny") });
+        if (path == "/controlnet/model_list") return Json(new JsonObject { ["model_list"] = new JsonArray("control_standin_canny") });
+        if (path == "/sdapi/v1/txt2img")
+        {
+            Interlocked.Increment(ref sdRunning);
+            try
+            {
+                var body = JsonNode.Parse(await new StreamReader(req.Body).ReadToEndAsync());
+                string capture = body?["alwayson_scripts"]?["controlnet"]?["args"]?[0]?["input_image"]?.ToString();
+                int Side(string key) => int.TryParse(body?[key]?.ToString(), out int v) && v > 0 ? v : 512;
+                byte[] image = capture != null ? Image(Convert.FromBase64String(capture), "") : Bmp(Side("width"), Side("height"), Enumerable.Repeat((byte)128, Side("width") * Side("height")).ToArray());
+                return Json(new JsonObject { ["images"] = new JsonArray(Convert.ToBase64String(image)), ["parameters"] = new JsonObject(), ["info"] = "" });
+            }
+            finally
+            {
+                Interlocked.Decrement(ref sdRunning);
+            }
+        }
         // The user's own ComfyUI: an upload is kept by its name, a prompt runs at once on the image
-        // its node "76" names (or on its prompt text), and its history lists the output under node "9".
+        // its node "76" names (or on its prompt text), and its history lists the output under its SaveImage node.
         if (path == "/system_stats") return Json(new JsonObject());
         if (path == "/upload/image")
         {
@@ -142,6 +168,7 @@ public static class StandIn
             string image = nodes?["76"]?["inputs"]?["image"]?.ToString() ?? "";
             string text = nodes?.Select(n => n.Value?["inputs"]?["text"]?.ToString()).FirstOrDefault(t => t != null) ?? "";
             string id = Guid.NewGuid().ToString("N");
+            comfySaveNodes[id] = nodes?.FirstOrDefault(n => n.Value?["class_type"]?.ToString() == "SaveImage").Key ?? "9";
             files["comfy_" + id + ".bmp"] = Image(files.GetValueOrDefault("comfy_" + image), text);
             return Json(new JsonObject { ["prompt_id"] = id, ["number"] = 0 });
         }
@@ -149,7 +176,7 @@ public static class StandIn
         {
             string id = path.Substring(9);
             var output = new JsonObject { ["images"] = new JsonArray(new JsonObject { ["filename"] = id + ".bmp", ["subfolder"] = "", ["type"] = "output" }) };
-            var entry = new JsonObject { ["status"] = new JsonObject { ["completed"] = true, ["status_str"] = "success" }, ["outputs"] = new JsonObject { ["9"] = output } };
+            var entry = new JsonObject { ["status"] = new JsonObject { ["completed"] = true, ["status_str"] = "success" }, ["outputs"] = new JsonObject { [comfySaveNodes.GetValueOrDefault(id, "9")] = output } };
             return Json(files.ContainsKey("comfy_" + id + ".bmp") ? new JsonObject { [id] = entry } : new JsonObject());
         }
         if (path == "/view") return files.TryGetValue("comfy_" + F("filename"), out var view) ? Results.Bytes(view, "image/bmp") : Results.NotFound();
@@ -224,14 +251,25 @@ public static class StandIn
         }
         if (path.EndsWith("/get_uinfo") || path.EndsWith("/get_score") || path.EndsWith("/sign_score"))
         {
-            user.SignedToday |= path.EndsWith("/sign_score");
-            var signs = new JsonObject();
+            // Each weekday (1 = Monday) has its score in the data; signing the day adds it to the credits, once.
             int today = ((int)DateTime.Now.DayOfWeek + 6) % 7 + 1;
-            for (int d = 1; d <= 7; d++) signs[d.ToString()] = new JsonObject { ["is_signed"] = d == today && user.SignedToday ? 1 : 0, ["score"] = 0 };
+            bool signing = path.EndsWith("/sign_score");
+            lock (user)
+            {
+                if (signing && user.SignedOn == DateTime.Today) return Fail("今天已经签到过了");
+                if (signing)
+                {
+                    user.SignedOn = DateTime.Today;
+                    user.Credits += (int)Data["sign_scores"][today - 1];
+                }
+            }
+            bool signed = user.SignedOn == DateTime.Today;
+            var signs = new JsonObject();
+            for (int d = 1; d <= 7; d++) signs[d.ToString()] = new JsonObject { ["is_signed"] = d == today && signed ? 1 : 0, ["score"] = (int)Data["sign_scores"][d - 1] };
             return Ok(new JsonObject
             {
                 ["nickname"] = user.Account, ["avatar"] = "", ["score"] = user.Credits, ["sign_scores"] = signs.ToJsonString(),
-                ["con_sign_days"] = user.SignedToday ? 1 : 0, ["msg"] = user.SignedToday ? "签到成功" : ""
+                ["con_sign_days"] = signed ? 1 : 0, ["msg"] = signing ? "签到成功" : ""
             });
         }
         if (path.EndsWith("/scoredetails/get_list"))
@@ -380,9 +418,9 @@ public static class StandIn
         }
         else if (done)
         {
-            bool model = new[] { "image2model", "mesh", "tripo3d", "/runpod/run", "multiobjects" }.Any(job.Path.Contains);
-            string name = job.Id + (model ? ".obj" : ".bmp");
-            files[name] = model ? Model(job.Input) : Image(job.Input, job.Prompt);
+            bool model = new[] { "image2model", "mesh", "tripo3d", "/runpod/run", "multiobjects" }.Any(job.Path.Contains), video = job.Path.Contains("video");
+            string name = job.Id + (model ? ".obj" : video ? ".avi" : ".bmp");
+            files[name] = model ? Model(job.Input) : video ? Avi(Image(job.Input, job.Prompt)) : Image(job.Input, job.Prompt);
             msg["status"] = "succeeded";
             // An image comes back as one address, as the tools read it; a model in a list.
             string url = baseUrl + "/standin/files/" + name;
@@ -429,22 +467,55 @@ public static class StandIn
             for (int i = BitConverter.ToInt32(b, 10); i < inverted.Length; i++) inverted[i] = (byte)~inverted[i];
             return inverted;
         }
-        int side = (int)Math.Ceiling(Math.Sqrt(b.Length)), stride = (side * 3 + 3) & ~3;
-        var bmp = new byte[54 + stride * side];
+        int side = (int)Math.Ceiling(Math.Sqrt(b.Length));
+        return Bmp(side, side, b);
+    }
+
+    /// <summary>
+    /// A 24-bit BMP of the given size whose first grey pixels are the given bytes.
+    /// </summary>
+    private static byte[] Bmp(int width, int height, byte[] b)
+    {
+        int stride = (width * 3 + 3) & ~3;
+        var bmp = new byte[54 + stride * height];
         Encoding.ASCII.GetBytes("BM").CopyTo(bmp, 0);
         BitConverter.GetBytes(bmp.Length).CopyTo(bmp, 2);
         BitConverter.GetBytes(54).CopyTo(bmp, 10);
         BitConverter.GetBytes(40).CopyTo(bmp, 14);
-        BitConverter.GetBytes(side).CopyTo(bmp, 18);
-        BitConverter.GetBytes(side).CopyTo(bmp, 22);
+        BitConverter.GetBytes(width).CopyTo(bmp, 18);
+        BitConverter.GetBytes(height).CopyTo(bmp, 22);
         bmp[26] = 1;
         bmp[28] = 24;
         for (int i = 0; i < b.Length; i++)
         {
-            int at = 54 + (i / side) * stride + (i % side) * 3;
+            int at = 54 + (i / width) * stride + (i % width) * 3;
             bmp[at] = bmp[at + 1] = bmp[at + 2] = b[i];
         }
         return bmp;
+    }
+
+    /// <summary>
+    /// An uncompressed AVI, one second at 10 frames a second, each frame the given BMP's picture.
+    /// </summary>
+    private static byte[] Avi(byte[] bmp)
+    {
+        const int frames = 10;
+        int width = BitConverter.ToInt32(bmp, 18), height = Math.Abs(BitConverter.ToInt32(bmp, 22));
+        byte[] frame = bmp[BitConverter.ToInt32(bmp, 10)..], info = bmp[14..54];
+        BitConverter.GetBytes(40).CopyTo(info, 0);
+        BitConverter.GetBytes(frame.Length).CopyTo(info, 20);
+        static byte[] Ints(params int[] values) => values.SelectMany(BitConverter.GetBytes).ToArray();
+        static byte[] Id(string id) => Encoding.ASCII.GetBytes(id);
+        static byte[] Chunk(string id, params byte[][] parts)
+        {
+            byte[] data = parts.SelectMany(p => p).ToArray();
+            return Id(id).Concat(BitConverter.GetBytes(data.Length)).Concat(data).Concat(new byte[data.Length % 2]).ToArray();
+        }
+        var avih = Chunk("avih", Ints(100000, frame.Length * frames, 0, 0x10, frames, 0, 1, frame.Length, width, height, 0, 0, 0, 0));
+        var strh = Chunk("strh", Id("vids"), Id("DIB "), Ints(0, 0, 0, 1, frames, 0, frames, frame.Length, -1, 0, 0, width | height << 16));
+        var movi = Chunk("LIST", Id("movi"), Enumerable.Repeat(Chunk("00db", frame), frames).SelectMany(c => c).ToArray());
+        var idx1 = Chunk("idx1", Enumerable.Range(0, frames).SelectMany(i => Id("00db").Concat(Ints(0x10, 4 + i * (8 + frame.Length + frame.Length % 2), frame.Length))).ToArray());
+        return Chunk("RIFF", Id("AVI "), Chunk("LIST", Id("hdrl"), avih, Chunk("LIST", Id("strl"), strh, Chunk("strf", info))), movi, idx1);
     }
 
     /// <summary>

@@ -46,9 +46,9 @@ public class RenderTests
     }
 
     [Theory]
-    [InlineData("designtoolbox_wo_ref_fast.json", "75:74")]
-    [InlineData("designtoolbox_w_ref.json", "92:74")]
-    public async Task ShippedComfyUIWorkflowIsQueuedPolledAndDownloaded(string file, string promptNode)
+    [InlineData("designtoolbox_wo_ref_fast.json", "75:74", "9")]
+    [InlineData("designtoolbox_w_ref.json", "92:74", "94")]
+    public async Task ShippedComfyUIWorkflowIsQueuedPolledAndDownloaded(string file, string promptNode, string saveNode)
     {
         var comfy = new ComfyUILocalAPI(BaseUrl + "/");
         Assert.True(comfy.IsServerRunning());
@@ -62,7 +62,8 @@ public class RenderTests
         // The public calls hand their answer to the UI thread; the work they run is called here.
         string promptId = (await comfy.QueuePromptAsync(workflow.ToString())).GetString("prompt_id");
         var history = await comfy.PollHistoryAsync(promptId, 10);
-        var image = history.GetJObject("outputs.9")["images"][0];
+        // Each workflow's output is listed under its own save node, which the window render reads.
+        var image = history.GetJObject("outputs." + saveNode)["images"][0];
         string saved = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "comfyui.bmp");
         var download = await comfy.DownloadImageAsync(image["filename"].ToString(), image["subfolder"].ToString(), image["type"].ToString(), saved);
         Assert.Equal(saved, download.RawData);
@@ -71,6 +72,48 @@ public class RenderTests
 
         var unknown = await comfy.PollHistoryAsync("unknown", 2);
         Assert.Equal("Polling timeout after 2s", unknown.ErrorInfo);
+    }
+
+    [Fact]
+    public async Task CaptureIsRenderedOnTheSDWebUIThroughControlNet()
+    {
+        // Boot's connection: the web UI's progress answers, and the connection is reported.
+        var connected = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        var server = new SDWebUIServer(BaseUrl);
+        server.Connected += () => connected.TrySetResult();
+        server.StartServer("");
+        await connected.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        server.StopWorker();
+
+        byte[] capture = Convert.FromBase64String("Qk0+AAAAAAAAADYAAAAoAAAAAgAAAAEAAAABABgAAAAAAAgAAAAAAAAAAAAAAAAAAAAAAAAAEiM0VmZ4AAA=");
+        Config.get().CropTmpImgFilePath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".bmp");
+        File.WriteAllBytes(Config.get().CropTmpImgFilePath, capture);
+        Config.get().SDWebUIAddress = BaseUrl;
+        var api = new SDWebUIAPI();
+        var conf = new Dictionary<string, string> { { "param_mode", "pro" }, { "module", "canny" }, { "model", "control_standin_canny" }, { "prompt", "p" }, { "width", "2" }, { "height", "1" } };
+        var data = api.buildTxt2ImgData(conf, true);
+        Assert.Equal("canny", JObject.Parse(data.data)["alwayson_scripts"]["controlnet"]["args"][0]["module"].ToString());
+
+        // As the window render's worker runs it: submit, progress up to 1, query until ready, then the image.
+        static Task<SDWebUIAPIData> Reply(Action<Action<SDWebUIAPIData>> call)
+        {
+            var done = new TaskCompletionSource<SDWebUIAPIData>(TaskCreationOptions.RunContinuationsAsynchronously);
+            call(d => done.TrySetResult(d));
+            return done.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        }
+        Assert.Null((await Reply(cb => api.txt2Img(data, cb))).getModelMsgData());
+        for (int polls = 0; new JSONParser((await Reply(cb => api.get_progress(cb, data.data_id.ToString()))).data).GetFloat("progress") < 1.0f; polls++)
+        {
+            Assert.True(polls < 100);
+            await Task.Delay(100);
+        }
+        for (int polls = 0; (await Reply(cb => api.query_txt2Img(data.data_id, cb))).data != "ready"; polls++)
+        {
+            Assert.True(polls < 100);
+            await Task.Delay(100);
+        }
+        var image = (MemoryStream)(await Reply(cb => api.txt2Img(data, cb))).getModelMsgData().Msg;
+        Assert.Equal(capture.Skip(54).Select(b => (byte)~b), image.ToArray().Skip(54));
     }
 
     [Fact]

@@ -164,6 +164,9 @@ public class ServerTests
             Assert.Equal(0, expired);
             Assert.Equal("INVALID_TOKEN", (await Call(cb => new ServerAPI().get_score(cb))).GetErrorInfo());
             Assert.Equal(1, expired);
+            // A call on the site root, where the host setting is already applied, is the program's own too.
+            await Call(cb => new ScoreDetailsAPI().GetConsumptionRecords(1, 10, cb));
+            Assert.Equal(2, expired);
         }
         finally
         {

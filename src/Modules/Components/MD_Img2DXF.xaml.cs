@@ -423,6 +423,10 @@ namespace AIDesktopTools.Modules.Components
                     }
                 }, "DXF Files (*.dxf)|*.dxf", suggestedName);
             }
+            else
+            {
+                MessageBoxUtils.UCError(LanguageManager.CurrentLanguage == "en-US" ? "Save failed. Please generate an image first." : "保存失败，请确认已生成", this);
+            }
         }
     }
 }

@@ -57,18 +57,27 @@ namespace AIDesktopTools.Modules.Components
             TBL_Title.Visibility = Visibility.Collapsed;
         }
 
-        /// <summary>
-        /// The ControlNet lists come from the web UI once it answers.
-        /// </summary>
         private void UserControl_Loaded(object sender, RoutedEventArgs e)
         {
-            if (windowRender?.mainWindow?.sdWebUIServer?.isConnected != true || CB_Model.Items.Count > 0)
+            LoadControlNetLists();
+        }
+
+        /// <summary>
+        /// The ControlNet lists come from the web UI once it answers: when the panel loads, or when the
+        /// connection made by Boot reports connected (from any thread).
+        /// </summary>
+        public void LoadControlNetLists()
+        {
+            SysUtils.RunOnMain(() =>
             {
-                return;
-            }
-            HttpUtils http = new HttpUtils(Config.get().SDWebUIAddress);
-            http.Get("/controlnet/module_list", resp => FillList(CB_Module, resp.GetArray("module_list")));
-            http.Get("/controlnet/model_list", resp => FillList(CB_Model, resp.GetArray("model_list")));
+                if (windowRender?.mainWindow?.sdWebUIServer?.isConnected != true || CB_Model.Items.Count > 0)
+                {
+                    return;
+                }
+                HttpUtils http = new HttpUtils(Config.get().SDWebUIAddress);
+                http.Get("/controlnet/module_list", resp => FillList(CB_Module, resp.GetArray("module_list")));
+                http.Get("/controlnet/model_list", resp => FillList(CB_Model, resp.GetArray("model_list")));
+            });
         }
 
         private static void FillList(ComboBox comboBox, Newtonsoft.Json.Linq.JArray items)
