@@ -145,7 +145,8 @@ public static class StandIn
                 var body = JsonNode.Parse(await new StreamReader(req.Body).ReadToEndAsync());
                 string capture = body?["alwayson_scripts"]?["controlnet"]?["args"]?[0]?["input_image"]?.ToString();
                 int Side(string key) => int.TryParse(body?[key]?.ToString(), out int v) && v > 0 ? v : 512;
-                byte[] image = capture != null ? Image(Convert.FromBase64String(capture), "") : Bmp(Side("width"), Side("height"), Enumerable.Repeat((byte)128, Side("width") * Side("height")).ToArray());
+                int width = Side("width"), height = Side("height");
+                byte[] image = capture != null ? Image(Convert.FromBase64String(capture), "") : Bmp(width, height, Enumerable.Repeat((byte)128, width * height).ToArray());
                 return Json(new JsonObject { ["images"] = new JsonArray(Convert.ToBase64String(image)), ["parameters"] = new JsonObject(), ["info"] = "" });
             }
             finally
@@ -254,11 +255,11 @@ public static class StandIn
             // Each weekday (1 = Monday) has its score in the data; signing the day adds it to the credits, once.
             int today = ((int)DateTime.Now.DayOfWeek + 6) % 7 + 1;
             bool signing = path.EndsWith("/sign_score");
-            lock (user)
+            if (signing)
             {
-                if (signing && user.SignedOn == DateTime.Today) return Fail("今天已经签到过了");
-                if (signing)
+                lock (user)
                 {
+                    if (user.SignedOn == DateTime.Today) return Fail("今天已经签到过了");
                     user.SignedOn = DateTime.Today;
                     user.Credits += (int)Data["sign_scores"][today - 1];
                 }
