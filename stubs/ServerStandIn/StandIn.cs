@@ -227,8 +227,10 @@ public static class StandIn
 
         if (isJob)
         {
-            // A field naming an earlier upload (by its id) makes that upload the input.
-            byte[] input = upload ?? form.Values.Select(v => jobs.GetValueOrDefault(v)?.Input).FirstOrDefault(b => b != null);
+            // A field naming an earlier upload (by its id), or holding the address of a stored file, makes that upload or file the input.
+            string stored = baseUrl + "/standin/files/";
+            byte[] input = upload ?? form.Values.Select(v => jobs.GetValueOrDefault(v)?.Input
+                ?? (v.StartsWith(stored) ? files.GetValueOrDefault(v.Substring(stored.Length)) : null)).FirstOrDefault(b => b != null);
             var job = new Job { Id = Guid.NewGuid().ToString("N"), Path = path, Prompt = F("prompt"), Boxes = F("box_prompts"), Input = input, Owner = user };
             if ((input == null || input.Length == 0) && job.Prompt == "") job.Error = "未收到输入图片或提示词";
             else
