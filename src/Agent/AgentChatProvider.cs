@@ -209,7 +209,7 @@ namespace AIDesktopTools.Agent
                         using (var reader = new StreamReader(stream, Encoding.UTF8))
                         {
                             string line;
-                            while ((line = await reader.ReadLineAsync().ConfigureAwait(false)) != null)
+                            while ((line = await reader.ReadLineAsync(cancellationToken).ConfigureAwait(false)) != null)
                             {
                                 // Cancellation is checked only between lines, so a stalled read
                                 // waits until the next line arrives or the token cancels the read.
