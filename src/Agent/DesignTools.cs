@@ -274,9 +274,11 @@ namespace AIDesktopTools.Agent
         {
             // Only the wait is abandoned after 180 s. The underlying callback chain keeps running,
             // and its later TrySetResult is simply ignored.
-            var completed = await Task.WhenAny(task, Task.Delay(TOOL_TIMEOUT_MS));
+            var completed = await Task.WhenAny(task, Task.Delay(TOOL_TIMEOUT_MS, AgentContext.CancellationToken));
             if (completed == task)
                 return await task;
+            if (AgentContext.CancellationToken.IsCancellationRequested)
+                return "错误: 操作已取消";
             return "错误: 操作超时（超过3分钟未完成），请稍后重试";
         }
 

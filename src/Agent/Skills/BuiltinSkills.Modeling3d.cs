@@ -86,7 +86,7 @@ namespace AIDesktopTools.Agent.Skills
                             // counting any query time.
                             for (int attempt = 0; attempt < 60; attempt++)
                             {
-                                await Task.Delay(3000);
+                                await Task.Delay(3000, AgentContext.CancellationToken);
                                 var qTcs = new TaskCompletionSource<ResponseData>(TaskCreationOptions.RunContinuationsAsynchronously);
                                 api.query(taskId, qResp => qTcs.TrySetResult(qResp));
                                 // A query that gives no answer within 30 s is abandoned and that
@@ -109,6 +109,7 @@ namespace AIDesktopTools.Agent.Skills
                                 // same as a missing model address.
                                 if (!string.IsNullOrEmpty(modelUrl) && modelUrl.StartsWith("http"))
                                 {
+                                    if (AgentContext.CancellationToken.IsCancellationRequested) return;
                                     var savePath = GetModelHistoryPath();
                                     api.downloadModel(modelUrl, savePath, dlResp =>
                                     {
@@ -135,7 +136,11 @@ namespace AIDesktopTools.Agent.Skills
                 });
                 // The overall limit of 180000 ms (3 min) is no longer than the polling budget, so
                 // a slow run can hit this limit before the loop's own timeout message.
-                return await ToolHelpers.AwaitWithTimeout(tcs.Task, 180000);
+                return await ToolHelpers.AwaitWithTimeout(
+                    tcs.Task,
+                    180000,
+                    AgentContext.CancellationToken,
+                    null);
             });
         }
 
@@ -163,7 +168,7 @@ namespace AIDesktopTools.Agent.Skills
                             // 60 × 3 s makes about 180 s, the same as the outer limit below.
                             for (int attempt = 0; attempt < 60; attempt++)
                             {
-                                await Task.Delay(3000);
+                                await Task.Delay(3000, AgentContext.CancellationToken);
                                 var qTcs = new TaskCompletionSource<ResponseData>(TaskCreationOptions.RunContinuationsAsynchronously);
                                 api.query(taskId, qResp => qTcs.TrySetResult(qResp));
                                 var completed = await Task.WhenAny(qTcs.Task, Task.Delay(30000));
@@ -180,6 +185,7 @@ namespace AIDesktopTools.Agent.Skills
                                 var modelUrl = queryResp.GetString("glb_url");
                                 if (!string.IsNullOrEmpty(modelUrl) && modelUrl.StartsWith("http"))
                                 {
+                                    if (AgentContext.CancellationToken.IsCancellationRequested) return;
                                     var savePath = GetModelHistoryPath();
                                     api.downloadModel(modelUrl, savePath, dlResp =>
                                     {
@@ -201,7 +207,11 @@ namespace AIDesktopTools.Agent.Skills
                         catch (Exception ex) { tcs.TrySetResult($"错误: 3D建模失败: {ex.Message}"); }
                     });
                 });
-                return await ToolHelpers.AwaitWithTimeout(tcs.Task, 180000);
+                return await ToolHelpers.AwaitWithTimeout(
+                    tcs.Task,
+                    180000,
+                    AgentContext.CancellationToken,
+                    null);
             });
         }
 

@@ -142,7 +142,7 @@ namespace AIDesktopTools.Agent.Skills
                 // This waits at most 180000 ms (3 minutes) for the whole chain of submit, query
                 // and download. Every exit path inside the chain completes tcs through
                 // TrySetResult, so a second completion does nothing.
-                return await ToolHelpers.AwaitWithTimeout(tcs.Task, 180000);
+                return await ToolHelpers.AwaitWithTimeout(tcs.Task, 180000, AgentContext.CancellationToken, null);
             });
         }
 
@@ -207,7 +207,7 @@ namespace AIDesktopTools.Agent.Skills
                     });
                 }));
 
-                return await ToolHelpers.AwaitWithTimeout(tcs.Task, 180000);
+                return await ToolHelpers.AwaitWithTimeout(tcs.Task, 180000, AgentContext.CancellationToken, null);
             });
         }
 
@@ -276,7 +276,7 @@ namespace AIDesktopTools.Agent.Skills
                     });
                 }));
 
-                return await ToolHelpers.AwaitWithTimeout(tcs.Task, 180000);
+                return await ToolHelpers.AwaitWithTimeout(tcs.Task, 180000, AgentContext.CancellationToken, null);
             });
         }
 
@@ -445,7 +445,7 @@ namespace AIDesktopTools.Agent.Skills
                     });
                 }));
 
-            return await ToolHelpers.AwaitWithTimeout(tcs.Task, 180000);
+            return await ToolHelpers.AwaitWithTimeout(tcs.Task, 180000, AgentContext.CancellationToken, null);
         }
 
         private Task<string> HandleAIRedrawPro(string imagePath, string prompt, string resolution = "1K", string aspectRatio = "auto")
@@ -511,7 +511,7 @@ namespace AIDesktopTools.Agent.Skills
                 }));
             }));
 
-            return await ToolHelpers.AwaitWithTimeout(tcs.Task, 180000);
+            return await ToolHelpers.AwaitWithTimeout(tcs.Task, 180000, AgentContext.CancellationToken, null);
         }
 
         private void RegisterMaterialReplace(ToolRouter router)
@@ -575,7 +575,7 @@ namespace AIDesktopTools.Agent.Skills
                     });
                 }));
 
-                return await ToolHelpers.AwaitWithTimeout(tcs.Task, 180000);
+                return await ToolHelpers.AwaitWithTimeout(tcs.Task, 180000, AgentContext.CancellationToken, null);
             });
         }
 
@@ -633,7 +633,7 @@ namespace AIDesktopTools.Agent.Skills
                     }));
                 }));
 
-                return await ToolHelpers.AwaitWithTimeout(tcs.Task, 180000);
+                return await ToolHelpers.AwaitWithTimeout(tcs.Task, 180000, AgentContext.CancellationToken, null);
             });
         }
     }
