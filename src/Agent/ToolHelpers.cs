@@ -218,7 +218,8 @@ namespace AIDesktopTools.Agent
             });
             // This relies on TOOL_TIMEOUT_MS, so a stalled download cannot hang the agent past
             // three minutes.
-            return await AwaitWithTimeout(tcs.Task, TOOL_TIMEOUT_MS);
+            var completed = await Task.WhenAny(tcs.Task, Task.Delay(TOOL_TIMEOUT_MS));
+            return completed == tcs.Task ? await tcs.Task : null;
         }
     }
 }
