@@ -148,7 +148,7 @@ namespace AIDesktopTools.DataItems
         public void update()
         {
             DownIconVisible = isDownloaded() ? Visibility.Collapsed : Visibility.Visible;
-            save_paths = new string[] { getResFile(), getThumbFile(), getDescFile() };
+            save_paths = new string[] { getResFile(false), getThumbFile(), getDescFile() };
             download_urls = new string[] { Res_Url, Thumb, Desc_Url };
         }
 
@@ -206,11 +206,9 @@ namespace AIDesktopTools.DataItems
             {
                 httpUtils.DownloadFile(url, save_paths[idx], (ResponseData resp) =>
                 {
-                    if (resp.IsError())
+                    if (resp.IsError() && File.Exists(save_paths[idx]))
                     {
-                        // On failure the error text is written in place of the file, so the path
-                        // then exists.
-                        File.WriteAllText(save_paths[idx], resp.GetErrorInfo());
+                        File.Delete(save_paths[idx]);
                     }
                     action?.Invoke();
                 });
@@ -223,7 +221,7 @@ namespace AIDesktopTools.DataItems
             // command file.
             if (res_idx > download_urls.Length - 1)
             {
-                if (Tag.Equals("Grasshopper"))
+                if (Tag.Equals("Grasshopper") && File.Exists(getResFile(false)))
                 {
                     File.WriteAllText(getResPath() + "\\command.txt", "-GrasshopperPlayer \"" + getResFile(false) + "\"");
                 }
@@ -251,7 +249,10 @@ namespace AIDesktopTools.DataItems
             {
                 if (resp.IsError())
                 {
-                    File.WriteAllText(save_paths[res_idx], resp.GetErrorInfo());
+                    if (File.Exists(save_paths[res_idx]))
+                    {
+                        File.Delete(save_paths[res_idx]);
+                    }
                 }
                 res_idx++;
                 // Progress in steps of one third, for example 1 of 3 files done gives about 33.3.
