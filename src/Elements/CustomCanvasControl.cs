@@ -509,27 +509,33 @@ public class CustomCanvasControl : Canvas
 			return;
 		}
 		SysUtils.getDefaultDPI();
-		// Scale runs from this control's layout size to the bitmap's pixel size. This assumes the
-		// picture fills the control exactly; any Uniform letterbox space shifts the crop. For
+		// Scale runs from the picture's displayed size to the bitmap's pixel size, after the
+		// Uniform letterbox offset is removed. For
 		// example, 2000 pixels shown across 500 units gives 4, so a bound at X = 100 maps to pixel
 		// 400.
-		double scaleX = (double)fullImage.PixelWidth / base.ActualWidth;
-		double scaleY = (double)fullImage.PixelHeight / base.ActualHeight;
+		GetContentRect(base.ActualWidth, base.ActualHeight, (double)fullImage.PixelWidth / fullImage.PixelHeight, out double offsetX, out double offsetY, out double contentW, out double contentH);
+		double scaleX = (double)fullImage.PixelWidth / contentW;
+		double scaleY = (double)fullImage.PixelHeight / contentH;
 		Int32Rect cropRect = Int32Rect.Empty;
 		if (OpMethod == OperationMethod.Random && _currentPath != null) // 自由
 		{
 			PathGeometry pathGeometry = (PathGeometry)_currentPath.Data;
 			Rect bounds = pathGeometry.Bounds;
-			cropRect = new Int32Rect((int)(bounds.X * scaleX), (int)(bounds.Y * scaleY), (int)(bounds.Width * scaleX), (int)(bounds.Height * scaleY));
+			Rect pixelBounds = Rect.Intersect(new Rect((bounds.X - offsetX) * scaleX, (bounds.Y - offsetY) * scaleY, bounds.Width * scaleX, bounds.Height * scaleY), new Rect(0, 0, fullImage.PixelWidth, fullImage.PixelHeight));
+			if (pixelBounds.IsEmpty || (int)pixelBounds.Width <= 0 || (int)pixelBounds.Height <= 0)
+			{
+				return;
+			}
+			cropRect = new Int32Rect((int)pixelBounds.X, (int)pixelBounds.Y, (int)pixelBounds.Width, (int)pixelBounds.Height);
 			CroppedBitmap cropped = new CroppedBitmap(fullImage, cropRect);
 			WriteableBitmap opaqueBitmap = new WriteableBitmap(cropped.PixelWidth, cropped.PixelHeight, cropped.DpiX, cropped.DpiY, PixelFormats.Pbgra32, null);
 			opaqueBitmap.Lock();
-			// The stride assumes 4 bytes per pixel, matching the Pbgra32 target. CopyPixels keeps
-			// the source's own format, so the copied bytes line up only when the decoded image is
-			// also 4 bytes per pixel.
-			opaqueBitmap.WritePixels(new Int32Rect(0, 0, cropped.PixelWidth, cropped.PixelHeight), GetPixelsFromBitmapSource(cropped), cropped.PixelWidth * 4, 0);
+			// The stride assumes 4 bytes per pixel, matching the Pbgra32 target. The source is
+			// converted to Pbgra32 before copying, so the copied bytes line up with the target.
+			opaqueBitmap.WritePixels(new Int32Rect(0, 0, cropped.PixelWidth, cropped.PixelHeight), GetPixelsFromBitmapSource(new FormatConvertedBitmap(cropped, PixelFormats.Pbgra32, null, 0)), cropped.PixelWidth * 4, 0);
 			opaqueBitmap.Unlock();
-			PathGeometry scaledGeometry2 = ScalePathGeometry(pathGeometry, scaleX, scaleY, true);
+			PathGeometry scaledGeometry2 = pathGeometry.Clone();
+			scaledGeometry2.Transform = new MatrixTransform(scaleX, 0, 0, scaleY, -offsetX * scaleX - cropRect.X, -offsetY * scaleY - cropRect.Y);
 			ApplyMask(opaqueBitmap, scaledGeometry2);
 			SaveCroppedImage(opaqueBitmap);
 		}
@@ -539,7 +545,8 @@ public class CustomCanvasControl : Canvas
 			double top = Canvas.GetTop(_currentRect);
 			double width = _currentRect.Width;
 			double height = _currentRect.Height;
-			cropRect = new Int32Rect((int)(left * scaleX), (int)(top * scaleY), (int)(width * scaleX), (int)(height * scaleY));
+			Rect pixelRect = Rect.Intersect(new Rect((left - offsetX) * scaleX, (top - offsetY) * scaleY, width * scaleX, height * scaleY), new Rect(0, 0, fullImage.PixelWidth, fullImage.PixelHeight));
+			cropRect = pixelRect.IsEmpty ? Int32Rect.Empty : new Int32Rect((int)pixelRect.X, (int)pixelRect.Y, (int)pixelRect.Width, (int)pixelRect.Height);
 			if (cropRect.Width > 0 && cropRect.Height > 0)
 			{
 				CroppedBitmap sourceImage = new CroppedBitmap(fullImage, cropRect);
@@ -647,12 +654,11 @@ public class CustomCanvasControl : Canvas
 		// stays zero, which is transparent black in Pbgra32.
 		for (int y = cropRect.Y; y < cropRect.Y + cropRect.Height; y++)
 		{
-			for (int x = cropRect.X; x < cropRect.X + cropRect.Width; x++)
+			for (int x = cropRect.X; x < Math.Min(cropRect.X + cropRect.Width, bitmap.PixelWidth); x++)
 			{
 				int index = y * stride + x * 4;
 				// This guards writes that would run past the end of the array. Rows past the last
-				// one are skipped, but an x past the row width wraps into the start of the next
-				// row.
+				// one are skipped, and the loop above stops at the row width.
 				if (index + 3 < pixels.Length)
 				{
 					pixels[index] = byte.MaxValue;
@@ -786,13 +792,12 @@ public class CustomCanvasControl : Canvas
 
 		double dpiScale = fullImage.DpiX / 96.0;
 		double dpiScaleY = fullImage.DpiY / 96.0;
-		// The render target is PixelWidth × DpiX/96 wide. At 96 DPI this equals the pixel size; at
-		// 192 DPI a 1000-pixel image gives a 2000-pixel target, while the geometry is still scaled
-		// to 1000.
-		int rtWidth = (int)(fullImage.PixelWidth * dpiScale);
-		int rtHeight = (int)(fullImage.PixelHeight * dpiScaleY);
+		// The render target has the image's pixel size and is drawn at 96 DPI, so one drawing
+		// unit is one pixel and matches the geometry scaled to pixels.
+		int rtWidth = fullImage.PixelWidth;
+		int rtHeight = fullImage.PixelHeight;
 
-		RenderTargetBitmap renderTarget = new RenderTargetBitmap(rtWidth, rtHeight, fullImage.DpiX, fullImage.DpiY, PixelFormats.Pbgra32);
+		RenderTargetBitmap renderTarget = new RenderTargetBitmap(rtWidth, rtHeight, 96, 96, PixelFormats.Pbgra32);
 		// The mask covers every shape on the overlay only when EnableMultiCount is set. Otherwise
 		// only the last drawn shape is used, because earlier ones were cleared on mouse down.
 		if (EnableMultiCount)
@@ -808,8 +813,12 @@ public class CustomCanvasControl : Canvas
 					drawingContext.DrawRectangle(Brushes.Black, null, new Rect(0, 0, rtWidth, rtHeight));
 
 					// 内部白色
-					foreach (Path pathElement in _overlayCanvas.Children)
+					foreach (UIElement child in _overlayCanvas.Children)
 					{
+						if (child is not Path pathElement)
+						{
+							continue;
+						}
 						PathGeometry scaledGeometry = ScalePathGeometry((PathGeometry)pathElement.Data, scaleX, scaleY, false);
 						drawingContext.DrawGeometry(Brushes.White, null, scaledGeometry);
 					}
@@ -828,8 +837,12 @@ public class CustomCanvasControl : Canvas
 					drawingContext.DrawRectangle(Brushes.Black, null, new Rect(0, 0, rtWidth, rtHeight));
 
 					// 矩形绘制
-					foreach (Rectangle rectElement in _overlayCanvas.Children)
+					foreach (UIElement child in _overlayCanvas.Children)
 					{
+						if (child is not Rectangle rectElement)
+						{
+							continue;
+						}
 						double originLeft = Canvas.GetLeft(rectElement);
 						double originTop = Canvas.GetTop(rectElement);
 						double originWidth = rectElement.Width;
@@ -924,6 +937,7 @@ public class CustomCanvasControl : Canvas
 		// 比例因子保持与 CropSelectedArea 一致
 		double scaleX = (double)fullImage.PixelWidth / _baseImage.ActualWidth;
 		double scaleY = (double)fullImage.PixelHeight / _baseImage.ActualHeight;
+		GetContentRect(base.ActualWidth, base.ActualHeight, (double)fullImage.PixelWidth / fullImage.PixelHeight, out double offsetX, out double offsetY, out _, out _);
 
 		int width = fullImage.PixelWidth;
 		int height = fullImage.PixelHeight;
@@ -949,7 +963,8 @@ public class CustomCanvasControl : Canvas
 					if (el is Path path)
 					{
 						PathGeometry geometry = (PathGeometry)path.Data;
-						PathGeometry scaledGeometry = ScalePathGeometry(geometry, scaleX, scaleY, false);
+						PathGeometry scaledGeometry = geometry.Clone();
+						scaledGeometry.Transform = new MatrixTransform(scaleX, 0, 0, scaleY, -offsetX * scaleX, -offsetY * scaleY);
 						drawingContext.DrawGeometry(null, pen, scaledGeometry);
 					}
 				}
@@ -966,8 +981,8 @@ public class CustomCanvasControl : Canvas
 						double originHeight = rectEl.Height;
 
 						Rect rect = new Rect(
-							originLeft * scaleX,
-							originTop * scaleY,
+							(originLeft - offsetX) * scaleX,
+							(originTop - offsetY) * scaleY,
 							originWidth * scaleX,
 							originHeight * scaleY
 						);
