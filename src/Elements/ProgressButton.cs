@@ -45,7 +45,7 @@ namespace AIDesktopTools.Elements
                 return;
             }
             // Writes back the value that was just stored, so the property does not change again.
-            progressButton.Progress = (double)e.NewValue;
+            progressButton.SetCurrentValue(ProgressProperty, (double)e.NewValue);
             // Past 50 the text brush switches. This compares the raw value with 50, not the
             // percentage, so with a Maximum other than 100 the switch falls elsewhere.
             progressButton.Foreground = ThemeUtils.getSolidColorBrush(progressButton.Progress > 50 ? "SCB_1" : "SCB_2");
@@ -99,7 +99,7 @@ namespace AIDesktopTools.Elements
             {
                 return;
             }
-            progressButton.CornerRadius = (CornerRadius)e.NewValue;
+            progressButton.SetCurrentValue(CornerRadiusProperty, (CornerRadius)e.NewValue);
         }
 
         #endregion
