@@ -52,6 +52,15 @@ namespace AIDesktopTools.Elements
                 child.Measure(new Size(itemWidth, itemHeight));
             }
             double finalWidth = columns * itemWidth;
+            if (double.IsInfinity(finalWidth))
+            {
+                double maxWidth = 0;
+                foreach (UIElement child in InternalChildren)
+                {
+                    maxWidth = System.Math.Max(maxWidth, child.DesiredSize.Width);
+                }
+                finalWidth = columns * maxWidth;
+            }
             double finalHeight = rows * itemHeight;
             return new Size(finalWidth, finalHeight);
         }
