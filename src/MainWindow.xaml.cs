@@ -1949,6 +1949,10 @@ namespace AIDesktopTools
             if (isParamPanelOpen)
             {
                 SetIntegratedSidebarVisible(false);
+                if (!IsIntegratedSidebarEnabled())
+                {
+                    openPopupParamPanel(false);
+                }
                 isParamPanelOpen = false;
                 UpdateSidebarToggleIcon();
             }
@@ -2106,10 +2110,11 @@ namespace AIDesktopTools
 
         private void Btn_UserCenter_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
+            bool wasUserCenterSelected = isUserCenterSelected;
             clearTopBtnStatus();
             // A second click leaves the user centre and returns to the last tab module and its
             // highlight.
-            if (isUserCenterSelected)
+            if (wasUserCenterSelected)
             {
                 updateUserCenterIcon(false);
                 loadModule(getInstanceName(lastNavModule));
@@ -2318,8 +2323,9 @@ namespace AIDesktopTools
 
         private void Btn_SetCenter_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
+            bool wasSetCenterSelected = isSetCenterSelected;
             clearTopBtnStatus();
-            if (isSetCenterSelected)
+            if (wasSetCenterSelected)
             {
                 updateSetCenterIcon(false);
                 loadModule(getInstanceName(lastNavModule));
@@ -2561,7 +2567,11 @@ namespace AIDesktopTools
                 Left = preFullScreenLeft;
             }
 
-            if (preFullScreenSidebarOpen)
+            if (preFullScreenSidebarOpen && !IsIntegratedSidebarEnabled())
+            {
+                openParamPanel(true);
+            }
+            else if (preFullScreenSidebarOpen)
             {
                 isParamPanelOpen = true;
                 SetIntegratedSidebarVisible(true);
