@@ -1631,7 +1631,14 @@ namespace AIDesktopTools.Modules.Components
             List<string> initMessages = null;
             if (agentAssist != null)
             {
-                initMessages = await agentAssist.ReconnectSkillAsync("rhino_legacy");
+                try
+                {
+                    initMessages = await agentAssist.ReconnectSkillAsync("rhino_legacy");
+                }
+                catch (Exception ex)
+                {
+                    System.Diagnostics.Trace.WriteLine("[Rhino Legacy Connect] reconnect threw: " + ex.Message);
+                }
             }
 
             if (IsRhinoSkillReady("rhino_legacy"))
