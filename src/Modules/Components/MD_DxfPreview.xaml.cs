@@ -24,6 +24,7 @@ namespace AIDesktopTools.Modules.Components
         private bool isPanning = false;
         private int resultPresentationRefreshVersion;
         private bool resultPresentationRefreshPendingOnLoad;
+        private int dxfLoadVersion;
 
         private double dxfMinX = double.MaxValue, dxfMinY = double.MaxValue;
         private double dxfMaxX = double.MinValue, dxfMaxY = double.MinValue;
@@ -49,10 +50,15 @@ namespace AIDesktopTools.Modules.Components
 
         private static void OnDxfPathChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            // Changes before Loaded are ignored here; the Loaded handler reads DxfPath at that
-            // point, so the value is not lost.
-            if (d is MD_DxfPreview control && control.IsLoaded)
-                control.LoadDxf(e.NewValue as string);
+            // Changes while not loaded only clear the canvas here; the Loaded handler reads
+            // DxfPath at that point, so the value is not lost.
+            if (d is MD_DxfPreview control)
+            {
+                if (control.IsLoaded)
+                    control.LoadDxf(e.NewValue as string);
+                else
+                    control.DxfCanvas?.Children.Clear();
+            }
         }
 
         private void MD_DxfPreview_Loaded(object sender, RoutedEventArgs e)
@@ -73,6 +79,7 @@ namespace AIDesktopTools.Modules.Components
 
         public async void LoadDxf(string dxfPath)
         {
+            int loadVersion = ++dxfLoadVersion;
             // Clearing first means a missing path, an unreadable file or an empty drawing shows a
             // blank view, not the previous drawing. Errors are only traced, because this async
             // void method has no caller to report to.
@@ -127,6 +134,7 @@ namespace AIDesktopTools.Modules.Components
                 // The await resumes on the UI thread because it captured the dispatcher context. A
                 // null result, meaning no supported entities, leaves the canvas empty because it
                 // was cleared at the start.
+                if (loadVersion != dxfLoadVersion) return;
                 if (parseResult == null) return;
 
                 dxfMinX = parseResult.MinX;
@@ -139,7 +147,7 @@ namespace AIDesktopTools.Modules.Components
                 {
                     Data = parseResult.Geometry,
                     Stroke = Brushes.Black,
-                    StrokeThickness = 1.0,
+                    StrokeThickness = 1.0 / ScaleT.ScaleX,
                     StrokeLineJoin = PenLineJoin.Round
                 };
                 DxfCanvas.Children.Add(pathElement);
@@ -247,7 +255,7 @@ namespace AIDesktopTools.Modules.Components
         /// ExtrusionZ defaults to 1, so arcs without group 230 keep the normal orientation.
         /// </summary>
         private class DxfArc : DxfEntity { public double CenterX, CenterY, Radius, StartAngle, EndAngle; public double ExtrusionZ = 1.0; }
-        private class DxfPolylineEntity : DxfEntity { public List<Point> Points = new List<Point>(); }
+        private class DxfPolylineEntity : DxfEntity { public List<Point> Points = new List<Point>(); public bool Closed; }
         private class DxfLwPolyline : DxfEntity { public List<Point> Points = new List<Point>(); public bool Closed; }
         private class DxfCircle : DxfEntity { public double CenterX, CenterY, Radius; }
 
@@ -392,12 +400,14 @@ namespace AIDesktopTools.Modules.Components
                 }
                 i += 2;
             }
+            if (arc.ExtrusionZ < 0) arc.CenterX = -arc.CenterX;
             return arc;
         }
 
         private DxfCircle ParseCircle(string[] lines, ref int i)
         {
             var circle = new DxfCircle();
+            double extrusionZ = 1.0;
             while (i + 1 < lines.Length)
             {
                 string code = lines[i].Trim();
@@ -408,9 +418,11 @@ namespace AIDesktopTools.Modules.Components
                     case "10": circle.CenterX = ParseDouble(value); break;
                     case "20": circle.CenterY = ParseDouble(value); break;
                     case "40": circle.Radius = ParseDouble(value); break;
+                    case "230": extrusionZ = ParseDouble(value); break;
                 }
                 i += 2;
             }
+            if (extrusionZ < 0) circle.CenterX = -circle.CenterX;
             return circle;
         }
 
@@ -419,6 +431,7 @@ namespace AIDesktopTools.Modules.Components
             var lwpoly = new DxfLwPolyline();
             double currentX = 0;
             bool hasX = false;
+            double extrusionZ = 1.0;
 
             while (i + 1 < lines.Length)
             {
@@ -449,9 +462,12 @@ namespace AIDesktopTools.Modules.Components
                             hasX = false;
                         }
                         break;
+                    case "230": extrusionZ = ParseDouble(value); break;
                 }
                 i += 2;
             }
+            if (extrusionZ < 0)
+                for (int k = 0; k < lwpoly.Points.Count; k++) lwpoly.Points[k] = new Point(-lwpoly.Points[k].X, lwpoly.Points[k].Y);
             // Fewer than two points cannot form a segment, so the entity is dropped.
             return lwpoly.Points.Count >= 2 ? lwpoly : null;
         }
@@ -468,6 +484,8 @@ namespace AIDesktopTools.Modules.Components
                 // entities.
                 if (lines[i].Trim() == "0")
                     break;
+                if (lines[i].Trim() == "70" && int.TryParse(lines[i + 1].Trim(), out int polyFlags))
+                    poly.Closed = (polyFlags & 1) != 0;
                 i += 2;
             }
             
@@ -601,9 +619,10 @@ namespace AIDesktopTools.Modules.Components
             if (arc.ExtrusionZ < 0)
             {
                 // A negative extrusion Z means the arc lies in a mirrored plane. 180 - angle
-                // reflects each angle across the vertical axis, so 30° becomes 150°.
-                startAngle = 180 - arc.StartAngle;
-                endAngle = 180 - arc.EndAngle;
+                // reflects each angle across the vertical axis, so 30° becomes 150°. The
+                // reflection also reverses direction, so start and end swap.
+                startAngle = 180 - arc.EndAngle;
+                endAngle = 180 - arc.StartAngle;
             }
 
             // Normalizing after the mirror keeps both angles in [0, 360). For example, 180 - 270 =
@@ -657,7 +676,7 @@ namespace AIDesktopTools.Modules.Components
         private static void RenderPolylineToContext(StreamGeometryContext ctx, DxfPolylineEntity polyline, double minX, double maxY)
         {
             if (polyline.Points.Count < 2) return;
-            ctx.BeginFigure(new Point(polyline.Points[0].X - minX, maxY - polyline.Points[0].Y), false, false);
+            ctx.BeginFigure(new Point(polyline.Points[0].X - minX, maxY - polyline.Points[0].Y), false, polyline.Closed);
             for (int i = 1; i < polyline.Points.Count; i++)
             {
                 ctx.LineTo(new Point(polyline.Points[i].X - minX, maxY - polyline.Points[i].Y), true, false);
@@ -705,6 +724,7 @@ namespace AIDesktopTools.Modules.Components
 
             ScaleT.ScaleX = scale;
             ScaleT.ScaleY = scale;
+            UpdateStrokeThickness();
 
             double offsetX = (viewW - (dxfW * scale)) / 2;
             double offsetY = (viewH - (dxfH * scale)) / 2;
@@ -713,6 +733,15 @@ namespace AIDesktopTools.Modules.Components
             // pixels and need no division by scale.
             TranslateT.X = offsetX;
             TranslateT.Y = offsetY;
+        }
+
+        private void UpdateStrokeThickness()
+        {
+            foreach (var child in DxfCanvas.Children)
+            {
+                if (child is System.Windows.Shapes.Shape shape)
+                    shape.StrokeThickness = 1.0 / ScaleT.ScaleX;
+            }
         }
 
         private void DxfCanvas_MouseWheel(object sender, MouseWheelEventArgs e)
@@ -736,6 +765,7 @@ namespace AIDesktopTools.Modules.Components
 
             ScaleT.ScaleX = newScale;
             ScaleT.ScaleY = newScale;
+            UpdateStrokeThickness();
             e.Handled = true;
         }
 
@@ -811,6 +841,7 @@ namespace AIDesktopTools.Modules.Components
 
             ScaleT.ScaleX = newScale;
             ScaleT.ScaleY = newScale;
+            UpdateStrokeThickness();
         }
 
         #endregion
