@@ -124,10 +124,11 @@ namespace AIDesktopTools.Modules.Components
         void Btn_Paste_Image_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             string imgPath = SysUtils.PasteImage();
-            // Unlike the other input paths, a pasted image is not written to the shared field.
+            // Like the other input paths, a pasted image is written to the shared field.
             if (imgPath != null && File.Exists(imgPath))
             {
                 selected_upfile = imgPath;
+                MoreDetail.from_selected_upfile = selected_upfile;
                 showUploadPreview();
             }
         }

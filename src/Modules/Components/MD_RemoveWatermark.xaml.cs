@@ -348,6 +348,7 @@ namespace AIDesktopTools.Modules.Components
             if (img_file != null && File.Exists(img_file))
             {
                 this.selected_upfile = img_file;
+                MoreDetail.from_selected_upfile = this.selected_upfile;
                 this.showUploadPreview(true);
             }
         }

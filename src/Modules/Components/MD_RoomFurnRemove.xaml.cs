@@ -326,8 +326,8 @@ namespace AIDesktopTools.Modules.Components
             {
                 if (System.IO.File.Exists(res))
                 {
-                    // Pasting updates only the local path, not MoreDetail.from_selected_upfile.
                     selected_upfile = res;
+                    MoreDetail.from_selected_upfile = selected_upfile;
                     showUploadPreview(true);
                 }
             }

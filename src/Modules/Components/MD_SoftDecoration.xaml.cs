@@ -315,9 +315,8 @@ namespace AIDesktopTools.Modules.Components
             string img_file = SysUtils.PasteImage();
             if (img_file != null && File.Exists(img_file))
             {
-                // Unlike the other input paths, pasting does not update the shared static path
-                // here.
                 selected_upfile = img_file;
+                MoreDetail.from_selected_upfile = selected_upfile;
                 showUploadPreview();
             }
         }

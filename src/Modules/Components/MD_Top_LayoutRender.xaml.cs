@@ -552,12 +552,11 @@ namespace AIDesktopTools.Modules.Components
 
         private void Btn_PasteImage_Click(object sender, MouseButtonEventArgs e)
         {
-            // A pasted image updates only this panel and does not set the shared
-            // from_selected_upfile field.
             string saveFilePath = SysUtils.PasteImage();
             if (saveFilePath != null && File.Exists(saveFilePath))
             {
                 selected_upfile = saveFilePath;
+                MoreDetail.from_selected_upfile = selected_upfile;
                 showUploadPreview();
             }
         }

@@ -788,6 +788,7 @@ namespace AIDesktopTools.Modules.Components
             if (imagefile != null && File.Exists(imagefile) == true)
             {
                 selected_upfile = imagefile;
+                MoreDetail.from_selected_upfile = selected_upfile;
                 showUploadPreview(true);
             }
         }
