@@ -88,6 +88,7 @@ namespace AIDesktopTools.Modules.Components
             // Bumping the run id makes callbacks from any earlier submission ignore themselves
             // once a new picture is chosen.
             Interlocked.Increment(ref currentRunId);
+            if (_progressTimer?.IsEnabled == true) stopProgress();
         }
 
         public void SetSkillInputImages(IEnumerable<string> imagePaths)
@@ -100,6 +101,7 @@ namespace AIDesktopTools.Modules.Components
             selected_upfile = resolvedPath;
             MoreDetail.from_selected_upfile = resolvedPath;
             Interlocked.Increment(ref currentRunId);
+            if (_progressTimer?.IsEnabled == true) stopProgress();
             if (string.IsNullOrEmpty(resolvedPath))
             {
                 moreDetail?.NotifyHostedInputImagesChanged(Array.Empty<string>());

@@ -602,6 +602,11 @@ namespace AIDesktopTools.Modules.Components
             this.img_file = img_file;
             // A new upload always invalidates in-flight callbacks, even for the same path.
             Interlocked.Increment(ref currentRunId);
+            if (progressTimer?.IsEnabled == true)
+            {
+                stopProgressTimer();
+                moreDetail?.Update_Btn_Run_Status(false);
+            }
 
             if (string.IsNullOrEmpty(img_file) || !System.IO.File.Exists(img_file))
             {
