@@ -204,10 +204,10 @@ namespace AIDesktopTools.Modules.Components
             }
             else
             {
-                // Dereferences moreDetail; this branch is reached only after a mode has been
+                // Reads moreDetail when it is set; this branch is reached only after a mode has been
                 // applied, which happens from doInit or SetMode. It keeps the combo locked during
                 // a run.
-                CB_Resolution.IsEnabled = !isV1Mode && !moreDetail.isAPIWorking;
+                CB_Resolution.IsEnabled = !isV1Mode && (moreDetail == null || !moreDetail.isAPIWorking);
                 CB_Resolution.IsHitTestVisible = !isV1Mode;
                 Img_Resolution_Arrow.Visibility = isV1Mode ? Visibility.Collapsed : Visibility.Visible;
             }
