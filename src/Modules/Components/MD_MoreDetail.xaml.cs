@@ -513,7 +513,7 @@ namespace AIDesktopTools.Modules.Components
 
         /// <summary>
         /// Only the first call stores the host. Later calls just reset to the sample images.
-        /// isFirstInit is never cleared here, so every call takes the first-init path.
+        /// isFirstInit is cleared after the first call, so later calls take the reset path.
         /// </summary>
         public void doInit(MoreDetail moreDetail)
         {
@@ -523,6 +523,7 @@ namespace AIDesktopTools.Modules.Components
                 return;
             }
             this.moreDetail = moreDetail;
+            isFirstInit = false;
             init();
         }
 
