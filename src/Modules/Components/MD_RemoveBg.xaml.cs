@@ -32,6 +32,7 @@ namespace AIDesktopTools.Modules.Components
         private DispatcherTimer progressTimer;
         private int progress;
         private bool isFirstInit = true;
+        private bool isMsgSubscribed;
         private int currentRunId;
         private int latestGenerationRunId;
         private int resultPresentationRefreshVersion;
@@ -122,17 +123,16 @@ namespace AIDesktopTools.Modules.Components
         }
 
         /// <summary>
-        /// The broadcaster subscription is added only while isFirstInit is still true. doInit
-        /// clears that flag, so whether this subscribes depends on whether Loaded fires before
-        /// doInit.
+        /// The broadcaster subscription is added once, on the first Loaded, independent of the
+        /// order in which Loaded and doInit run.
         /// </summary>
         private void UserControl_Loaded(object sender, RoutedEventArgs e)
         {
-            if (isFirstInit)
+            if (!isMsgSubscribed)
             {
                 MsgBroadcaster.MsgReceived += MsgBroadcaster_MsgReceived;
             }
-            isFirstInit = false;
+            isMsgSubscribed = true;
             RefreshPreviewState();
             ResumePendingQuery();
         }
