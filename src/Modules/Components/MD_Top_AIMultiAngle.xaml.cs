@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -287,9 +288,9 @@ namespace AIDesktopTools.Modules.Components
             data["_FILE_"] = files;
 
             // 必须传的角度和缩放参数
-            data["horizontal_angle"] = CameraControl.HorizontalAngle.ToString("F1");
-            data["vertical_angle"] = CameraControl.VerticalAngle.ToString("F1");
-            data["zoom"] = CameraControl.Zoom.ToString("F1");
+            data["horizontal_angle"] = CameraControl.HorizontalAngle.ToString("F1", CultureInfo.InvariantCulture);
+            data["vertical_angle"] = CameraControl.VerticalAngle.ToString("F1", CultureInfo.InvariantCulture);
+            data["zoom"] = CameraControl.Zoom.ToString("F1", CultureInfo.InvariantCulture);
 
             // 只生成1张
             data["num_images"] = "1";
@@ -552,10 +553,20 @@ namespace AIDesktopTools.Modules.Components
 
         public void CancelGen()
         {
-            // Only bumping the version is enough to cancel, because every pending poll, download
-            // and error path checks IsCurrentGeneration before acting. Requests already sent to
-            // the service are not stopped.
-            Interlocked.Increment(ref generationVersion);
+            // Bumping the version makes every pending poll, download and error path stop, because
+            // each checks IsCurrentGeneration before acting. The Run button and progress are
+            // released here. Requests already sent to the service are not stopped.
+            int cancelledId = Interlocked.Increment(ref generationVersion);
+            SysUtils.RunOnMain(() =>
+            {
+                if (!IsCurrentGeneration(cancelledId))
+                {
+                    return;
+                }
+
+                moreDetail?.Update_Btn_Run_Status(false);
+                moreDetail?.C_MD_MoreDetail?.stopProgress();
+            });
         }
 
         /// <summary>

@@ -139,9 +139,17 @@ namespace AIDesktopTools.Modules.Components
 
         public void CancelGen()
         {
-            // Cancelling only bumps the counter, so in-flight HTTP calls still complete but their
-            // callbacks see a stale id and return without touching the UI.
-            Interlocked.Increment(ref generationVersion);
+            // Bumping the counter lets in-flight HTTP calls complete while their callbacks see a
+            // stale id and return without touching the UI, so the Run button and progress are
+            // released here.
+            int cancelledId = Interlocked.Increment(ref generationVersion);
+            SysUtils.RunOnMain(() =>
+            {
+                if (!IsCurrentGeneration(cancelledId))
+                    return;
+                moreDetail?.Update_Btn_Run_Status(false);
+                moreDetail?.C_MD_MoreDetail?.stopProgress();
+            });
         }
 
         private void PollTask(string taskId, int generationId, int retry = 0)

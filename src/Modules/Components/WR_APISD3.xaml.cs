@@ -57,7 +57,7 @@ namespace AIDesktopTools.Modules.Components
             reqData["prompt"] = windowRender.TB_PosText.Text;
             reqData["negative_prompt"] = windowRender.TB_NegText.Text;
             reqData["mode"] = "image-to-image";
-            reqData["strength"] = SL_Strength.Value.ToString("0.00");
+            reqData["strength"] = SL_Strength.Value.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
             reqData["output_format"] = "png";
             renderConfig = reqData.ToString();
             reqData["key"] = PB_Key.Password;
