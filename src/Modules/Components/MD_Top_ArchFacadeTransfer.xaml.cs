@@ -80,9 +80,18 @@ namespace AIDesktopTools.Modules.Components
                 {
                     while (taskQueueWorking)
                     {
-                        if (taskQueue.Count > 0)
+                        TaskQueueData taskQueueData = default(TaskQueueData);
+                        bool hasTask = false;
+                        lock (taskQueue)
                         {
-                            TaskQueueData taskQueueData = taskQueue.Dequeue();
+                            if (taskQueue.Count > 0)
+                            {
+                                taskQueueData = taskQueue.Dequeue();
+                                hasTask = true;
+                            }
+                        }
+                        if (hasTask)
+                        {
                             archFacadeTransferAPI.Query(taskQueueData.task_id, (ResponseData resp) =>
                             {
                                 handleQuery(taskQueueData, resp);
@@ -126,7 +135,7 @@ namespace AIDesktopTools.Modules.Components
                 // for another poll.
                 if (status.Equals("processing") || status.Equals("IN_QUEUE") || status.Equals("IN_PROGRESS") || status.Equals("pending"))
                 {
-                    taskQueue.Enqueue(taskQueueData);
+                    lock (taskQueue) taskQueue.Enqueue(taskQueueData);
                     return;
                 }
 
@@ -186,7 +195,7 @@ namespace AIDesktopTools.Modules.Components
                 // An unrecognised status, including an empty one, is polled again with no limit,
                 // unlike query errors which count against requeue_count.
                 System.Diagnostics.Trace.WriteLine($"ArchFacadeTransfer: 未知状态 '{status}'，继续轮询");
-                taskQueue.Enqueue(taskQueueData);
+                lock (taskQueue) taskQueue.Enqueue(taskQueueData);
                 return;
             }
 
@@ -195,7 +204,7 @@ namespace AIDesktopTools.Modules.Components
             if (taskQueueData.requeue_count < redownCount)
             {
                 taskQueueData.requeue_count++;
-                taskQueue.Enqueue(taskQueueData);
+                lock (taskQueue) taskQueue.Enqueue(taskQueueData);
             }
             else
             {
@@ -402,7 +411,7 @@ namespace AIDesktopTools.Modules.Components
                     TaskQueueData taskQueueData = new TaskQueueData();
                     taskQueueData.task_id = taskId;
                     taskQueueData.taskStartTime = DateTime.Now;
-                    taskQueue.Enqueue(taskQueueData);
+                    lock (taskQueue) taskQueue.Enqueue(taskQueueData);
                 }
                 catch (System.Exception ex)
                 {

@@ -191,9 +191,13 @@ namespace AIDesktopTools.Modules.Components
                 {
                     while (this.taskQueueWorking == true)
                     {
-                        if (this.taskQueue.Count > 0)
+                        TaskQueueData taskQueueData = null;
+                        lock (this.taskQueue)
                         {
-                            TaskQueueData taskQueueData = this.taskQueue.Dequeue();
+                            if (this.taskQueue.Count > 0) taskQueueData = this.taskQueue.Dequeue();
+                        }
+                        if (taskQueueData != null)
+                        {
 
                             // A task is routed by the render type captured when it was submitted,
                             // not the current combo selection. This lets jobs finish on the
@@ -247,7 +251,7 @@ namespace AIDesktopTools.Modules.Components
                 // dequeues a task, so a finished or failed task simply stops being polled.
                 if(status.Equals("processing") || upscale_status.Equals("processing"))
                 {
-                    this.taskQueue.Enqueue(taskQueueData);
+                    lock (this.taskQueue) this.taskQueue.Enqueue(taskQueueData);
                 }
                 else if (status.Equals("failed"))
                 {
@@ -299,7 +303,7 @@ namespace AIDesktopTools.Modules.Components
                     double progress_inc = this.wr_CloudService.windowRender.sim_progress_step_cur * used_time;
                     this.wr_CloudService.windowRender.sim_progress_sim_cur -= progress_inc * 0.002;
                     taskQueueData.taskStartTime = System.DateTime.Now;
-                    this.taskQueue.Enqueue(taskQueueData);
+                    lock (this.taskQueue) this.taskQueue.Enqueue(taskQueueData);
                     MessageBoxUtils.Error("出错，已重新加入队列...");
                 }
                 else
@@ -598,7 +602,7 @@ namespace AIDesktopTools.Modules.Components
                 taskQueueData.taskStartTime = System.DateTime.Now;
                 taskQueueData.AddExtraData("example_type", wr_CloudService.curCloudExampleItem.Name);
                 taskQueueData.AddExtraData("cloud_service_type", wr_CloudService.cloud_service_type);
-                this.taskQueue.Enqueue(taskQueueData);
+                lock (this.taskQueue) this.taskQueue.Enqueue(taskQueueData);
             }
             else
             {
