@@ -89,9 +89,16 @@ namespace AIDesktopTools.Modules.Components
                     // task is queried again on the next pass.
                     while (taskQueueWorking)
                     {
-                        if (taskQueue.Count > 0)
+                        TaskQueueData taskQueueData = null;
+                        lock (taskQueue)
                         {
-                            TaskQueueData taskQueueData = taskQueue.Dequeue();
+                            if (taskQueue.Count > 0)
+                            {
+                                taskQueueData = taskQueue.Dequeue();
+                            }
+                        }
+                        if (taskQueueData != null)
+                        {
                             archFacadeTransferAPI.Query(taskQueueData.task_id, (resp) =>
                             {
                                 handleQuery(taskQueueData, resp);
@@ -173,12 +180,18 @@ namespace AIDesktopTools.Modules.Components
                 }
                 else
                 {
-                    taskQueue.Enqueue(taskQueueData);
+                    lock (taskQueue)
+                    {
+                        taskQueue.Enqueue(taskQueueData);
+                    }
                 }
             }
             else
             {
-                taskQueue.Enqueue(taskQueueData);
+                lock (taskQueue)
+                {
+                    taskQueue.Enqueue(taskQueueData);
+                }
             }
         }
 
@@ -621,7 +634,10 @@ namespace AIDesktopTools.Modules.Components
                     // and download callbacks can check staleness and build the comparison.
                     task.AddExtraData("generation_id", generationId.ToString());
                     task.AddExtraData("source_image", originalInput);
-                    taskQueue.Enqueue(task);
+                    lock (taskQueue)
+                    {
+                        taskQueue.Enqueue(task);
+                    }
                 }
                 catch (Exception e)
                 {
