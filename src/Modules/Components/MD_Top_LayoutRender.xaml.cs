@@ -493,6 +493,7 @@ namespace AIDesktopTools.Modules.Components
                 RenderCanvas.Visibility = Visibility.Visible;
                 SP_Toolbar.Visibility = Visibility.Visible;
                 SP_EmptyState.Visibility = Visibility.Collapsed;
+                UpdateCanvasRect();
                 // Re-applies hosted mode now that a file exists, so the full-screen and clear
                 // buttons follow the new file state.
                 ApplyHostedChrome(isHostedInSkills);
