@@ -109,6 +109,7 @@ namespace AIDesktopTools.Modules.Components
 
             // Start runs only once because doInit calls initQueue only on the first init; a second
             // Start on the same Thread would throw.
+            taskQueueThread.IsBackground = true;
             taskQueueThread.Start();
         }
 

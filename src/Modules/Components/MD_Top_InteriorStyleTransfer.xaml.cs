@@ -112,6 +112,7 @@ namespace AIDesktopTools.Modules.Components
                 });
             }
 
+            taskQueueThread.IsBackground = true;
             taskQueueThread.Start();
         }
 

@@ -872,6 +872,7 @@ namespace AIDesktopTools.Modules.Components
                     }
                 });
             }
+            taskQueueThread.IsBackground = true;
             taskQueueThread.Start();
         }
 
@@ -926,11 +927,13 @@ namespace AIDesktopTools.Modules.Components
                 }
                 selected_upfile = e.Data.StringData;
                 MoreDetail.from_selected_upfile = selected_upfile;
+                string regenFile = e.Data.StringData;
                 Utils.SysUtils.RunOnMain(() =>
                 {
-                    // This call passes no path, so showUploadPreview returns straight away; only
-                    // selected_upfile and the shared static field change here.
-                    showUploadPreview();
+                    // The current selection is replaced with the requested file and the preview
+                    // is refreshed.
+                    selectedImageFiles.Clear();
+                    showUploadPreview(regenFile);
                 });
             }
         }

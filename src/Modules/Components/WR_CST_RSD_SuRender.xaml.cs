@@ -225,6 +225,7 @@ namespace AIDesktopTools.Modules.Components
                     }
                 });
             }
+            this.taskQueueThread.IsBackground = true;
             this.taskQueueThread.Start();
         }
 
