@@ -201,6 +201,7 @@ namespace AIDesktopTools.Modules.Components
         private ChromiumWebBrowser browser;
 
         private Thread taskQueryThread;
+        private ThreadStart? taskQueryLoop;
         private bool taskQueryThreadWorking = false;
         private volatile bool isTaskWorking = false;
         private volatile int pollEpoch = 0;
@@ -227,7 +228,7 @@ namespace AIDesktopTools.Modules.Components
         public void doInit(ThreeDModel threeDModel)
         {
             AttachRunStateHost(threeDModel);
-            if (!isFirstInit) return;
+            if (!isFirstInit) { ensureTaskQueryThread(); return; }
             this.threeDModel = threeDModel;
 
             multiObjectsAPI = new MultiObjectsAPI();
@@ -256,7 +257,7 @@ namespace AIDesktopTools.Modules.Components
             dragTimer.Interval = TimeSpan.FromMilliseconds(300);
 
             // 创建任务查询线程
-            taskQueryThread = new Thread(() =>
+            taskQueryLoop = () =>
             {
                 try
                 {
@@ -479,7 +480,8 @@ namespace AIDesktopTools.Modules.Components
                 {
                     Trace.WriteLine("MultiObjects查询线程异常：" + ex.Message);
                 }
-            });
+            };
+            taskQueryThread = new Thread(taskQueryLoop);
             taskQueryThread.IsBackground = true;
             taskQueryThread.Start();
 
@@ -497,6 +499,20 @@ namespace AIDesktopTools.Modules.Components
         internal void AttachRunStateHost(IThreeDShellHost? host)
         {
             runStateHost = host;
+        }
+
+        private void ensureTaskQueryThread()
+        {
+            if (taskQueryLoop == null || (taskQueryThread != null && taskQueryThread.IsAlive && taskQueryThreadWorking)) return;
+            if (taskQueryThread != null && taskQueryThread.IsAlive)
+            {
+                taskQueryThread.Interrupt();
+                taskQueryThread.Join();
+            }
+            taskQueryThreadWorking = true;
+            taskQueryThread = new Thread(taskQueryLoop);
+            taskQueryThread.IsBackground = true;
+            taskQueryThread.Start();
         }
 
         // 统一日志输出
@@ -711,6 +727,7 @@ namespace AIDesktopTools.Modules.Components
                 multiObjectsAPI = new MultiObjectsAPI();
             }
 
+            ensureTaskQueryThread();
             isGening = true;
             runStateHost?.NotifyRunStateChanged("multi_objects", ThreeDRunState.Running);
 
@@ -819,12 +836,13 @@ namespace AIDesktopTools.Modules.Components
 
             System.Windows.Application.Current.Dispatcher.Invoke(() =>
             {
-                // In history mode the local file replaces any remote URL. multiObjectsJson is left
-                // as is.
+                // In history mode the local file replaces any remote URL, and assembly data from
+                // an earlier task is cleared.
                 if (isLoadHistory && threeDModel.historyModelItem != null)
                 {
                     cur_model_file = threeDModel.historyModelItem.FilePath;
                     cur_model_url = "";
+                    multiObjectsJson = "";
                     // 设置输入图片路径用于预览
                     if (!string.IsNullOrEmpty(threeDModel.historyModelItem.PreviewImagePath) &&
                         File.Exists(threeDModel.historyModelItem.PreviewImagePath))
