@@ -263,7 +263,7 @@ namespace AIDesktopTools.Modules
       string[] files = (string[])e.Data.GetData(DataFormats.FileDrop);
       if (files?.Length > 0)
       {
-        var savePath = files[0];
+        var savePath = System.IO.Directory.Exists(files[0]) ? files[0] : System.IO.Path.GetDirectoryName(files[0]);
         var droppedImage = e.Data.GetData(DataFormats.Bitmap) as BitmapSource;
         if (droppedImage != null)
         {
@@ -1045,6 +1045,7 @@ namespace AIDesktopTools.Modules
         {
           if (item.SelectedIdx == cur_selected_idx)
           {
+            imageItem = item;
             Img_LargePreview.Source = ImageUtils.getImageSource(item.Path);
             loadImageConfig(item);
             item.SetSelected(true, ImageItems);
