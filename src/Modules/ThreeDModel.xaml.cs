@@ -1632,11 +1632,16 @@ namespace AIDesktopTools.Modules
         }
 
         bool isFullScreen = false;
+        private GridLength[] savedRowHeights;
         // 全屏化子模块（主界面的子模块全屏方法）
         public void enterFullScreen()
         {
             showingInputFace = false;
             UpdateShellPresentation();
+            if (!isFullScreen)
+            {
+                savedRowHeights = MainContent.RowDefinitions.Select(r => r.Height).ToArray();
+            }
             // 1 隐藏开头部分
             for (int i = 0; i < MainContent.RowDefinitions.Count; i++)
             {
@@ -1654,7 +1659,15 @@ namespace AIDesktopTools.Modules
         {
             mainWindow.moduleExitFullScreen();
             isFullScreen = false;
-            // Leaving fullscreen only re-applies shell visibility. Row heights are not reset here.
+            // Leaving fullscreen re-applies shell visibility and restores the saved row heights.
+            if (savedRowHeights != null)
+            {
+                for (int i = 0; i < savedRowHeights.Length && i < MainContent.RowDefinitions.Count; i++)
+                {
+                    MainContent.RowDefinitions[i].Height = savedRowHeights[i];
+                }
+                savedRowHeights = null;
+            }
             ApplyShellVariant();
         }
 
