@@ -219,14 +219,14 @@ public class ThreeDTests
         Assert.Equal("未收到输入图片或提示词", failed.Error);
         Assert.False(File.Exists(setup.Cache.GetFinalModelPath(failed.Key, "trellis_single")));
 
-        // Cancelled while polling: the job stays open and blocks a second run of the mode.
+        // Cancelled while polling: the job ends as cancelled and the mode takes a second run.
         using var cancel = new CancellationTokenSource();
         setup.Delay = (t, ct) => { cancel.Cancel(); return Task.Delay(t, ct); };
         var input = new ThreeDInputSnapshot(new[] { Input(Bmp) });
         var cancelled = await setup.Run("hunyuan_turbo", input, token, cancel.Token);
-        Assert.True(cancelled.IsActive);
+        Assert.Equal("cancelled", cancelled.ErrorCode);
         Assert.False(File.Exists(setup.Cache.GetFinalModelPath(cancelled.Key, "hunyuan_turbo")));
-        Assert.Null(await setup.Run("hunyuan_turbo", input, token));
+        Assert.NotNull(await setup.Run("hunyuan_turbo", input, token));
 
         // Inputs a mode refuses never reach a runner.
         var five = new ThreeDInputSnapshot(Enumerable.Range(0, 5).Select(i => Input(Bmp)));

@@ -160,7 +160,12 @@ namespace AIDesktopTools.Modules.ThreeDWorkspace
                 // when observing stops.
                 await runner.ObserveAsync(submission.RemoteTaskId, this, cancellationToken).ConfigureAwait(false);
             }
-            catch (OperationCanceledException) { }
+            catch (OperationCanceledException)
+            {
+                TryApplyUpdate(new ThreeDRunUpdate(context.Key, context.ModeId,
+                    context.ObservationVersion, ThreeDJobStatus.Failed,
+                    error: "The 3D job was cancelled.", errorCode: "cancelled"));
+            }
             catch (Exception ex)
             {
                 TryApplyUpdate(new ThreeDRunUpdate(context.Key, context.ModeId,
