@@ -209,7 +209,7 @@ namespace AIDesktopTools.Server
                 encoder = new PngBitmapEncoder();
             }
 
-            encoder.Frames.Add(BitmapFrame.Create(source));
+            encoder.Frames.Add(BitmapFrame.Create(encodeJpeg ? ImageUtils.FlattenOnWhite(source) : source));
             // FileMode.Create truncates the file, so every retry overwrites the previous attempt's
             // output at the same path.
             using (var output = new FileStream(outputPath, FileMode.Create, FileAccess.Write, FileShare.None))

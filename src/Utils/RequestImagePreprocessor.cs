@@ -313,7 +313,7 @@ namespace AIDesktopTools.Utils
                 encoder = new PngBitmapEncoder();
             }
 
-            encoder.Frames.Add(BitmapFrame.Create(source));
+            encoder.Frames.Add(BitmapFrame.Create(outputFormat == ImageUploadFileFormat.Jpeg ? ImageUtils.FlattenOnWhite(source) : source));
             // FileMode.Create truncates, so each retry overwrites the previous attempt at the same
             // path.
             using (FileStream stream = new FileStream(outputPath, FileMode.Create, FileAccess.Write, FileShare.None))

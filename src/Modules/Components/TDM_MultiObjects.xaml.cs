@@ -689,7 +689,7 @@ namespace AIDesktopTools.Modules.Components
                 // 保存为JPG
                 var encoder = new System.Windows.Media.Imaging.JpegBitmapEncoder();
                 encoder.QualityLevel = 90;
-                encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(bitmap));
+                encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(ImageUtils.FlattenOnWhite(bitmap)));
 
                 using (var stream = new FileStream(tempPath, FileMode.Create))
                 {

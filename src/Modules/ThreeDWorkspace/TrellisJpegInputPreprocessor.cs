@@ -89,6 +89,7 @@ namespace AIDesktopTools.Modules.ThreeDWorkspace
                         graphics.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
                         graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.HighQuality;
                         graphics.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.HighQuality;
+                        graphics.Clear(Color.White);
                         graphics.DrawImage(image, 0, 0, outputWidth, outputHeight);
                         SaveJpeg(output, outputPath);
                     }
