@@ -89,7 +89,7 @@ namespace AIDesktopTools.Modules
         private void StartCloudWindowRenderQueryLoop(string taskId, int cost)
         {
             // Resetting these fields lets a new task replace one still being polled; replies for
-            // the old task only see the shared completed flag.
+            // the old task are ignored because their task id no longer matches.
             cloudWRQueryCount = 0;
             cloudWRCurrentTaskId = taskId;
             cloudWRQueryCompleted = false;
@@ -160,13 +160,14 @@ namespace AIDesktopTools.Modules
                 return;
             }
 
-            winLocalWindowRenderAPI.Query(cloudWRCurrentTaskId, (resp) =>
+            string queryTaskId = cloudWRCurrentTaskId;
+            winLocalWindowRenderAPI.Query(queryTaskId, (resp) =>
             {
                 SysUtils.RunOnMain(() =>
                 {
-                    // Replies can arrive after another reply or the timeout has ended polling, and
-                    // those late replies are ignored.
-                    if (cloudWRQueryCompleted)
+                    // Replies can arrive after another reply or the timeout has ended polling, or
+                    // after a newer task has started, and those late replies are ignored.
+                    if (cloudWRQueryCompleted || queryTaskId != cloudWRCurrentTaskId)
                     {
                         return;
                     }
