@@ -718,7 +718,7 @@ namespace AIDesktopTools.Modules
             else if (e.Data.Action.Equals(MsgBroadcastAction.HttpStreamEvent))
             {
                 HttpStreamData streamData = (HttpStreamData)(e.Data.ObjectData);
-                if (streamData != null)
+                if (streamData != null && IsCurrentGeneration(activeGenerationId))
                 {
                     if (streamData.Status == HttpStreamStatus.Success)
                     {
