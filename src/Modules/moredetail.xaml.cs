@@ -2437,7 +2437,7 @@ namespace AIDesktopTools.Modules
             else if (componentName.Equals(typeof(MD_RoomFurnRemove).Name))
             {
                 MD_RoomFurnRemove c = new MD_RoomFurnRemove();
-                components[componentName] = c;
+                componentsTop[componentName] = c;
 
                 C_MD_RoomFurnRemove = c;
                 CurrentComponentTop = c;
@@ -2445,7 +2445,7 @@ namespace AIDesktopTools.Modules
             else if (componentName.Equals(typeof(MD_RemoveWatermark).Name))
             {
                 MD_RemoveWatermark c = new MD_RemoveWatermark();
-                components[componentName] = c;
+                componentsTop[componentName] = c;
 
                 C_MD_RemoveWatermark = c;
                 CurrentComponentTop = c;
@@ -2453,7 +2453,7 @@ namespace AIDesktopTools.Modules
             else if (componentName.Equals(typeof(MD_SoftDecoration).Name))
             {
                 MD_SoftDecoration c = new MD_SoftDecoration();
-                components[componentName] = c;
+                componentsTop[componentName] = c;
 
                 C_MD_SoftDecoration = c;
                 CurrentComponentTop = c;
@@ -2461,7 +2461,7 @@ namespace AIDesktopTools.Modules
             else if (componentName.Equals(typeof(MD_Top_ReplicateAIRedraw).Name))
             {
                 MD_Top_ReplicateAIRedraw c = new MD_Top_ReplicateAIRedraw();
-                components[componentName] = c;
+                componentsTop[componentName] = c;
 
                 C_MD_Top_ReplicateAIRedraw = c;
                 CurrentComponentTop = c;
@@ -2469,7 +2469,7 @@ namespace AIDesktopTools.Modules
             else if (componentName.Equals(typeof(MD_Top_Default_Prompt).Name))
             {
                 MD_Top_Default_Prompt c = new MD_Top_Default_Prompt();
-                components[componentName] = c;
+                componentsTop[componentName] = c;
 
                 C_MD_Top_Default_Prompt = c;
                 CurrentComponentTop = c;
