@@ -34,6 +34,9 @@ namespace AIDesktopTools.Server
         /// </summary>
         private volatile bool isCancelled = false;
 
+        // Incremented by resetQueryCount so that polls of an earlier task stop.
+        private volatile int queryGeneration = 0;
+
         private readonly String predictionEndpoint;
         private readonly String apiBase;
 
@@ -55,6 +58,7 @@ namespace AIDesktopTools.Server
         {
             queryCount = 0;
             networkFailCount = 0;
+            queryGeneration++;
             isCancelled = false;
         }
 
@@ -88,6 +92,7 @@ namespace AIDesktopTools.Server
 
         public void query(String id, HttpUtils.ResponseEvent responseEvent = null)
         {
+            int generation = queryGeneration;
             // Once cancelled, the callback is never invoked, so callers must not wait for it.
             if (isCancelled)
             {
@@ -130,6 +135,7 @@ namespace AIDesktopTools.Server
             httpUtils.Post("/query", form_data, (ResponseData responseData) =>
             {
                 Trace.WriteLine("GptImage2 query 响应: " + responseData.RawData);
+                if (generation != queryGeneration) return;
 
                 // 网络异常处理
                 if ((responseData.RawData == null || responseData.RawData.Length == 0) || responseData.isError)
@@ -144,7 +150,7 @@ namespace AIDesktopTools.Server
                         ThreadUtils.StartGuarded(() =>
                         {
                             Thread.Sleep(5000);
-                            if (isCancelled) return;
+                            if (isCancelled || generation != queryGeneration) return;
                             query(id, responseEvent);
                         }, "GptImage2");
                         return;
@@ -226,7 +232,7 @@ namespace AIDesktopTools.Server
                     ThreadUtils.StartGuarded(() =>
                     {
                         Thread.Sleep(3000);
-                        if (isCancelled) return;
+                        if (isCancelled || generation != queryGeneration) return;
                         query(id, responseEvent);
                     }, "GptImage2");
                 }
