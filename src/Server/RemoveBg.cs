@@ -633,6 +633,7 @@ namespace AIDesktopTools.Server
         /// flag.
         /// </summary>
         private volatile bool isCancelled = false;
+        private volatile int queryGeneration = 0;
 
         public RemoveWatermarkAPI()
         {
@@ -645,6 +646,7 @@ namespace AIDesktopTools.Server
         public void ResetQueryCount()
         {
             queryCount = 0;
+            queryGeneration++;
             isCancelled = false;
         }
 
@@ -729,6 +731,7 @@ namespace AIDesktopTools.Server
             // The count is only reset by ResetQueryCount, so reusing an instance without calling
             // it shortens the next task's polling.
             queryCount++;
+            int generation = queryGeneration;
 
             // 超时判断（默认最多查询 60 次）
             if (queryCount > MAX_QUERY_TIMES)
@@ -762,7 +765,7 @@ namespace AIDesktopTools.Server
             httpUtils.Post("/query", query_data, responseData =>
             {
                 // 检查是否已被取消（防止回调执行时已经停止）
-                if (isCancelled)
+                if (isCancelled || generation != queryGeneration)
                 {
                     return;
                 }
@@ -807,7 +810,7 @@ namespace AIDesktopTools.Server
                             Thread.Sleep(2000);
 
                             // 轮询前再次检查是否已被取消
-                            if (isCancelled)
+                            if (isCancelled || generation != queryGeneration)
                             {
                                 return;
                             }
