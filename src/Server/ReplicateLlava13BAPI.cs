@@ -98,9 +98,11 @@ namespace AIDesktopTools.Server
                             responseData.isError = true;
                             responseData.ErrorInfo = "任务已经取消了";
                         }
-                        // This branch invokes the callback on the worker thread, while success is
-                        // marshalled to the main thread.
-                        responseEvent?.Invoke(responseData);
+                        // This branch invokes the callback on the main thread, as success does.
+                        SysUtils.RunOnMain(() =>
+                        {
+                            responseEvent?.Invoke(responseData);
+                        });
                     }
                     else
                     {
