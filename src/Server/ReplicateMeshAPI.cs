@@ -36,8 +36,8 @@ namespace AIDesktopTools.Server
             {
                 if (responseEvent != null)
                 {
-                    // Success here means the JSON field "code" equals 0, unlike the Runpod-style
-                    // APIs which treat code 1 as success.
+                    // An answer whose JSON field "code" equals 0 is an error, as in Tripo3dAPI;
+                    // the Runpod-style APIs take any code but 1 as an error.
                     if (!responseData.IsError((ResponseData resp2) =>
                     {
                         return resp2.GetInt("code") == 0;
@@ -57,8 +57,8 @@ namespace AIDesktopTools.Server
         }
 
         /// <summary>
-        /// Success means "status" equals 0; on failure the error fields are set but responseEvent
-        /// is never invoked, so a caller waiting on it gets no reply.
+        /// A "status" of 0 is an error; on failure the error fields are set but responseEvent is
+        /// never invoked, so a caller waiting on it gets no reply.
         /// </summary>
         public void query(string id, ResponseEvent responseEvent = null)
         {
@@ -85,7 +85,7 @@ namespace AIDesktopTools.Server
             var form = new Dictionary<string, string> { { "url", url } };
             httpUtils.Post("/cancel_task", form, (ResponseData responseData) =>
             {
-                responseEvent.Invoke(responseData);
+                responseEvent?.Invoke(responseData);
             });
         }
 
