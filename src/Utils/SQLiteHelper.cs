@@ -41,7 +41,7 @@ namespace AIDesktopTools.Utils
         }
 
         [DllImport("sqlite3.dll", CallingConvention = CallingConvention.Cdecl)]
-        public static extern int sqlite3_open_v2(string filename, out IntPtr db, int flags, IntPtr zVfs);
+        public static extern int sqlite3_open_v2([MarshalAs(UnmanagedType.LPUTF8Str)] string filename, out IntPtr db, int flags, IntPtr zVfs);
 
         [DllImport("sqlite3.dll", CallingConvention = CallingConvention.Cdecl)]
         public static extern int sqlite3_open(string dbName, out IntPtr db);
