@@ -96,13 +96,13 @@ public class SysUtils
 
     public static long GetTimestamp()
     {
-        // Whole seconds since 1970-01-01, measured from the local clock and truncated toward zero.
-        return (long)((DateTime.Now - new DateTime(1970, 1, 1)).TotalSeconds);
+        // Whole seconds since 1970-01-01, measured from the UTC clock and truncated toward zero.
+        return (long)((DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds);
     }
 
     public static long GetTimestampMS()
     {
-        return (long)((DateTime.Now - new DateTime(1970, 1, 1)).TotalMilliseconds);
+        return (long)((DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalMilliseconds);
     }
 
     public static string GetAppRootPath()
