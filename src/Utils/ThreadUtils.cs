@@ -221,12 +221,13 @@ namespace AIDesktopTools.Utils
                 var context = new CONTEXT();
                 context.ContextFlags = ThreadUtils.CONTEXT_FULL;
 
-                if (!GetThreadContext(hThread, ref context))
+                if (IntPtr.Size == 4 && !GetThreadContext(hThread, ref context))
                     return false;
 
-                // True when EFlags shares any bit with either mask constant.
-                return (context.EFlags & STATUS_SINGLE_STEP) != 0 ||
-                       (context.EFlags & STATUS_TIMEOUT) != 0;
+                // True when the thread is waiting because it has been suspended.
+                var thread = process.Threads[0];
+                return thread.ThreadState == System.Diagnostics.ThreadState.Wait &&
+                       thread.WaitReason == ThreadWaitReason.Suspended;
             }
             finally
             {
