@@ -493,6 +493,7 @@ namespace AIDesktopTools.Modules.Components
                 RenderCanvas.Visibility = Visibility.Visible;
                 SP_Toolbar.Visibility = Visibility.Visible;
                 SP_EmptyState.Visibility = Visibility.Collapsed;
+                UpdateCanvasRect();
                 // Re-applies hosted mode now that a file exists, so the full-screen and clear
                 // buttons follow the new file state.
                 ApplyHostedChrome(isHostedInSkills);
@@ -552,12 +553,11 @@ namespace AIDesktopTools.Modules.Components
 
         private void Btn_PasteImage_Click(object sender, MouseButtonEventArgs e)
         {
-            // A pasted image updates only this panel and does not set the shared
-            // from_selected_upfile field.
             string saveFilePath = SysUtils.PasteImage();
             if (saveFilePath != null && File.Exists(saveFilePath))
             {
                 selected_upfile = saveFilePath;
+                MoreDetail.from_selected_upfile = selected_upfile;
                 showUploadPreview();
             }
         }
