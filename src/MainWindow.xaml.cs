@@ -959,7 +959,7 @@ namespace AIDesktopTools
             this.B_Tab_Left.Margin = new System.Windows.Thickness(0.0, 10.0, 0.0, 0.0);
             this.B_Tab_Left.BorderThickness = new System.Windows.Thickness(0.0, 0.0, 0.0, 2.0);
             this.B_Tab_Left.CornerRadius = new System.Windows.CornerRadius(0.0, 0.0, 0.0, 0.0);
-            System.Windows.Controls.Border[] array = new System.Windows.Controls.Border[]
+            System.Windows.Controls.Border[] tabBorders = new System.Windows.Controls.Border[]
             {
                 this.B_Tab_WindowRender,
                 this.B_Tab_Img2Desc,
@@ -968,7 +968,7 @@ namespace AIDesktopTools
                 this.B_Tab_AIAssist,
                 this.B_Tab_SaveImages
             };
-            System.Windows.Shapes.Rectangle[] array2 = new System.Windows.Shapes.Rectangle[]
+            System.Windows.Shapes.Rectangle[] tabSeparators = new System.Windows.Shapes.Rectangle[]
             {
                 this.R_Tab_WindowRender,
                 this.R_Tab_Img2Desc,
@@ -977,16 +977,16 @@ namespace AIDesktopTools
                 this.R_Tab_AIAssist,
                 this.R_Tab_SaveImages
             };
-            for (int i = 0; i < array.Length; i++)
+            for (int i = 0; i < tabBorders.Length; i++)
             {
-                System.Windows.Controls.Border border = array[i];
+                System.Windows.Controls.Border border = tabBorders[i];
                 border.Height = 30.0;
                 border.VerticalAlignment = System.Windows.VerticalAlignment.Center;
                 border.Margin = new System.Windows.Thickness(0.0);
                 border.BorderThickness = new System.Windows.Thickness(0.0, 0.0, 0.0, 2.0);
                 border.CornerRadius = new System.Windows.CornerRadius(0.0, 0.0, 0.0, 0.0);
                 border.Visibility = Visibility.Visible;
-                array2[i].Visibility = Visibility.Visible;
+                tabSeparators[i].Visibility = Visibility.Visible;
             }
             this.B_Tab_Right.Height = 35.0;
             this.B_Tab_Right.Margin = new System.Windows.Thickness(0.0, 5.0, 0.0, 0.0);

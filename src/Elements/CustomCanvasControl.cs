@@ -563,7 +563,7 @@ public class CustomCanvasControl : Canvas
 		scaleMatrix.Scale(scaleX, scaleY);
 		if (isZeroAlign)
 		{
-			scaleMatrix.Translate(0.0 - bounds.Left * scaleX, 0.0 - bounds.Top * scaleY);
+			scaleMatrix.Translate(-bounds.Left * scaleX, -bounds.Top * scaleY);
 		}
 		scaledGeometry.Transform = new MatrixTransform(scaleMatrix);
 		return scaledGeometry;

@@ -113,18 +113,14 @@ public class SysUtils
     public static DPIScaleData getDefaultDPI()
     {
         // Reads non-public static SystemParameters properties through reflection. If a property is
-        // missing, num is null and the int cast below throws. The results are raw DPI values such
+        // missing, its value is null and the int cast throws. The results are raw DPI values such
         // as 96 or 120, not ratios.
         PropertyInfo dpiX = typeof(SystemParameters).GetProperty("DpiX", BindingFlags.NonPublic | BindingFlags.Static);
-        object       num  = dpiX?.GetValue(null, null);
+        int scaleX = (int)dpiX?.GetValue(null, null);
 
-        int scaleX = (int)num;
-
-        PropertyInfo dpiY           = typeof(SystemParameters).GetProperty("Dpi", BindingFlags.NonPublic | BindingFlags.Static);
-        object       num2           = dpiY?.GetValue(null, null);
-        int          scaleY         = (int)num2;
-        DPIScaleData scaleUiElement = new DPIScaleData(scaleX, scaleY);
-        return scaleUiElement;
+        PropertyInfo dpiY = typeof(SystemParameters).GetProperty("Dpi", BindingFlags.NonPublic | BindingFlags.Static);
+        int scaleY = (int)dpiY?.GetValue(null, null);
+        return new DPIScaleData(scaleX, scaleY);
     }
 
     /// <summary>
@@ -312,7 +308,7 @@ public class SysUtils
                 }
             }
 
-            ResourceDictionary dictionary2 = new ResourceDictionary
+            ResourceDictionary themedDictionary = new ResourceDictionary
             {
                 Source = new Uri(source, UriKind.RelativeOrAbsolute)
             };
@@ -320,7 +316,7 @@ public class SysUtils
             // Each replaced dictionary is appended at the end. Because every entry is processed in
             // order, their relative order stays the same.
             Application.Current.Resources.MergedDictionaries.Remove(dictionary);
-            Application.Current.Resources.MergedDictionaries.Add(dictionary2);
+            Application.Current.Resources.MergedDictionaries.Add(themedDictionary);
         }
 
         // Runs only after every dictionary has been swapped, so listeners see the complete new
