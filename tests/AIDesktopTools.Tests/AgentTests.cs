@@ -47,14 +47,7 @@ public class AgentTurnTests
         Assert.Equal("登录已过期或无权限,请重新登录后再试。", error);
 
         // A server that opens the stream and then goes silent: stopping the run ends it.
-        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        probe.Start();
-        string address = "http://127.0.0.1:" + ((System.Net.IPEndPoint)probe.LocalEndpoint).Port + "/";
-        probe.Stop();
-        using var listener = new System.Net.HttpListener();
-        listener.Prefixes.Add(address);
-        listener.Start();
-        Config.get().ServerHostOverride = address;
+        using var listener = StandInSession.ListenAsTheServer(out string address);
         _ = listener.GetContextAsync().ContinueWith(c => { c.Result.Response.ContentType = "text/event-stream"; c.Result.Response.OutputStream.Flush(); });
         using var stop = new CancellationTokenSource(500);
         run = await new AgentRunner(new AgentChatProvider(provider, router), router).RunAsync("你好", stop.Token).WaitAsync(TimeSpan.FromSeconds(10));

@@ -177,14 +177,7 @@ public class ServerTests
     [Fact]
     public async Task FormTimeoutIsTheCallsOwnAndNotSent()
     {
-        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        probe.Start();
-        string address = "http://127.0.0.1:" + ((System.Net.IPEndPoint)probe.LocalEndpoint).Port + "/";
-        probe.Stop();
-        using var listener = new System.Net.HttpListener();
-        listener.Prefixes.Add(address);
-        listener.Start();
-        Config.get().ServerHostOverride = address;
+        using var listener = ListenAsTheServer(out string address);
         var received = listener.GetContextAsync();
         // The listener never answers: the call ends after its own 300 ms, not the default 100 s.
         var answer = Call(cb => new HttpUtils(address).PostForm("/render", new Dictionary<string, object> { { "prompt", "p" }, { "_TIMEOUT_", 300 } }, cb));

@@ -25,4 +25,18 @@ internal static class StandInSession
         StandIn.SetCredits(account, credits);
         return Config.get().UserBaseInfo.Token = resp.GetString("msg.token");
     }
+
+    /// <summary>Points the program at a listener on a free local port, which answers only what the test makes it.</summary>
+    internal static System.Net.HttpListener ListenAsTheServer(out string address)
+    {
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        address = "http://127.0.0.1:" + ((System.Net.IPEndPoint)probe.LocalEndpoint).Port + "/";
+        probe.Stop();
+        var listener = new System.Net.HttpListener();
+        listener.Prefixes.Add(address);
+        listener.Start();
+        Config.get().ServerHostOverride = address;
+        return listener;
+    }
 }
