@@ -121,7 +121,7 @@ namespace AIDesktopTools.Modules
             }
 
             // Upload files to ComfyUI first, then submit workflow
-            comfyUILocalAPI.UploadImage(localRefImagePath, (uploadResp) => {
+            comfyUILocalAPI.UploadImage(cropImageFile, (uploadResp) => {
                 if (uploadResp.IsError())
                 {
                     stopSimGening();

@@ -271,11 +271,15 @@ namespace AIDesktopTools.Modules.Components
                     this.wr_CloudService.incParentSimProgressVal();
                     string img_url = resp.GetString("msg.upscaled_output");
 
-                    // An empty upscaled URL ends this task here. Progress has already been
-                    // advanced, but curGenNums and isGening are left as they are.
+                    // An empty upscaled URL ends this task here and gives up its generation slot.
                     if (img_url == null || img_url.Length == 0)
                     {
                         MessageBoxUtils.Error("服务器开小差了，已退还消耗积分");
+                        curGenNums--;
+                        if (curGenNums <= 0)
+                        {
+                            this.wr_CloudService.isGening = false;
+                        }
                         return;
                     }
 
@@ -396,9 +400,8 @@ namespace AIDesktopTools.Modules.Components
                 score = int.Parse(AIDesktopTools.DataItems.APICost.RunpodComfyAPI_SuRender.getEffectFirstValue());
             }
 
-            // wr_CloudService must already be set by doInit, or this line throws before the null
-            // check on windowRender.
-            if (wr_CloudService.windowRender != null)
+            // Before doInit there is no service, and the button tips are left for later.
+            if (wr_CloudService?.windowRender != null)
             {
                 wr_CloudService.windowRender.updateCloudGenBtnTips(WindowRender.GetGenerateButtonText(score));
             }
@@ -479,17 +482,10 @@ namespace AIDesktopTools.Modules.Components
                 wr_CloudService.windowRender.CloudGenImages.Clear();
                 wr_CloudService.windowRender.switchImgPreviewLayout("cloud");
             }
-            wr_CloudService.windowRender.sim_progress_step = genNums;
-            wr_CloudService.isGening = true;
-            wr_CloudService.genCallback = action;
-
-
-
             Dictionary<string, object> dic = new Dictionary<string, object>();
             var fileDic = new Dictionary<string, object>();
             
-            // The Pub example is rejected before any upload. isGening has already been set above,
-            // though.
+            // The Pub example is rejected before any upload, and before isGening is set.
             if (wr_CloudService.curCloudExampleItem.Name.Equals(CloudExampleMaps.Pub))
             {
 
@@ -505,6 +501,9 @@ namespace AIDesktopTools.Modules.Components
                 MessageBoxUtils.Error(LanguageManager.GetString("Cloud_SelectConstraintImage"));
                 return false;
             }
+            wr_CloudService.windowRender.sim_progress_step = genNums;
+            wr_CloudService.isGening = true;
+            wr_CloudService.genCallback = action;
             var constraint_imgformat = ".jpg";
 
             var tmpdir = SysUtils.GetAppRootPath() + "cache";
@@ -565,21 +564,23 @@ namespace AIDesktopTools.Modules.Components
 
 
             // genNums separate prediction requests share the same request dictionary. Each
-            // successful response queues its own task id for polling.
+            // successful response queues its own task id for polling, under the render type
+            // chosen at submission.
+            string submitRenderType = renderType;
             for (var i = 0; i < genNums; i++)
             {
-                if (renderType.Equals("StructFirst"))
+                if (submitRenderType.Equals("StructFirst"))
                 {
                     replitscreenrenderAPI.predictions(dic, (ResponseData resp) =>
                     {
-                        handlePredictionsResp(resp, renderType);
+                        handlePredictionsResp(resp, submitRenderType);
                     });
                 }
-                else if (renderType.Equals("EffectFirst"))
+                else if (submitRenderType.Equals("EffectFirst"))
                 {
                     replitcolleagerenderAPI.predictions(dic,(ResponseData resp) =>
                     {
-                        handlePredictionsResp(resp, renderType);
+                        handlePredictionsResp(resp, submitRenderType);
                     });                    
                 }
             }
